@@ -17,7 +17,7 @@ namespace Valroria
         static readonly FluentRenderer renderer = new FluentRenderer();
         public static FluentRenderer Renderer => renderer;
 
-        public static ContextMenuStrip Create(bool images)
+        public static ContextMenuStrip Create(bool images = false)
         {
             ContextMenuStrip m = new ContextMenuStrip
             {

@@ -23,7 +23,7 @@ namespace Valroria
         readonly Bitmap icon;
         readonly string title, message;
 
-        public static NoticeForm Notify(ShareTarget t, string title, string message, string actionText, Action action)
+        public static NoticeForm Notify(ShareTarget t, string title, string message, string actionText = null, Action action = null)
         {
             var f = new NoticeForm(t, title, message, actionText, action);
             f.Show();

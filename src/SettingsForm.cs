@@ -448,7 +448,7 @@ namespace Valroria
             Card("\uE74E", "Save automatically", "Save every screenshot to the folder below", Toggle(S.AutoSave, v => S.AutoSave = v));
             // Declared before the cards are built so the button handlers below can change the
             // card's description after it exists.
-            SettingCard folderCard, nameCard;
+            SettingCard folderCard = null, nameCard;
             folderCard = Card("\uE838", "Folder", app.Folder,
                 Button("Change", null, delegate
                 {

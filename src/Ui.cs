@@ -54,7 +54,7 @@ namespace Valroria
         /// </summary>
         private Control bottom;
 
-        public SettingCard(string glyph, string title, string desc)
+        public SettingCard(string glyph, string title, string desc = null)
         {
             Glyph = glyph; Title = title; Description = desc;
             BackColor = Theme.Layer;
@@ -393,7 +393,7 @@ namespace Valroria
         /// </summary>
         private int selected;   // the effective value, set instantly
         private readonly Spring slide;   // the moving rail pill glides between segments
-        public SegmentedControl(string[] items, string[] glyphs)
+        public SegmentedControl(string[] items, string[] glyphs = null)
         {
             this.items = items;
             this.glyphs = glyphs;
