@@ -79,6 +79,7 @@ namespace Valroria
         // updates
         public string LastVersion = "";
         public bool AutoUpdate = true;
+        public string UpdateFeed = "https://screenshot-tool.example/update.json"; // where Updater reads the newest version
         public string SkipVersion = "";
         public string LastUpdateCheck = ""; // ISO timestamp, for the 24h background check throttle
 

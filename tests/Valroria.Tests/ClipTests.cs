@@ -1,0 +1,147 @@
+/*
+ * Clips: recording a region to GIF, exporting an edited clip from the clip editor, and the GIF
+ * LZW encoder read back by System.Drawing.
+ */
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Valroria.Tests
+{
+    public class ClipTests
+    {
+        static string NewDir()
+        {
+            var d = Path.Combine(Path.GetTempPath(), "valroria-clip-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        static void Pump(Func<bool> done, int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        static string Probe(string path, string entries)
+        {
+            var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_frames -show_entries " + entries + " -of csv=p=0 \"" + path + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            string o = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return o.Trim();
+        }
+
+        static Color[] Centres(string path)
+        {
+            using (var img = Image.FromFile(path))
+                return Enumerable.Range(0, img.GetFrameCount(FrameDimension.Time)).Select(i =>
+                {
+                    img.SelectActiveFrame(FrameDimension.Time, i);
+                    using (var b = new Bitmap(img)) return b.GetPixel(b.Width / 2, b.Height / 2);
+                }).ToArray();
+        }
+
+        [Fact]
+        public void RecordsOwnWindowAsLoopingGif()
+        {
+            string path = Path.Combine(NewDir(), "rec.gif");
+            Exception error = null;
+            bool done = false;
+            using (var f = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(60, 60), ClientSize = new Size(120, 80), BackColor = Color.Red })
+            {
+                f.Show();
+                Pump(() => false, 400);
+                var rec = new Recorder(f.RectangleToScreen(f.ClientRectangle), path, "GIF", 10, false);
+                rec.Completed += (r, ex) => { error = ex; done = true; };
+                rec.Start();
+                Pump(() => false, 700);
+                f.BackColor = Color.Blue;
+                Pump(() => false, 700);
+                rec.Stop();
+                Pump(() => done, 5000);
+            }
+            Assert.Null(error);
+            var probe = Probe(path, "stream=width,height,nb_read_frames").Split(',');
+            Assert.Equal(new[] { "120", "80" }, probe.Take(2));
+            Assert.True(int.Parse(probe[2]) >= 2);
+            Assert.Contains("NETSCAPE2.0\u0003\u0001\0\0", Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+            var c = Centres(path);
+            Assert.Equal(Color.Red.ToArgb(), c.First().ToArgb());
+            Assert.Equal(Color.Blue.ToArgb(), c.Last().ToArgb());
+        }
+
+        [Fact]
+        public void EditorExportsTrimmedCroppedFasterGif()
+        {
+            string dir = NewDir(), path = Path.Combine(dir, "clip.gif");
+            Color[] colors = { Color.Red, Color.Lime, Color.Blue, Color.Yellow };
+            using (var sink = new GifSink(path, 64, 48))
+            using (var b = new Bitmap(64, 48, PixelFormat.Format32bppArgb))
+            {
+                for (int i = 0; i < 4; i++)
+                {
+                    using (var g = Graphics.FromImage(b)) { g.Clear(colors[i]); g.FillRectangle(Brushes.White, 0, 0, 8, 8); }
+                    sink.Add(b, TimeSpan.FromSeconds(i * .5));
+                }
+                sink.Finish(TimeSpan.FromSeconds(2));
+            }
+            var app = new TrayApp();
+            try
+            {
+                app.OpenClip(path);
+                var form = Application.OpenForms.OfType<ClipEditorForm>().Single();
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                Pump(() => (bool)typeof(ClipEditorForm).GetField("loaded", flags).GetValue(form), 10000);
+                // Keep 0.5-2 s (green, blue, yellow) at 1.5x, cropped away from the white corner.
+                var edit = (ClipEdit)typeof(ClipEditorForm).GetField("edit", flags).GetValue(form);
+                edit.In = .5;
+                edit.Speed = 1.5;
+                edit.Crop = new Rectangle(16, 8, 32, 24);
+                typeof(ClipEditorForm).GetMethod("Save", flags).Invoke(form, new object[] { false });
+                Pump(() => form.IsDisposed, 20000);
+                Assert.True(form.IsDisposed);
+            }
+            finally
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+            }
+            string output = Path.Combine(dir, "clip_edited.gif");
+            Assert.Equal("32,24,3", Probe(output, "stream=width,height,nb_read_frames"));
+            Assert.Equal(1.0, double.Parse(Probe(output, "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 2);
+            Assert.Equal(new[] { Color.Lime, Color.Blue, Color.Yellow }.Select(c => c.ToArgb()), Centres(output).Select(c => c.ToArgb()));
+            using (var first = new Bitmap(output)) Assert.Equal(Color.Lime.ToArgb(), first.GetPixel(0, 0).ToArgb());
+        }
+
+        [Fact]
+        public void LzwNoiseRoundTripsThroughSystemDrawing()
+        {
+            // 256 colours, one per quantizer cell, in noise: codes grow to 12 bits and the table
+            // is cleared several times.
+            var pal = Enumerable.Range(0, 256).Select(i => Color.FromArgb((i & 7) << 5, (i >> 3 & 7) << 5, (i >> 6) << 6)).ToArray();
+            var rnd = new Random(7);
+            string path = Path.Combine(NewDir(), "noise.gif");
+            using (var b = new Bitmap(160, 120, PixelFormat.Format32bppArgb))
+            {
+                for (int y = 0; y < b.Height; y++)
+                    for (int x = 0; x < b.Width; x++) b.SetPixel(x, y, pal[rnd.Next(y < 60 ? 256 : 4)]);
+                using (var sink = new GifSink(path, b.Width, b.Height))
+                {
+                    sink.Add(b, TimeSpan.Zero);
+                    sink.Finish(TimeSpan.FromSeconds(1));
+                }
+                using (var back = new Bitmap(path))
+                    for (int y = 0; y < b.Height; y++)
+                        for (int x = 0; x < b.Width; x++) Assert.Equal(b.GetPixel(x, y).ToArgb(), back.GetPixel(x, y).ToArgb());
+            }
+        }
+    }
+}
