@@ -44,8 +44,9 @@ namespace Valroria
                 using (var frame = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb))
                 using (var g = Graphics.FromImage(frame))
                 {
-                    g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                    // Scaled the way Recorder scales its grabs.
+                    g.InterpolationMode = InterpolationMode.HighQualityBilinear;
+                    g.PixelOffsetMode = PixelOffsetMode.Half;
                     for (int i = 0; i < frames; i++)
                     {
                         if (cancelled())

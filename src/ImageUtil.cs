@@ -43,7 +43,7 @@ namespace Valroria
         {
             var r = new Rectangle(0, 0, img.Width, img.Height);
             var bmp = new Bitmap(img.Width, img.Height, PixelFormat.Format32bppArgb);
-            bmp.SetResolution(img.HorizontalResolution, img.VerticalResolution);
+            KeepDpi(bmp, img, 1);
             using (var g = Graphics.FromImage(bmp)) CopyExact(g, img, r, r);
             return bmp;
         }
@@ -52,9 +52,19 @@ namespace Valroria
         public static Bitmap Crop(Bitmap src, Rectangle r)
         {
             var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
-            bmp.SetResolution(src.HorizontalResolution, src.VerticalResolution);
+            KeepDpi(bmp, src, 1);
             using (var g = Graphics.FromImage(bmp)) CopyExact(g, src, new Rectangle(0, 0, r.Width, r.Height), r);
             return bmp;
+        }
+
+        /// <summary>
+        /// Gives to the resolution of from times s. A bitmap made in memory under Mono reports 0
+        /// DPI, which SetResolution refuses, so it is left as it is.
+        /// </summary>
+        static void KeepDpi(Bitmap to, Image from, int s)
+        {
+            if (from.HorizontalResolution > 0 && from.VerticalResolution > 0)
+                to.SetResolution(from.HorizontalResolution * s, from.VerticalResolution * s);
         }
 
         /// <summary>
@@ -71,16 +81,28 @@ namespace Valroria
             g.Restore(st);
         }
 
-        /// <summary>A new bitmap enlarged by the effective export scale (a plain copy at 1×).</summary>
+        /// <summary>
+        /// A new bitmap enlarged by the effective export scale (a plain copy at 1×). Each pixel is
+        /// repeated s×s times by hand: Mono's GDI+ blends neighbours even in nearest-neighbour mode.
+        /// </summary>
         static Bitmap Scaled(Bitmap bmp)
         {
-            int s = EffectiveScale(bmp.Width, bmp.Height);
+            int s = EffectiveScale(bmp.Width, bmp.Height), w = bmp.Width, h = bmp.Height;
             if (s == 1) return Copy(bmp);
-            var big = new Bitmap(bmp.Width * s, bmp.Height * s, PixelFormat.Format32bppArgb);
+            var big = new Bitmap(w * s, h * s, PixelFormat.Format32bppArgb);
             // The resolution grows with the pixels, so DPI-aware apps still show the original size.
-            big.SetResolution(bmp.HorizontalResolution * s, bmp.VerticalResolution * s);
-            using (var g = Graphics.FromImage(big))
-                CopyExact(g, bmp, new Rectangle(0, 0, big.Width, big.Height), new Rectangle(0, 0, bmp.Width, bmp.Height));
+            KeepDpi(big, bmp, s);
+            var sd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            var bd = big.LockBits(new Rectangle(0, 0, w * s, h * s), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            int[] row = new int[w], wide = new int[w * s];
+            for (int y = 0; y < h; y++)
+            {
+                Marshal.Copy(sd.Scan0 + y * sd.Stride, row, 0, w);
+                for (int x = 0; x < wide.Length; x++) wide[x] = row[x / s];
+                for (int k = 0; k < s; k++) Marshal.Copy(wide, 0, bd.Scan0 + (y * s + k) * bd.Stride, wide.Length);
+            }
+            big.UnlockBits(bd);
+            bmp.UnlockBits(sd);
             return big;
         }
 

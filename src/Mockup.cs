@@ -23,10 +23,15 @@ namespace Valroria
         /// <summary>One background: Kind is S solid, L gradient, M mesh, G glow, D dots, R grid, T stripes, or X (blur, image).</summary>
         sealed class Bg { public string Key, Name; public int Cat; public char Kind; public Color[] Cols; }
 
+        /// <summary>Background tabs, in order.</summary>
         public static readonly string[] Categories = { "Plain", "Gradients", "Meshes", "Glows", "Patterns" };
+        /// <summary>Canvas shapes: "auto" fits the card and padding; the others are fixed width:height ratios.</summary>
         public static readonly string[] Aspects = { "auto", "16:9", "4:3", "1:1", "4:5", "9:16" };
+        /// <summary>Window frame keys, "none" first; FrameNames are their labels.</summary>
         public static readonly string[] Frames = { "none", "browser", "mac", "windows" };
+        /// <summary>Labels for Frames, in the same order.</summary>
         public static readonly string[] FrameNames = { "None", "Browser", "macOS", "Windows" };
+        /// <summary>Names of the quick looks ApplyLook knows.</summary>
         public static readonly string[] Looks = { "Clean", "Browser", "Tilted", "Glass", "Night", "Focus" };
 
         static Bg B(string key, string name, int cat, char kind, params string[] hex)
@@ -244,6 +249,9 @@ namespace Valroria
                 if (L.Tilted) Warp(card, canvas, Invert(M), bounds);
             }
             if (s.Blur > 0) CameraBlur(canvas, s.Blur * k, s.FocusRange, L.Focus);
+            // The screenshot's resolution goes with it; libgdiplus makes new bitmaps 0 dpi, which
+            // the editor's SetResolution calls refuse.
+            canvas.SetResolution(src.HorizontalResolution > 0 ? src.HorizontalResolution : 96, src.VerticalResolution > 0 ? src.VerticalResolution : 96);
             return canvas;
         }
 
@@ -478,62 +486,69 @@ namespace Valroria
         /// <summary>A new opaque w×h bitmap of the background for key; unknown keys give the default.</summary>
         static Bitmap Background(string key, string image, Bitmap src, int w, int h)
         {
-            var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
             var bg = Find(key);
             Color solid = Color.Empty;
             if (bg == null) { try { solid = ColorTranslator.FromHtml(key); } catch { } if (solid.IsEmpty) bg = Find("b:valroria"); }
-            using (var g = Graphics.FromImage(bmp))
+            if (bg == null || bg.Kind == 'S')
             {
-                g.Clear(Color.FromArgb(242, 242, 244));
-                if (bg == null || bg.Kind == 'S') { g.Clear(Color.FromArgb(255, bg == null ? solid : bg.Cols[0])); return bmp; }
-                if (bg.Kind == 'X')
+                var plain = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                using (var g = Graphics.FromImage(plain)) g.Clear(Color.FromArgb(255, bg == null ? solid : bg.Cols[0]));
+                return plain;
+            }
+            if (bg.Kind == 'X')
+            {
+                Image pic = null;
+                try { pic = bg.Key == "blur" ? src : Image.FromFile(image); } catch { }
+                if (pic == null) return Smooth(Find("b:valroria"), w, h);
+                var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                // Cover-scaled: the larger ratio fills the canvas and the overflow is cropped evenly.
+                float c = Math.Max((float)w / pic.Width, (float)h / pic.Height);
+                var dest = new RectangleF((w - pic.Width * c) / 2, (h - pic.Height * c) / 2, pic.Width * c, pic.Height * c);
+                if (bg.Key == "image")
                 {
-                    Image pic = null;
-                    try { pic = bg.Key == "blur" ? src : Image.FromFile(image); } catch { }
-                    if (pic == null) { Smooth(g, Find("b:valroria"), w, h); return bmp; }
-                    // Cover-scaled: the larger ratio fills the canvas and the overflow is cropped evenly.
-                    float c = Math.Max((float)w / pic.Width, (float)h / pic.Height);
-                    var dest = new RectangleF((w - pic.Width * c) / 2, (h - pic.Height * c) / 2, pic.Width * c, pic.Height * c);
-                    g.InterpolationMode = InterpolationMode.HighQualityBilinear;
-                    if (bg.Key == "image") { g.DrawImage(pic, dest); pic.Dispose(); return bmp; }
-                    // The blurred screenshot: drawn small, blurred, then stretched back, which is soft and cheap.
-                    float d = Math.Max(1f, Math.Max(w, h) / 240f);
-                    using (var small = new Bitmap(Math.Max(1, (int)(w / d)), Math.Max(1, (int)(h / d))))
-                    {
-                        using (var sg = Graphics.FromImage(small))
-                        {
-                            sg.InterpolationMode = InterpolationMode.HighQualityBilinear;
-                            sg.DrawImage(pic, new RectangleF(dest.X / d, dest.Y / d, dest.Width / d, dest.Height / d));
-                        }
-                        using (var soft = Blur(small, 8)) Stretch(g, soft, w, h);
-                    }
+                    using (var g = Graphics.FromImage(bmp)) { g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(pic, dest); }
+                    pic.Dispose();
                     return bmp;
                 }
-                Smooth(g, bg.Kind == 'D' || bg.Kind == 'R' || bg.Kind == 'T' ? B("", "", 0, 'L', Hex(bg.Cols[0]), Hex(bg.Cols[1])) : bg, w, h);
-                float cell = Math.Max(4f, Math.Max(w, h) / 40f);
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                using (var br = new SolidBrush(Color.FromArgb(bg.Kind == 'T' ? 90 : 200, bg.Cols[2])))
-                using (var pen = new Pen(Color.FromArgb(160, bg.Cols[2]), Math.Max(1f, cell / 24f)))
+                // The blurred screenshot: drawn small, blurred, then stretched back, which is soft and cheap.
+                float d = Math.Max(1f, Math.Max(w, h) / 240f);
+                using (var small = new Bitmap(Math.Max(1, (int)(w / d)), Math.Max(1, (int)(h / d)), PixelFormat.Format32bppArgb))
                 {
-                    if (bg.Kind == 'D')
-                        for (float y = cell / 2; y < h; y += cell) for (float x = cell / 2; x < w; x += cell) g.FillEllipse(br, x - cell * .1f, y - cell * .1f, cell * .2f, cell * .2f);
-                    if (bg.Kind == 'R')
+                    using (var g = Graphics.FromImage(small))
                     {
-                        for (float x = 0; x < w; x += cell) g.DrawLine(pen, x, 0, x, h);
-                        for (float y = 0; y < h; y += cell) g.DrawLine(pen, 0, y, w, y);
+                        g.InterpolationMode = InterpolationMode.HighQualityBilinear;
+                        g.DrawImage(pic, new RectangleF(dest.X / d, dest.Y / d, dest.Width / d, dest.Height / d));
                     }
-                    if (bg.Kind == 'T')
-                        for (float x = -h; x < w; x += cell * 2)
-                            g.FillPolygon(br, new[] { new PointF(x, h), new PointF(x + cell, h), new PointF(x + cell + h, 0), new PointF(x + h, 0) });
+                    using (var soft = Blur(small, 8)) Put(bmp, Resample(Pixels(soft), soft.Width, soft.Height, w, h));
                 }
+                return bmp;
             }
-            return bmp;
+            // Patterns lie over a gradient of their first two colours, drawn in the third.
+            bool pattern = bg.Kind == 'D' || bg.Kind == 'R' || bg.Kind == 'T';
+            var outp = Smooth(pattern ? new Bg { Kind = 'L', Cols = new[] { bg.Cols[0], bg.Cols[1] } } : bg, w, h);
+            if (!pattern) return outp;
+            float cell = Math.Max(4f, Math.Max(w, h) / 40f);
+            using (var g = Graphics.FromImage(outp))
+            using (var br = new SolidBrush(Color.FromArgb(bg.Kind == 'T' ? 90 : 200, bg.Cols[2])))
+            using (var pen = new Pen(Color.FromArgb(160, bg.Cols[2]), Math.Max(1f, cell / 24f)))
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                if (bg.Kind == 'D')
+                    for (float y = cell / 2; y < h; y += cell) for (float x = cell / 2; x < w; x += cell) g.FillEllipse(br, x - cell * .1f, y - cell * .1f, cell * .2f, cell * .2f);
+                if (bg.Kind == 'R')
+                {
+                    for (float x = 0; x < w; x += cell) g.DrawLine(pen, x, 0, x, h);
+                    for (float y = 0; y < h; y += cell) g.DrawLine(pen, 0, y, w, y);
+                }
+                if (bg.Kind == 'T')
+                    for (float x = -h; x < w; x += cell * 2)
+                        g.FillPolygon(br, new[] { new PointF(x, h), new PointF(x + cell, h), new PointF(x + cell + h, 0), new PointF(x + h, 0) });
+            }
+            return outp;
         }
 
-        static string Hex(Color c) { return "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2"); }
-
-        /// <summary>Gradients, meshes and glows: worked out per pixel on a small grid, then stretched smoothly to size.</summary>
-        static void Smooth(Graphics g, Bg bg, int w, int h)
+        /// <summary>Gradients, meshes and glows: worked out per pixel on a small grid, then resampled smoothly to w×h.</summary>
+        static Bitmap Smooth(Bg bg, int w, int h)
         {
             float d = Math.Max(1f, Math.Max(w, h) / 160f);
             int sw = Math.Max(1, (int)Math.Ceiling(w / d)), sh = Math.Max(1, (int)Math.Ceiling(h / d));
@@ -560,11 +575,9 @@ namespace Valroria
                     }
                     px[y * sw + x] = c.ToArgb() | unchecked((int)0xFF000000);
                 }
-            using (var small = new Bitmap(sw, sh, PixelFormat.Format32bppArgb))
-            {
-                Put(small, px);
-                Stretch(g, small, w, h);
-            }
+            var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+            Put(bmp, Resample(px, sw, sh, w, h));
+            return bmp;
         }
 
         static Color Ramp(Color[] cs, float t)
@@ -578,18 +591,6 @@ namespace Valroria
         static Color Lerp(Color a, Color b, double t)
         {
             return Color.FromArgb(255, (int)(a.R + (b.R - a.R) * t), (int)(a.G + (b.G - a.G) * t), (int)(a.B + (b.B - a.B) * t));
-        }
-
-        /// <summary>Draws img over the whole w×h area with bilinear filtering and mirrored edges, so the borders don't fade.</summary>
-        static void Stretch(Graphics g, Bitmap img, int w, int h)
-        {
-            g.InterpolationMode = InterpolationMode.Bilinear;
-            g.PixelOffsetMode = PixelOffsetMode.Half;
-            using (var ia = new ImageAttributes())
-            {
-                ia.SetWrapMode(WrapMode.TileFlipXY);
-                g.DrawImage(img, new Rectangle(0, 0, w, h), 0, 0, img.Width, img.Height, GraphicsUnit.Pixel, ia);
-            }
         }
 
         static GraphicsPath RoundPath(RectangleF r, float rad)
@@ -608,32 +609,62 @@ namespace Valroria
 
         // ---- blur and pixel access ----
 
-        /// <summary>A blurred copy of src, the same size. Large radii blur a shrunken copy and stretch it back.</summary>
+        /// <summary>A blurred copy of src, the same size. Large radii blur a block-averaged shrunken copy and resample it back.</summary>
         public static Bitmap Blur(Bitmap src, int radius)
         {
             int w = src.Width, h = src.Height;
             int d = Math.Max(1, radius / 6), sw = Math.Max(1, w / d), sh = Math.Max(1, h / d), r = Math.Max(1, radius / d);
-            var small = new Bitmap(sw, sh, PixelFormat.Format32bppArgb);
-            using (var g = Graphics.FromImage(small))
+            int[] full = Pixels(src), a = full;
+            if (d > 1)
             {
-                g.InterpolationMode = d > 1 ? InterpolationMode.HighQualityBilinear : InterpolationMode.NearestNeighbor;
-                g.PixelOffsetMode = PixelOffsetMode.Half;
-                g.CompositingMode = CompositingMode.SourceCopy;
-                g.DrawImage(src, new Rectangle(0, 0, sw, sh), 0, 0, w, h, GraphicsUnit.Pixel);
+                // Each small pixel is the mean of its d×d block; the last row and column take the remainder.
+                a = new int[sw * sh];
+                var sum = new long[sw * sh * 4];
+                var cnt = new int[sw * sh];
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        int o = Math.Min(sh - 1, y / d) * sw + Math.Min(sw - 1, x / d), c = full[y * w + x];
+                        sum[o * 4] += (c >> 24) & 255; sum[o * 4 + 1] += (c >> 16) & 255; sum[o * 4 + 2] += (c >> 8) & 255; sum[o * 4 + 3] += c & 255;
+                        cnt[o]++;
+                    }
+                for (int o = 0; o < a.Length; o++)
+                    a[o] = (int)(sum[o * 4] / cnt[o]) << 24 | (int)(sum[o * 4 + 1] / cnt[o]) << 16 | (int)(sum[o * 4 + 2] / cnt[o]) << 8 | (int)(sum[o * 4 + 3] / cnt[o]);
             }
-            int[] a = Pixels(small), t = new int[a.Length];
+            var t = new int[a.Length];
             // Three box passes each way come close to a Gaussian.
             for (int i = 0; i < 3; i++) { Box(a, t, sw, sh, r, true); Box(t, a, sw, sh, r, false); }
-            Put(small, a);
-            if (d == 1) return small;
             var outp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-            using (small)
-            using (var g = Graphics.FromImage(outp))
-            {
-                g.CompositingMode = CompositingMode.SourceCopy;
-                Stretch(g, small, w, h);
-            }
+            Put(outp, d > 1 ? Resample(a, sw, sh, w, h) : a);
             return outp;
+        }
+
+        /// <summary>Bilinear resize of a pixel array, sampling at pixel centres with the edges held.</summary>
+        static int[] Resample(int[] s, int sw, int sh, int w, int h)
+        {
+            var t = new int[w * h];
+            float kx = (float)sw / w, ky = (float)sh / h;
+            for (int y = 0; y < h; y++)
+            {
+                float sy = Math.Max(0, Math.Min(sh - 1, (y + .5f) * ky - .5f));
+                int y0 = (int)sy, y1 = Math.Min(sh - 1, y0 + 1);
+                float fy = sy - y0;
+                for (int x = 0; x < w; x++)
+                {
+                    float sx = Math.Max(0, Math.Min(sw - 1, (x + .5f) * kx - .5f));
+                    int x0 = (int)sx, x1 = Math.Min(sw - 1, x0 + 1);
+                    float fx = sx - x0;
+                    int p = s[y0 * sw + x0], q = s[y0 * sw + x1], u = s[y1 * sw + x0], v = s[y1 * sw + x1], r = 0;
+                    for (int k = 0; k < 32; k += 8)
+                    {
+                        float top = ((p >> k) & 255) + (((q >> k) & 255) - ((p >> k) & 255)) * fx;
+                        float bot = ((u >> k) & 255) + (((v >> k) & 255) - ((u >> k) & 255)) * fx;
+                        r |= ((int)(top + (bot - top) * fy + .5f) & 255) << k;
+                    }
+                    t[y * w + x] = r;
+                }
+            }
+            return t;
         }
 
         /// <summary>One box-blur pass along rows or columns, with a running sum per channel and edges held.</summary>

@@ -1,7 +1,8 @@
 /*
- * The Win32 calls the capture, scroll, sound and recording code makes: windows, cursor, input and
- * DPI from user32, DWM frame bounds and cloaking from dwmapi, monitor DPI from shcore, MCI sound
- * from winmm and a memory copy from kernel32, with the structs and constants they take.
+ * The Win32 calls the capture, scroll, hotkey, sound and recording code makes: windows, cursor,
+ * input, hotkeys and DPI from user32, DWM frame bounds and cloaking from dwmapi, monitor DPI from
+ * shcore, MCI sound from winmm and a memory copy from kernel32, with the structs and constants
+ * they take.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -73,6 +74,8 @@ namespace Valroria
         public static extern bool DrawIconEx(IntPtr hdc, int x, int y, IntPtr icon, int cx, int cy, int step, IntPtr brush, int flags);
         [DllImport("user32.dll")] public static extern void mouse_event(uint flags, int dx, int dy, int data, IntPtr extraInfo);
         [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vKey);
+        [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr hwnd, int id, uint modifiers, uint vk);
+        [DllImport("user32.dll")] public static extern bool UnregisterHotKey(IntPtr hwnd, int id);
 
         [DllImport("gdi32.dll")] public static extern bool DeleteObject(IntPtr obj);
 

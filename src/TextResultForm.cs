@@ -43,8 +43,6 @@ namespace Valroria
             Controls.Add(bottom);
             Controls.Add(head);
             CancelButton = close;
-            // The text is shown unselected, so a stray key press cannot replace the selection.
-            Shown += (s, e) => { box.SelectionStart = 0; box.SelectionLength = 0; };
         }
 
         protected override void OnHandleCreated(EventArgs e)

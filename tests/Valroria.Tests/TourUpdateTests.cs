@@ -1,0 +1,132 @@
+/*
+ * The first-start tour and its coach marks in the editor, the welcome window, and the update check
+ * against the update-server stand-in, through TrayApp, Updater and UpdateForm as the program joins them.
+ */
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Valroria.Tests
+{
+    public class TourUpdateTests
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+        static void Pump(Func<bool> done, int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        static void CloseAll()
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+        }
+
+        static FluentButton Button(Control parent, string text)
+        {
+            return parent.Controls.OfType<FluentButton>().First(b => b.Text == text);
+        }
+
+        [Fact]
+        public void FirstStartShowsTourThatHandsOverToCoachMarks()
+        {
+            File.Delete(Path.Combine(AppSettings.Dir, "settings.ini"));
+            var app = new TrayApp();
+            try
+            {
+                Pump(() => Application.OpenForms.OfType<TourCard>().Any(), 5000);
+                var card = Application.OpenForms.OfType<TourCard>().Single();
+                Assert.True(card.Visible);
+                Assert.Equal(0, card.Index);
+                // Starting again reveals the same card instead of a second one.
+                Tour.Start(app);
+                Assert.Single(Application.OpenForms.OfType<TourCard>());
+
+                bool? finished = null;
+                var ed = app.OpenEditorForTour();
+                var coach = new CoachTour(ed, ok => finished = ok);
+                for (int tip = 0; tip < CoachTour.Tips.Length && finished == null; tip++)
+                {
+                    Pump(() => coach.Mark != null && coach.Mark.Visible || finished != null, 3000);
+                    if (finished != null) break;
+                    Assert.Equal(tip == CoachTour.Tips.Length - 1 ? "Done" : "Next", Button(coach.Mark, tip == CoachTour.Tips.Length - 1 ? "Done" : "Next").Text);
+                    Button(coach.Mark, tip == CoachTour.Tips.Length - 1 ? "Done" : "Next").PerformClick();
+                }
+                Assert.True(finished);
+            }
+            finally { CloseAll(); }
+        }
+
+        [Fact]
+        public void WelcomeListsTheUsersShortcuts()
+        {
+            var app = new TrayApp();
+            try
+            {
+                app.Settings.HkRegion = "Ctrl+Alt+R";
+                app.ShowWelcome(false);
+                var form = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Welcome to Valroria");
+                var labels = form.Controls.OfType<Panel>().Single().Controls.OfType<FluentLabel>().Select(l => l.Text).ToList();
+                Assert.Contains("Capture a region", labels);
+                Assert.Contains(HotkeyDef.Parse("Ctrl+Alt+R").ToString(), labels);
+                app.ShowWelcome(true);
+                form = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Welcome to Valroria" && !f.IsDisposed);
+                labels = form.Controls.OfType<Panel>().Single().Controls.OfType<FluentLabel>().Select(l => l.Text).ToList();
+                Assert.DoesNotContain("Capture a region", labels);
+            }
+            finally { CloseAll(); }
+        }
+
+        [Fact]
+        public void CheckFindsServedVersionAndSkipHidesIt()
+        {
+            var server = Process.Start(new ProcessStartInfo("python3", "-u stubs/update-server/server.py 0")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true,
+                WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../.."))
+            });
+            try
+            {
+                string port = server.StandardOutput.ReadLine().Split(':').Last();
+                var app = new TrayApp();
+                app.Settings.UpdateFeed = "http://127.0.0.1:" + port + "/update.json";
+                app.Settings.SkipVersion = "";
+                string status = null;
+                Updater.Check(true, m => status = m);
+                Pump(() => status != null, 10000);
+                Assert.Equal("Valroria 3.3 is available.", status);
+
+                // The tray menu offers it.
+                var menu = (ContextMenuStrip)typeof(TrayApp).GetField("menu", Any).GetValue(app);
+                typeof(ToolStripDropDown).GetMethod("OnOpening", Any).Invoke(menu, new object[] { new CancelEventArgs() });
+                var item = (ToolStripMenuItem)typeof(TrayApp).GetField("miUpdate", Any).GetValue(app);
+                Assert.Equal("Update to Valroria 3.3…", item.Text);
+
+                // Skip this version stores it, and the background check then passes over it.
+                UpdateForm.ShowFor(app, Updater.Available);
+                var form = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Update available");
+                Button(form, "Skip this version").PerformClick();
+                Assert.Equal("3.3", app.Settings.SkipVersion);
+                status = null;
+                Updater.Check(false, m => status = m);
+                Pump(() => status != null, 10000);
+                Assert.Null(Updater.Available);
+
+                // A feed that can't be reached reports the error.
+                app.Settings.UpdateFeed = "http://127.0.0.1:1/update.json";
+                status = null;
+                Updater.Check(true, m => status = m);
+                Pump(() => status != null, 10000);
+                Assert.StartsWith("Couldn't check for updates", status);
+            }
+            finally { server.Kill(); CloseAll(); }
+        }
+    }
+}
