@@ -1655,7 +1655,7 @@ namespace Valroria {
       // A new bitmap at full image size that keeps the source resolution; the caller owns it and
       // must dispose it.
       var bmp = new Bitmap(baseImg.Width, baseImg.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-      bmp.SetResolution(baseImg.HorizontalResolution, baseImg.VerticalResolution);
+      if (baseImg.HorizontalResolution > 0) bmp.SetResolution(baseImg.HorizontalResolution, baseImg.VerticalResolution);
       using (var g = Graphics.FromImage(bmp)) Render(g, null);
       return bmp;
     }

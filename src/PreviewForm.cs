@@ -17,7 +17,8 @@ namespace Valroria
     internal class PreviewForm : Form
     {
         readonly TrayApp app;
-        readonly Bitmap image;
+        /// <summary>The image scaled into the thumbnail once, so the effect's 30 ms repaints only copy it.</summary>
+        readonly Bitmap small;
         readonly string status;
         readonly Rectangle thumb;
         readonly EffectFrame frame;
@@ -30,7 +31,6 @@ namespace Valroria
         {
             Anim.Intro(this);
             this.app = app;
-            this.image = image;
             this.status = video ? status : image.Width + " × " + image.Height + (string.IsNullOrEmpty(status) ? "" : "  •  " + status);
             remaining = seconds > 0 ? seconds * 1000 : -1;
             FormBorderStyle = FormBorderStyle.None;
@@ -45,6 +45,14 @@ namespace Valroria
             // The thumbnail keeps the image's shape, between 80 and 200 scaled px tall.
             int th = Math.Max(Dpi.S(80), Math.Min(Dpi.S(200), tw * image.Height / Math.Max(1, image.Width)));
             thumb = new Rectangle(m, m, tw, th);
+            // Fitted inside the thumbnail and centred, never enlarged.
+            float f = Math.Min(1f, Math.Min((float)tw / image.Width, (float)th / image.Height));
+            small = new Bitmap(Math.Max(1, (int)(image.Width * f)), Math.Max(1, (int)(image.Height * f)));
+            using (var g = Graphics.FromImage(small))
+            {
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.DrawImage(image, 0, 0, small.Width, small.Height);
+            }
             frame = new EffectFrame(thumb, Dpi.S(6));
 
             Action edit = () => { if (video) { if (path != null) app.OpenClip(path); } else app.OpenEditor(image, path, historyId); };
@@ -61,7 +69,8 @@ namespace Valroria
                 b.Location = new Point(x, y);
                 x += b.Width + Dpi.S(8);
             }
-            var close = new FluentButton("", "\uE8BB", ButtonKind.Subtle) { GlyphPx = Dpi.S(10) };
+            // Without an icon font (off Windows) the glyph cannot show, so a plain × stands in.
+            var close = new FluentButton(Theme.HasIcons ? "" : "×", "\uE8BB", ButtonKind.Subtle) { GlyphPx = Dpi.S(10), Size = new Size(Dpi.S(36), Dpi.S(32)) };
             close.Location = new Point(w - m - close.Width, y);
             close.Click += (s, e) => Close();
             Controls.Add(close);
@@ -117,11 +126,7 @@ namespace Valroria
             {
                 g.SetClip(clip);
                 using (var b = new SolidBrush(Theme.Canvas)) g.FillRectangle(b, thumb);
-                // Fitted inside the thumbnail and centred, never enlarged.
-                float f = Math.Min(1f, Math.Min((float)thumb.Width / image.Width, (float)thumb.Height / image.Height));
-                float iw = image.Width * f, ih = image.Height * f;
-                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                g.DrawImage(image, thumb.X + (thumb.Width - iw) / 2, thumb.Y + (thumb.Height - ih) / 2, iw, ih);
+                g.DrawImage(small, thumb.X + (thumb.Width - small.Width) / 2, thumb.Y + (thumb.Height - small.Height) / 2, small.Width, small.Height);
             }
             g.Restore(state);
             Theme.DrawRound(g, thumb, Dpi.S(6), Theme.ControlStroke, 1);
@@ -136,7 +141,7 @@ namespace Valroria
         protected override void Dispose(bool disposing)
         {
             // image stays with the app: it is the last capture too.
-            if (disposing) timer.Dispose();
+            if (disposing) { timer.Dispose(); small.Dispose(); }
             base.Dispose(disposing);
         }
     }

@@ -816,8 +816,9 @@ namespace Valroria
 
         private static void OpenUrl(string url)
         {
-            // Failure to open the browser is silently ignored.
-            try { System.Diagnostics.Process.Start(url); } catch { }
+            // Failure to open the browser is silently ignored. Mono 6.8 never hands a URL on to
+            // xdg-open itself, so that is tried second.
+            try { System.Diagnostics.Process.Start(url); } catch { try { System.Diagnostics.Process.Start("xdg-open", "\"" + url + "\""); } catch { } }
         }
 
         private void PageIntegrations()

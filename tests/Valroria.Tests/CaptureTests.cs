@@ -33,6 +33,7 @@ namespace Valroria.Tests
 
         static void Exit(TrayApp app)
         {
+            if (answer != null) answer.Dispose();
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
             typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
             Application.DoEvents();
@@ -58,10 +59,12 @@ namespace Valroria.Tests
         static void Call(Control c, string method, object arg) { typeof(Control).GetMethod(method, Any).Invoke(c, new[] { arg }); }
         static MouseEventArgs M(int x, int y, MouseButtons b = MouseButtons.Left) { return new MouseEventArgs(b, 1, x, y, 0); }
 
+        static System.Windows.Forms.Timer answer;
+
         /// <summary>Answers the next region selector the way a user would, once it is on screen.</summary>
         static void Answer(Action<RegionSelector> user)
         {
-            var t = new System.Windows.Forms.Timer { Interval = 20 };
+            var t = answer = new System.Windows.Forms.Timer { Interval = 20 };
             t.Tick += (s, e) =>
             {
                 var sel = Open<RegionSelector>();
@@ -92,6 +95,7 @@ namespace Valroria.Tests
             {
                 int before = app.History.Items.Count;
                 Answer(Drag(110, 70, 10, 10));   // dragged up-left
+                Clipboard.Clear();
                 app.RunAction("region");
                 var e = Captured(app, before);
                 Assert.Equal(new Size(100, 60), new Size(e.W, e.H));

@@ -24,9 +24,11 @@ namespace Valroria.Tests
             while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
         }
 
-        static void CloseAll()
+        // Exit takes the tray icon down; a tray icon left to the finalizer crashes Mono at exit.
+        static void Exit(TrayApp app)
         {
             foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+            if (app != null) typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
         }
 
         static FluentButton Button(Control parent, string text)
@@ -61,7 +63,7 @@ namespace Valroria.Tests
                 }
                 Assert.True(finished);
             }
-            finally { CloseAll(); }
+            finally { Exit(app); }
         }
 
         [Fact]
@@ -81,7 +83,7 @@ namespace Valroria.Tests
                 labels = form.Controls.OfType<Panel>().Single().Controls.OfType<FluentLabel>().Select(l => l.Text).ToList();
                 Assert.DoesNotContain("Capture a region", labels);
             }
-            finally { CloseAll(); }
+            finally { Exit(app); }
         }
 
         [Fact]
@@ -92,10 +94,11 @@ namespace Valroria.Tests
                 UseShellExecute = false, RedirectStandardOutput = true,
                 WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../.."))
             });
+            TrayApp app = null;
             try
             {
                 string port = server.StandardOutput.ReadLine().Split(':').Last();
-                var app = new TrayApp();
+                app = new TrayApp();
                 app.Settings.UpdateFeed = "http://127.0.0.1:" + port + "/update.json";
                 app.Settings.SkipVersion = "";
                 string status = null;
@@ -126,7 +129,7 @@ namespace Valroria.Tests
                 Pump(() => status != null, 10000);
                 Assert.StartsWith("Couldn't check for updates", status);
             }
-            finally { server.Kill(); CloseAll(); }
+            finally { server.Kill(); Exit(app); }
         }
     }
 }
