@@ -43,7 +43,7 @@ namespace Valroria
 
             int w = Dpi.S(340), m = Dpi.S(12), tw = w - 2 * m;
             // The thumbnail keeps the image's shape, between 80 and 200 scaled px tall.
-            int th = Math.Max(Dpi.S(80), Math.Min(Dpi.S(200), tw * image.Height / Math.Max(1, image.Width)));
+            int th = Math.Max(Dpi.S(80), Math.Min(Dpi.S(200), tw * image.Height / image.Width));
             thumb = new Rectangle(m, m, tw, th);
             // Fitted inside the thumbnail and centred, never enlarged.
             float f = Math.Min(1f, Math.Min((float)tw / image.Width, (float)th / image.Height));

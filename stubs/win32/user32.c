@@ -100,10 +100,24 @@ static BOOL has_state(HWND hwnd, const char *state)
 
 /* ---- windows ---- */
 
+/** A mapped window of the kind a user activates: not a menu, tooltip, dock or tool window. */
+static BOOL activatable(Window w)
+{
+    XWindowAttributes a;
+    Atom type;
+    unsigned long n;
+    if (!XGetWindowAttributes(dpy, w, &a) || a.map_state != IsViewable || a.class != InputOutput || a.override_redirect)
+        return 0;
+    long *kind = (long *)prop(w, "_NET_WM_WINDOW_TYPE", &type, &n);
+    BOOL normal = !kind || kind[0] == (long)XInternAtom(dpy, "_NET_WM_WINDOW_TYPE_NORMAL", False)
+                  || kind[0] == (long)XInternAtom(dpy, "_NET_WM_WINDOW_TYPE_DIALOG", False);
+    if (kind) XFree(kind);
+    return normal;
+}
+
 /**
  * The window manager's active window; else the one holding the input focus; else, with the focus
- * on the root or following the pointer (no window manager), the topmost mapped window that can be
- * activated (not a menu or tooltip, which bypass window management).
+ * on the root or following the pointer (no window manager), the topmost window a user activates.
  */
 HWND GetForegroundWindow(void)
 {
@@ -112,7 +126,6 @@ HWND GetForegroundWindow(void)
     unsigned n;
     Atom type;
     unsigned long len;
-    XWindowAttributes a;
     if (!X()) return 0;
     long *active = (long *)prop(root, "_NET_ACTIVE_WINDOW", &type, &len);
     f = active ? active[0] : 0;
@@ -122,8 +135,7 @@ HWND GetForegroundWindow(void)
     if (f != None && f != PointerRoot && f != root) return toplevel(f);
     if (!XQueryTree(dpy, root, &r, &parent, &kids, &n)) return 0;
     for (f = 0; n-- > 0 && !f;)
-        if (XGetWindowAttributes(dpy, kids[n], &a) && a.map_state == IsViewable && a.class == InputOutput && !a.override_redirect)
-            f = kids[n];
+        if (activatable(kids[n])) f = kids[n];
     if (kids) XFree(kids);
     return f;
 }

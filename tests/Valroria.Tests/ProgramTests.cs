@@ -102,6 +102,7 @@ namespace Valroria.Tests
             app.ThreadExit += (s, e) => ended = true;
             app.Settings.LastRegion = "5,6,70,80";
             Menu(app, "Exit").PerformClick();
+            Application.DoEvents();   // takes the loop's quit message, as Application.Run would
             Assert.True(ended);
             Assert.False(tray.Visible);
             Assert.Equal("5,6,70,80", AppSettings.Load().LastRegion);

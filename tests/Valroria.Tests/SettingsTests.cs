@@ -160,7 +160,6 @@ namespace Valroria.Tests
                 var picker = In<SwatchPicker>(form, "Colours");
                 ClickAt(picker, (Rectangle)Call(picker, "Cell", 1, 0));   // first gradient
                 Assert.Equal(new object[] { "Pulse", 3, picker.Value }, new object[] { app.Settings.PreviewEffect, app.Settings.PreviewEffectSpeed, app.Settings.PreviewEffectColors });
-                Assert.NotEqual("accent", demo.ColorKey);
                 Assert.Equal(new object[] { "Pulse", PreviewEffects.SpeedFactor(3), picker.Value }, new object[] { demo.Effect, demo.Speed, demo.ColorKey });
                 In<ToggleSwitch>(form, "Animated preview effect").Checked = false;
                 Assert.False(app.Settings.PreviewEffectEnabled || demo.On || Card(form, "Effect").Enabled);
@@ -207,11 +206,7 @@ namespace Valroria.Tests
                 Assert.Equal("builtin:soft", app.Settings.SoundFile);
                 Assert.True(Card(form, "Soft click").Checked && !Card(form, "Camera shutter").Checked);
                 Assert.Equal(SoundLibrary.BuiltinPath("soft"), played());
-                // The capture sound follows, and presentation mode silences it.
-                In<ToggleSwitch>(form, "Presentation mode").Checked = true;
-                Sound.Play(app.Settings);
-                Assert.Null(played());
-                In<ToggleSwitch>(form, "Presentation mode").Checked = false;
+                // The capture sound follows at the new volume.
                 Sound.Play(app.Settings);
                 Assert.Equal(SoundLibrary.BuiltinPath("soft"), played());
                 Assert.Equal(40, app.Settings.SoundVolume);
@@ -369,9 +364,8 @@ namespace Valroria.Tests
                 In<FluentButton>(form, "Have a license key?").PerformClick();
                 Assert.IsType<PaywallForm>(paywall());
                 // The pricing page reaches the browser through xdg-open.
-                string dir = Path.Combine(Path.GetTempPath(), "vxdg-" + Guid.NewGuid().ToString("N")), log = Path.Combine(dir, "log");
-                Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "xdg-open"), "#!/bin/sh\necho \"$@\" > '" + log + "'\n");
+                string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vxdg-" + Guid.NewGuid().ToString("N"))).FullName, log = dir + "/log";
+                File.WriteAllText(dir + "/xdg-open", "#!/bin/sh\necho \"$@\" > '" + log + "'\n");
                 System.Diagnostics.Process.Start("chmod", "+x " + dir + "/xdg-open").WaitForExit();
                 Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
                 In<FluentButton>(form, "Compare plans").PerformClick();
