@@ -37,7 +37,7 @@ namespace Valroria
         /// </summary>
         internal static void OpenHelpCenter()
         {
-            try { Process.Start(HelpCenter); } catch { }
+            SettingsForm.OpenUrl(HelpCenter);
         }
 
         // What the support team asks for every time: the build, the OS and the displays.
@@ -193,7 +193,7 @@ namespace Valroria
                     string b = body.Length > 1500 ? body.Substring(0, 1500) + "…" : body;
                     // EscapeDataString encodes spaces, ampersands and line breaks, so subject and
                     // body each stay one query value.
-                    try { Process.Start("mailto:support@helpdesk.example?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(b)); } catch { }
+                    SettingsForm.OpenUrl("mailto:support@helpdesk.example?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(b));
                     // A mailto URL cannot carry files, so the user is told where the saved
                     // screenshot is only when there was one.
                     if (attachment != null)

@@ -169,7 +169,7 @@ namespace Valroria
                 buy.Enabled = tier != PlanTier.Free && !current;
                 // Any failure to open the purchase page is swallowed, so a click that opens
                 // nothing shows no error.
-                buy.Click += delegate { try { Process.Start(Plan.BuyUrl(tier)); } catch { } };
+                buy.Click += delegate { SettingsForm.OpenUrl(Plan.BuyUrl(tier)); };
                 Controls.Add(buy);
                 // Called once here so the card has its colours before the first paint. The same
                 // method runs again whenever the theme changes.

@@ -814,7 +814,7 @@ namespace Valroria
             return tb;
         }
 
-        private static void OpenUrl(string url)
+        internal static void OpenUrl(string url)
         {
             // Failure to open the browser is silently ignored. Mono 6.8 never hands a URL on to
             // xdg-open itself, so that is tried second.

@@ -322,7 +322,7 @@ namespace Valroria {
 	            // the image, opens a blank mailto and explains the paste, all on the UI thread.
 	            if (r != 0 && r != 1) app.Invoke((Action)delegate {
 	                ImageUtil.CopyToClipboard(img);
-	                try { Process.Start("mailto:?subject=Screenshot"); } catch { /* no mail client at all */ }
+	                SettingsForm.OpenUrl("mailto:?subject=Screenshot");   // no mail client at all is ignored
 	                // The last open target is the email entry, so the notice carries the email
 	                // badge.
 	                NoticeForm.Notify(OpenTargets.Last(), "Image copied",
@@ -371,7 +371,7 @@ namespace Valroria {
 	                // A busy clipboard is ignored, and the result notice is still shown.
 	                if (copy != null) try { Clipboard.SetText(copy); } catch { }
 	                string l = link;
-	                NoticeForm.Notify(t, title, msg, l != null ? "Open" : null, l != null ? (Action)delegate { try { Process.Start(l); } catch { } } : null);
+	                NoticeForm.Notify(t, title, msg, l != null ? "Open" : null, l != null ? (Action)delegate { SettingsForm.OpenUrl(l); } : null);
 	            });
 	        });
 	    }

@@ -36,7 +36,7 @@ namespace Valroria
             update.Click += delegate
             {
                 // A browser that can't start is ignored; the offer closes either way.
-                try { System.Diagnostics.Process.Start(info.Url ?? "https://screenshot-tool.example"); } catch { }
+                SettingsForm.OpenUrl(info.Url ?? "https://screenshot-tool.example");
                 f.Close();
             };
             skip.Click += delegate
