@@ -9,70 +9,20 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
-using Valroria;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class CaptureTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-        readonly string folder = Path.Combine(Path.GetTempPath(), "vcap-" + Guid.NewGuid().ToString("N"), "shots");
+        readonly string folder = Path.Combine(TempDir(), "shots");
 
-        /// <summary>A TrayApp saving into a folder that does not exist yet, with no welcome, sound or update check.</summary>
-        TrayApp NewApp(Action<AppSettings> set = null)
+        /// <summary>A TrayApp saving into a folder that does not exist yet, with no sound.</summary>
+        TrayApp Start(Action<AppSettings> set = null)
         {
-            var s = new AppSettings { LastVersion = "3.2", AutoUpdate = false, TourDone = true, PlaySound = false, SaveFolder = folder, DelaySeconds = 1 };
-            if (set != null) set(s);
-            s.Save();
-            return new TrayApp();
-        }
-
-        static void Exit(TrayApp app)
-        {
-            if (answer != null) answer.Dispose();
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
-            Application.DoEvents();
-        }
-
-        static bool Pump(Func<bool> done, int ms = 8000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); }
-            return done();
-        }
-
-        static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().FirstOrDefault(); }
-
-        static ToolStripItem MenuItem(TrayApp app, params string[] path)
-        {
-            ToolStripItemCollection items = ((NotifyIcon)typeof(TrayApp).GetField("tray", Any).GetValue(app)).ContextMenuStrip.Items;
-            ToolStripItem it = null;
-            foreach (var p in path) { it = items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(p)); items = (it as ToolStripMenuItem)?.DropDownItems; }
-            return it;
-        }
-
-        static void Call(Control c, string method, object arg) { typeof(Control).GetMethod(method, Any).Invoke(c, new[] { arg }); }
-        static MouseEventArgs M(int x, int y, MouseButtons b = MouseButtons.Left) { return new MouseEventArgs(b, 1, x, y, 0); }
-
-        static System.Windows.Forms.Timer answer;
-
-        /// <summary>Answers the next region selector the way a user would, once it is on screen.</summary>
-        static void Answer(Action<RegionSelector> user)
-        {
-            var t = answer = new System.Windows.Forms.Timer { Interval = 20 };
-            t.Tick += (s, e) =>
-            {
-                var sel = Open<RegionSelector>();
-                if (sel == null || !sel.Visible) return;
-                t.Dispose();
-                try { user(sel); } catch { sel.DialogResult = DialogResult.Abort; }
-            };
-            t.Start();
+            return NewApp(s => { s.PlaySound = false; s.SaveFolder = folder; s.DelaySeconds = 1; if (set != null) set(s); });
         }
 
         static Action<RegionSelector> Drag(int x1, int y1, int x2, int y2)
@@ -80,21 +30,14 @@ namespace Valroria.Tests
             return sel => { Call(sel, "OnMouseDown", M(x1, y1)); Call(sel, "OnMouseMove", M(x2, y2)); Call(sel, "OnMouseUp", M(x2, y2)); };
         }
 
-        /// <summary>Pumps until a capture lands in history and returns its entry.</summary>
-        static HistoryEntry Captured(TrayApp app, int before, int ms = 8000)
-        {
-            Assert.True(Pump(() => app.History.Items.Count > before, ms), "no capture");
-            return app.History.Items[0];
-        }
-
         [Fact]
         public void Region_DragCopiesSavesAddsHistoryAndPreviews()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 int before = app.History.Items.Count;
-                Answer(Drag(110, 70, 10, 10));   // dragged up-left
+                Answer<RegionSelector>(Drag(110, 70, 10, 10));   // dragged up-left
                 Clipboard.Clear();
                 app.RunAction("region");
                 var e = Captured(app, before);
@@ -112,12 +55,12 @@ namespace Valroria.Tests
         [Fact]
         public void Region_EscCancels_AndTheNextCaptureRuns()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 int before = app.History.Items.Count;
                 bool closed = false;
-                Answer(sel => { sel.FormClosed += (s, e) => closed = true; Call(sel, "OnKeyDown", new KeyEventArgs(Keys.Escape)); });
+                Answer<RegionSelector>(sel => { sel.FormClosed += (s, e) => closed = true; Call(sel, "OnKeyDown", new KeyEventArgs(Keys.Escape)); });
                 app.RunAction("region");
                 Assert.True(Pump(() => closed));
                 Application.DoEvents();
@@ -131,12 +74,12 @@ namespace Valroria.Tests
         [Fact]
         public void FixedSize_FromMenu_ClickTakesTheBox()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 int before = app.History.Items.Count;
-                Answer(sel => { Call(sel, "OnMouseMove", M(1270, 5)); Call(sel, "OnMouseDown", M(1270, 5)); Call(sel, "OnMouseUp", M(1270, 5)); });
-                MenuItem(app, "Fixed-size region", "640 × 480").PerformClick();
+                Answer<RegionSelector>(sel => { Call(sel, "OnMouseMove", M(1270, 5)); Call(sel, "OnMouseDown", M(1270, 5)); Call(sel, "OnMouseUp", M(1270, 5)); });
+                Menu(app, "Fixed-size region", "640 × 480").PerformClick();
                 var e = Captured(app, before);
                 Assert.Equal(new Size(640, 480), new Size(e.W, e.H));
                 Assert.Equal("640,0,640,480", app.Settings.LastRegion);   // kept inside the screen
@@ -157,12 +100,12 @@ namespace Valroria.Tests
         [Fact]
         public void Window_CapturesTheActiveWindow()
         {
-            TrayApp app = NewApp(s => s.AfterCapture = "None");
+            TrayApp app = Start(s => s.AfterCapture = "None");
             try
             {
                 Form win = Target();
                 int before = app.History.Items.Count;
-                MenuItem(app, "Capture active window").PerformClick();
+                Menu(app, "Capture active window").PerformClick();
                 var e = Captured(app, before);
                 Assert.Equal(win.Size, new Size(e.W, e.H));
             }
@@ -174,7 +117,7 @@ namespace Valroria.Tests
         [InlineData("all")]
         public void MonitorAndAllScreens_CaptureTheWholeScreen(string id)
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 int before = app.History.Items.Count;
@@ -192,14 +135,14 @@ namespace Valroria.Tests
         [InlineData("All screens", 1280)]
         public void Delayed_CountsDownThenCaptures(string mode, int width)
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 Target();
                 int before = app.History.Items.Count;
-                if (mode == "Region") Answer(Drag(10, 10, 110, 70));
+                if (mode == "Region") Answer<RegionSelector>(Drag(10, 10, 110, 70));
                 DateTime start = DateTime.Now;
-                MenuItem(app, "Delayed capture", mode).PerformClick();
+                Menu(app, "Delayed capture", mode).PerformClick();
                 Assert.True(Pump(() => Open<CountdownForm>() != null, 2000), "no countdown");
                 var e = Captured(app, before);
                 Assert.True(DateTime.Now - start >= TimeSpan.FromSeconds(1), "captured before the countdown ended");
@@ -211,7 +154,7 @@ namespace Valroria.Tests
         [Fact]
         public void Countdown_EscCancels_AndTheNextCaptureRuns()
         {
-            TrayApp app = NewApp(s => s.DelaySeconds = 5);
+            TrayApp app = Start(s => s.DelaySeconds = 5);
             try
             {
                 int before = app.History.Items.Count;
@@ -229,7 +172,7 @@ namespace Valroria.Tests
         [Fact]
         public void Repeat_RecapturesTheLastRegionWithoutSelector()
         {
-            TrayApp app = NewApp(s => s.LastRegion = "20,30,120,80");
+            TrayApp app = Start(s => s.LastRegion = "20,30,120,80");
             try
             {
                 int before = app.History.Items.Count;
@@ -243,7 +186,7 @@ namespace Valroria.Tests
         [Fact]
         public void AfterCaptureEditor_OpensTheEditor()
         {
-            TrayApp app = NewApp(s => s.AfterCapture = "Editor");
+            TrayApp app = Start(s => s.AfterCapture = "Editor");
             try
             {
                 app.RunAction("monitor");
@@ -256,7 +199,7 @@ namespace Valroria.Tests
         [Fact]
         public void Preview_PinsEditsAndClosesOnItsOwn()
         {
-            TrayApp app = NewApp(s => s.PreviewSeconds = 0);
+            TrayApp app = Start(s => s.PreviewSeconds = 0);
             try
             {
                 PreviewForm shown = null;
@@ -278,14 +221,14 @@ namespace Valroria.Tests
         [Fact]
         public void Pin_ClickThroughIsUndoneFromTheTrayMenu()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 using (var b = new Bitmap(50, 40)) app.Pin(b);
                 var pin = Open<PinForm>();
                 pin.SetClickThrough(true);
                 Assert.True(pin.ClickThrough);
-                MenuItem(app, "Pinned images", "Make all clickable again").PerformClick();
+                Menu(app, "Pinned images", "Make all clickable again").PerformClick();
                 Assert.False(pin.ClickThrough);
             }
             finally { Exit(app); }

@@ -7,57 +7,26 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
-using Valroria;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class TrayTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-
-        /// <summary>A TrayApp over saved settings that skip the welcome and the update check.</summary>
-        static TrayApp NewApp(Action<AppSettings> set = null)
-        {
-            var s = new AppSettings { LastVersion = "3.2", AutoUpdate = false, TourDone = true, UiVersion = 4 };
-            if (set != null) set(s);
-            s.Save();
-            return new TrayApp();
-        }
-
-        static void Exit(TrayApp app)
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
-            Application.DoEvents();
-        }
-
-        static object Field(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
-
-        static bool Pump(Func<bool> done, int ms = 8000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); }
-            return done();
-        }
-
-        static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().FirstOrDefault(); }
-
         /// <summary>Posts a message through Mono's queue, as the system would.</summary>
         static void Post(IntPtr hwnd, int msg, int wParam)
         {
             Assembly swf = typeof(Form).Assembly;
             Type msgType = swf.GetType("System.Windows.Forms.Msg");
             swf.GetType("System.Windows.Forms.XplatUI")
-                .GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null,
-                    new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null)
+                .GetMethod("PostMessage", Any, null, new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null)
                 .Invoke(null, new object[] { hwnd, Enum.ToObject(msgType, msg), (IntPtr)wParam, IntPtr.Zero });
         }
 
         /// <summary>WM_HOTKEY to the hotkey window; ids follow RegisterHotkeys' order from 1 (region).</summary>
-        static void Hotkey(TrayApp app, int id) { Post(((Control)Field(Field(app, "hotkeys"), "sink")).Handle, 0x0312, id); }
+        static void Hotkey(TrayApp app, int id) { Post(((Control)Get(Get(app, "hotkeys"), "sink")).Handle, 0x0312, id); }
 
         [Fact]
         public void CaptureHotkey_RunsItsCapture()
@@ -86,7 +55,7 @@ namespace Valroria.Tests
                 Assert.True(Pump(() => box.Focused, 2000));
                 // While the box records, the app's chords are free.
                 using (var other = new HotkeyManager()) Assert.True(other.Register(HotkeyDef.Parse("Ctrl+Shift+2"), () => { }));
-                typeof(HotkeyBox).GetMethod("OnKeyDown", Any).Invoke(box, new object[] { new KeyEventArgs(Keys.Control | Keys.Alt | Keys.R) });
+                Call(box, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Alt | Keys.R));
                 Assert.Equal("Ctrl+Alt+R", box.Text);
                 form.Close();
                 Application.DoEvents();
@@ -95,11 +64,6 @@ namespace Valroria.Tests
                 using (var other = new HotkeyManager()) Assert.False(other.Register(HotkeyDef.Parse("Ctrl+Alt+R"), () => { }));
             }
             finally { Exit(app); }
-        }
-
-        static System.Collections.Generic.IEnumerable<Control> All(Control c)
-        {
-            foreach (Control k in c.Controls) { yield return k; foreach (Control d in All(k)) yield return d; }
         }
 
         [Fact]
@@ -128,8 +92,8 @@ namespace Valroria.Tests
             {
                 // An id the panel doesn't know is dropped, or its tile would index past the catalogue.
                 Assert.Equal(new[] { "history", "region" }, QuickActions.Parse(app.Settings.QuickActions));
-                var tray = (NotifyIcon)Field(app, "tray");
-                typeof(NotifyIcon).GetMethod("OnMouseClick", Any).Invoke(tray, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+                var tray = (NotifyIcon)Get(app, "tray");
+                Call(tray, "OnMouseClick", M(0, 0));
                 Form quick = style == "Fan" ? (Form)Open<FanMenu>() : Open<QuickPanel>();
                 Assert.NotNull(quick);
                 Assert.True(Pump(() => quick.Visible, 2000));
@@ -152,8 +116,8 @@ namespace Valroria.Tests
                     selecting = true;
                     app.Invoke(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) if (f.Modal) f.Close(); });
                 };
-                var tray = (NotifyIcon)Field(app, "tray");
-                typeof(NotifyIcon).GetMethod("OnMouseClick", Any).Invoke(tray, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+                var tray = (NotifyIcon)Get(app, "tray");
+                Call(tray, "OnMouseClick", M(0, 0));
                 Assert.True(Pump(() => selecting), "no region selector");
             }
             finally { Exit(app); }
@@ -165,8 +129,7 @@ namespace Valroria.Tests
             TrayApp app = NewApp(s => { s.PresentationAuto = false; s.CaptureFlash = true; });
             try
             {
-                var menu = ((NotifyIcon)Field(app, "tray")).ContextMenuStrip;
-                ToolStripItem quiet = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith("Presentation mode"));
+                ToolStripItem quiet = Menu(app, "Presentation mode");
                 using (var img = new Bitmap(64, 64))
                 {
                     quiet.PerformClick();   // on
