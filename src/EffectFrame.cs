@@ -32,18 +32,7 @@ namespace Valroria
         public float Length { get { return 2 * (EdgeW + EdgeH) + 4 * Arc; } }
 
         /// <summary>A new outline path; the caller disposes it.</summary>
-        public GraphicsPath Path()
-        {
-            var p = new GraphicsPath();
-            if (Radius < 0.5f) { p.AddRectangle(Rect); return p; }
-            float d = Radius * 2;
-            p.AddArc(Rect.X, Rect.Y, d, d, 180, 90);
-            p.AddArc(Rect.Right - d, Rect.Y, d, d, 270, 90);
-            p.AddArc(Rect.Right - d, Rect.Bottom - d, d, d, 0, 90);
-            p.AddArc(Rect.X, Rect.Bottom - d, d, d, 90, 90);
-            p.CloseFigure();
-            return p;
-        }
+        public GraphicsPath Path() { return Theme.RoundRect(Rect, Radius); }
 
         /// <summary>The point at fraction t of the way round (any t; it wraps).</summary>
         public PointF At(double t)

@@ -95,7 +95,7 @@ namespace Valroria
                 {
                     var bmp = Background(b.Key, null, null, Math.Max(1, w), Math.Max(1, w));
                     using (var g = Graphics.FromImage(bmp))
-                    using (var p = RoundPath(new RectangleF(w * .25f, w * .32f, w * .5f, w * .36f), w * .06f))
+                    using (var p = Theme.RoundRect(new RectangleF(w * .25f, w * .32f, w * .5f, w * .36f), w * .06f))
                     {
                         g.SmoothingMode = SmoothingMode.AntiAlias;
                         g.FillPath(Brushes.White, p);
@@ -180,9 +180,9 @@ namespace Valroria
                 using (var tex = new TextureBrush(content) { WrapMode = WrapMode.Clamp })
                 {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
-                    if (b > 0) using (var p = RoundPath(new RectangleF(0, 0, cw, ch), R)) using (var br = new SolidBrush(BorderColor(s.BorderColor))) g.FillPath(br, p);
+                    if (b > 0) using (var p = Theme.RoundRect(new RectangleF(0, 0, cw, ch), R)) using (var br = new SolidBrush(BorderColor(s.BorderColor))) g.FillPath(br, p);
                     tex.TranslateTransform(b, b);
-                    using (var p = RoundPath(new RectangleF(b, b, W, H + hb), b > 0 ? Math.Max(R - b, R * .5f) : R)) g.FillPath(tex, p);
+                    using (var p = Theme.RoundRect(new RectangleF(b, b, W, H + hb), b > 0 ? Math.Max(R - b, R * .5f) : R)) g.FillPath(tex, p);
                 }
             }
 
@@ -299,9 +299,9 @@ namespace Valroria
                 text = new RectangleF(x, hb * .22f, tw, hb * .78f);
                 using (var br = new SolidBrush(raised))
                 {
-                    using (var p = RoundPath(new RectangleF(x, hb * .22f, tw, hb * 1f), hb * .2f)) g.FillPath(br, p);
+                    using (var p = Theme.RoundRect(new RectangleF(x, hb * .22f, tw, hb * 1f), hb * .2f)) g.FillPath(br, p);
                     float ax = x + tw + hb * .4f;
-                    if (w - hb * .5f - ax > hb) using (var p = RoundPath(new RectangleF(ax, hb * .28f, w - hb * .5f - ax, hb * .48f), hb * .24f)) g.FillPath(br, p);
+                    if (w - hb * .5f - ax > hb) using (var p = Theme.RoundRect(new RectangleF(ax, hb * .28f, w - hb * .5f - ax, hb * .48f), hb * .24f)) g.FillPath(br, p);
                 }
             }
             else if (s.Frame == "windows")
@@ -437,7 +437,7 @@ namespace Valroria
                 {
                     mg.SmoothingMode = SmoothingMode.AntiAlias;
                     var q = quad.Select(p => new PointF(p.X / d, (p.Y + dy) / d)).ToArray();
-                    if (radius > 0) using (var rp = RoundPath(Bounds(q), radius / d)) mg.FillPath(br, rp);
+                    if (radius > 0) using (var rp = Theme.RoundRect(Bounds(q), radius / d)) mg.FillPath(br, rp);
                     else { path.AddPolygon(q); mg.FillPath(br, path); }
                 }
                 using (var soft = blur / d >= 1 ? Blur(mask, (int)Math.Round(blur / d)) : new Bitmap(mask))
@@ -591,20 +591,6 @@ namespace Valroria
         static Color Lerp(Color a, Color b, double t)
         {
             return Color.FromArgb(255, (int)(a.R + (b.R - a.R) * t), (int)(a.G + (b.G - a.G) * t), (int)(a.B + (b.B - a.B) * t));
-        }
-
-        static GraphicsPath RoundPath(RectangleF r, float rad)
-        {
-            var p = new GraphicsPath();
-            rad = Math.Min(rad, Math.Min(r.Width, r.Height) / 2);
-            if (rad < .5f) { p.AddRectangle(r); return p; }
-            float d = rad * 2;
-            p.AddArc(r.X, r.Y, d, d, 180, 90);
-            p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-            p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-            p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-            p.CloseFigure();
-            return p;
         }
 
         // ---- blur and pixel access ----

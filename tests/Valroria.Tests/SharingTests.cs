@@ -1,63 +1,24 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
-    public class SharingTests
+    public class SharingTests : IDisposable
     {
         static readonly Bitmap Shot = new Bitmap(64, 48);
 
-        static TrayApp NewApp()
-        {
-            foreach (var n in Application.OpenForms.OfType<NoticeForm>().ToList()) n.Close();
-            var s = AppSettings.Load();
-            s.LastVersion = "3.2";
-            s.Save();
-            var app = new TrayApp();
-            app.Settings.QuickFolders = ""; app.Settings.ShareTargets = "";
-            return app;
-        }
+        readonly TrayApp app;
 
-        static string TempDir() { string d = Path.Combine(Path.GetTempPath(), "vt-" + Guid.NewGuid().ToString("N").Substring(0, 8)); Directory.CreateDirectory(d); return d; }
-        static string Get(object o, string field) { return (string)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
-        static NoticeForm Notice(string title) { return Application.OpenForms.OfType<NoticeForm>().LastOrDefault(n => Get(n, "title") == title); }
+        public SharingTests() { app = NewApp(); app.Settings.QuickFolders = ""; app.Settings.ShareTargets = ""; }
+        public void Dispose() { Exit(app); }
 
-        static void Pump(Func<bool> done)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < 15000) { Application.DoEvents(); Thread.Sleep(20); }
-            Assert.True(done());
-        }
-
-        static IEnumerable<Control> Controls(Control c)
-        {
-            foreach (Control k in c.Controls) { yield return k; foreach (var d in Controls(k)) yield return d; }
-        }
-
-        // Answers the next modal dialog from a UI timer and tells which form it was.
-        static Func<Form> Answer(string text, DialogResult r)
-        {
-            Form seen = null;
-            var t = new System.Windows.Forms.Timer { Interval = 100 };
-            t.Tick += delegate
-            {
-                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
-                if (f == null) return;
-                t.Dispose(); seen = f;
-                if (text != null) foreach (var tb in Controls(f).OfType<TextBox>()) tb.Text = text;
-                f.DialogResult = r;
-            };
-            t.Start();
-            return () => seen;
-        }
+        static NoticeForm Notice(string title) { return Application.OpenForms.OfType<NoticeForm>().LastOrDefault(n => Get<string>(n, "title") == title); }
 
         static void ClickMenu(TrayApp app, string text)
         {
@@ -80,42 +41,39 @@ namespace Valroria.Tests
         [Fact]
         public void SavesToQuickFolderFromShareMenu()
         {
-            var app = NewApp();
             string dir = Path.Combine(TempDir(), "Drops");
             QuickFolders.Add(app.Settings, dir);
             ClickMenu(app, "Save to Drops");
             var file = Directory.GetFiles(dir).Single();
             Assert.Equal(".png", Path.GetExtension(file));
             using (var img = Image.FromFile(file)) Assert.Equal(Shot.Size, img.Size);
-            Assert.Equal(Path.GetFileName(file), Get(Notice("Saved to Drops"), "message"));
+            Assert.Equal(Path.GetFileName(file), Get<string>(Notice("Saved to Drops"), "message"));
         }
 
         [Fact]
         public void SettingsRemovesQuickFolderAndFreeLimitShowsPaywall()
         {
-            var app = NewApp();
             string dir = TempDir();
             QuickFolders.Add(app.Settings, dir);
             app.OpenSettings("After capture");
             var form = Application.OpenForms.OfType<SettingsForm>().Single();
             Application.DoEvents();
-            var more = Controls(form).OfType<SettingCard>().Single(c => c.Title == "More quick folders");
-            var paywall = Answer(null, DialogResult.Cancel);
-            Controls(more).OfType<FluentButton>().Single(b => b.Text == "Upgrade").PerformClick();
+            var more = All(form).OfType<SettingCard>().Single(c => c.Title == "More quick folders");
+            var paywall = Answer(DialogResult.Cancel);
+            All(more).OfType<FluentButton>().Single(b => b.Text == "Upgrade").PerformClick();
             Assert.IsType<PaywallForm>(paywall());
 
-            var card = Controls(form).OfType<SettingCard>().Single(c => c.Title == Path.GetFileName(dir));
-            Controls(card).OfType<FluentButton>().Single(b => b.Glyph == "\uE74D").PerformClick();
+            var card = All(form).OfType<SettingCard>().Single(c => c.Title == Path.GetFileName(dir));
+            All(card).OfType<FluentButton>().Single(b => b.Glyph == "\uE74D").PerformClick();
             Application.DoEvents();
             Assert.Equal("", app.Settings.QuickFolders);
-            Assert.Contains(Controls(form).OfType<SettingCard>(), c => c.Title == "Add your first quick folder");
+            Assert.Contains(All(form).OfType<SettingCard>(), c => c.Title == "Add your first quick folder");
             form.Dispose();
         }
 
         [Fact]
         public void SavesToCloudFolder()
         {
-            var app = NewApp();
             string root = TempDir();
             Environment.SetEnvironmentVariable("VALRORIA_CLOUD_TEST", "box=" + root);
             try
@@ -132,19 +90,17 @@ namespace Valroria.Tests
         [Fact]
         public void SharesToAppByCopyingAndOpeningItsPage()
         {
-            var app = NewApp();
             Clipboard.Clear();
             Sharing.Share(app, Sharing.OpenTargets.Single(t => t.Id == "slack"), Shot, null);
             Assert.True(Clipboard.ContainsImage());
             // Mono 6.8 never runs xdg-open for a URL (ShellExecuteEx gives up after finding it), so the
             // notice is "Couldn't open Slack" here and "Image copied" on Windows.
-            Assert.Contains(Application.OpenForms.OfType<NoticeForm>(), n => (Get(n, "title") + Get(n, "message")).Contains("Slack"));
+            Assert.Contains(Application.OpenForms.OfType<NoticeForm>(), n => (Get<string>(n, "title") + Get<string>(n, "message")).Contains("Slack"));
         }
 
         // Shares to an upload target against a fresh server; returns its folder and base URL.
-        static (string dir, string url) Upload(int target, string title, Action<AppSettings, string> setup, params string[] extra)
+        (string dir, string url) Upload(int target, string title, Action<AppSettings, string> setup, params string[] extra)
         {
-            var app = NewApp();
             string dir = TempDir(), url;
             using (var server = Server(dir, out url, extra))
             {
@@ -152,7 +108,7 @@ namespace Valroria.Tests
                 {
                     setup(app.Settings, url);
                     Sharing.Share(app, Sharing.UploadTargets[target], Shot, null);
-                    Pump(() => Notice(title) != null);
+                    Assert.True(Pump(() => Notice(title) != null, 15000));
                 }
                 finally { server.Kill(); }
             }
@@ -173,7 +129,7 @@ namespace Valroria.Tests
         public void WrongGitHubTokenShowsRejection()
         {
             Upload(0, "Upload failed", (s, u) => { s.GitHubApi = u; s.GitHubRepo = "me/shots"; s.GitHubToken = Secrets.Protect("wrong"); });
-            Assert.Equal("The token or password was rejected. (Bad credentials)", Get(Notice("Upload failed"), "message"));
+            Assert.Equal("The token or password was rejected. (Bad credentials)", Get<string>(Notice("Upload failed"), "message"));
         }
 
         [Fact]
@@ -183,7 +139,7 @@ namespace Valroria.Tests
             var (dir, url) = Upload(1, "Uploaded", (s, u) =>
             {
                 settings = s; s.JiraSite = u; s.JiraEmail = "me@example.com"; s.JiraToken = Secrets.Protect("sekrit");
-                Answer("proj-7", DialogResult.OK);
+                Answer(DialogResult.OK, "proj-7");
             });
             Assert.Equal(url + "/browse/PROJ-7", Clipboard.GetText());
             Assert.Equal("PROJ-7", settings.JiraLastIssue);
