@@ -3,43 +3,19 @@
  * LZW encoder read back by System.Drawing.
  */
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class ClipTests
     {
-        static string NewDir()
-        {
-            var d = Path.Combine(Path.GetTempPath(), "valroria-clip-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
-        static void Pump(Func<bool> done, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        static string Probe(string path, string entries)
-        {
-            var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_frames -show_entries " + entries + " -of csv=p=0 \"" + path + "\"")
-                { UseShellExecute = false, RedirectStandardOutput = true });
-            string o = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return o.Trim();
-        }
-
         static Color[] Centres(string path)
         {
             using (var img = Image.FromFile(path))
@@ -53,7 +29,7 @@ namespace Valroria.Tests
         [Fact]
         public void RecordsOwnWindowAsLoopingGif()
         {
-            string path = Path.Combine(NewDir(), "rec.gif");
+            string path = Path.Combine(TempDir(), "rec.gif");
             Exception error = null;
             bool done = false;
             using (var f = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(60, 60), ClientSize = new Size(120, 80), BackColor = Color.Red })
@@ -82,38 +58,24 @@ namespace Valroria.Tests
         [Fact]
         public void EditorExportsTrimmedCroppedFasterGif()
         {
-            string dir = NewDir(), path = Path.Combine(dir, "clip.gif");
-            Color[] colors = { Color.Red, Color.Lime, Color.Blue, Color.Yellow };
-            using (var sink = new GifSink(path, 64, 48))
-            using (var b = new Bitmap(64, 48, PixelFormat.Format32bppArgb))
-            {
-                for (int i = 0; i < 4; i++)
-                {
-                    using (var g = Graphics.FromImage(b)) { g.Clear(colors[i]); g.FillRectangle(Brushes.White, 0, 0, 8, 8); }
-                    sink.Add(b, TimeSpan.FromSeconds(i * .5));
-                }
-                sink.Finish(TimeSpan.FromSeconds(2));
-            }
-            var app = new TrayApp();
+            string dir = TempDir(), path = Path.Combine(dir, "clip.gif");
+            Gif(path, 64, 48, .5, g => g.FillRectangle(Brushes.White, 0, 0, 8, 8), Color.Red, Color.Lime, Color.Blue, Color.Yellow);
+            var app = NewApp();
             try
             {
                 app.OpenClip(path);
                 var form = Application.OpenForms.OfType<ClipEditorForm>().Single();
-                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                Pump(() => (bool)typeof(ClipEditorForm).GetField("loaded", flags).GetValue(form), 10000);
+                Pump(() => Get<bool>(form, "loaded"), 10000);
                 // Keep 0.5-2 s (green, blue, yellow) at 1.5x, cropped away from the white corner.
-                var edit = (ClipEdit)typeof(ClipEditorForm).GetField("edit", flags).GetValue(form);
+                var edit = Get<ClipEdit>(form, "edit");
                 edit.In = .5;
                 edit.Speed = 1.5;
                 edit.Crop = new Rectangle(16, 8, 32, 24);
-                typeof(ClipEditorForm).GetMethod("Save", flags).Invoke(form, new object[] { false });
+                Call(form, "Save", false);
                 Pump(() => form.IsDisposed, 20000);
                 Assert.True(form.IsDisposed);
             }
-            finally
-            {
-                foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-            }
+            finally { Exit(app); }
             string output = Path.Combine(dir, "clip_edited.gif");
             Assert.Equal("32,24,3", Probe(output, "stream=width,height,nb_read_frames"));
             Assert.Equal(1.0, double.Parse(Probe(output, "format=duration"), System.Globalization.CultureInfo.InvariantCulture), 2);
@@ -128,7 +90,7 @@ namespace Valroria.Tests
             // is cleared several times.
             var pal = Enumerable.Range(0, 256).Select(i => Color.FromArgb((i & 7) << 5, (i >> 3 & 7) << 5, (i >> 6) << 6)).ToArray();
             var rnd = new Random(7);
-            string path = Path.Combine(NewDir(), "noise.gif");
+            string path = Path.Combine(TempDir(), "noise.gif");
             using (var b = new Bitmap(160, 120, PixelFormat.Format32bppArgb))
             {
                 for (int y = 0; y < b.Height; y++)

@@ -9,16 +9,18 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
-    public class EditorTests
+    public class EditorTests : IClassFixture<AppFixture>, IDisposable
     {
         static TrayApp app;
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+        public EditorTests(AppFixture f) { app = f.App; }
+        public void Dispose() { Clean(); }
 
         /// <summary>A 320 × 200 capture of thin grey stripes, so pixelating and magnifying show, at
         /// 96 dpi as ScreenCapture sets it (libgdiplus leaves new bitmaps at 0).</summary>
@@ -36,15 +38,12 @@ namespace Valroria.Tests
 
         static EditorForm Open(Bitmap img)
         {
-            if (app == null) app = new TrayApp();
             if (img != null) app.OpenEditor(img, null, null); else app.OpenBlankEditor();
             var ed = Application.OpenForms.OfType<EditorForm>().Last();
             Application.DoEvents();
             return ed;
         }
 
-        static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
-        static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
         static List<Shape> Shapes(EditorForm ed) { return (List<Shape>)Get(ed, "shapes"); }
         static Bitmap Flat(EditorForm ed) { return (Bitmap)Call(ed, "Flatten"); }
 
@@ -52,8 +51,7 @@ namespace Valroria.Tests
         {
             var canvas = (Control)Get(ed, "canvas");
             float z = (float)Get(ed, "zoom");
-            typeof(Control).GetMethod("OnMouse" + what, Any).Invoke(canvas,
-                new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(x * z), (int)Math.Round(y * z), 0) });
+            Call(canvas, "OnMouse" + what, M((int)Math.Round(x * z), (int)Math.Round(y * z)));
         }
 
         /// <summary>Presses at a, moves to b in ten steps and releases there (image coordinates).</summary>
@@ -68,26 +66,16 @@ namespace Valroria.Tests
         /// <summary>Answers the next modal dialogs in turn: types the text and accepts, or cancels on null.</summary>
         static void Answer(params string[] texts)
         {
-            var queue = new Queue<string>(texts);
-            var done = new HashSet<Form>();
-            var t = new Timer { Interval = 50 };
-            t.Tick += (s, e) =>
+            TestKit.Answer<Form>(f =>
             {
-                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible && !done.Contains(x));
-                if (f == null) return;
-                done.Add(f);
-                string text = queue.Dequeue();
-                if (queue.Count == 0) { t.Stop(); t.Dispose(); }
-                if (text == null) { f.DialogResult = DialogResult.Cancel; return; }
-                var all = new List<Control>();
-                for (var stack = new Stack<Control>(new[] { f }); stack.Count > 0;)
-                    foreach (Control c in stack.Pop().Controls) { all.Add(c); stack.Push(c); }
+                if (texts.Length > 1) Answer(texts.Skip(1).ToArray());
+                if (texts[0] == null) { f.DialogResult = DialogResult.Cancel; return; }
+                var all = All(f).ToList();
                 var box = (Control)all.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle != ComboBoxStyle.DropDownList)
                           ?? all.OfType<TextBox>().First();
-                box.Text = text;
+                box.Text = texts[0];
                 (f.AcceptButton ?? all.OfType<Button>().First(b => b.Text == "Save" || b.Text == "Open")).PerformClick();
-            };
-            t.Start();
+            });
         }
 
         static int Changed(Bitmap a, Bitmap b)

@@ -5,62 +5,38 @@
  * Settings ▸ Preview effect is opened on a red effect and its live demo is painted into a bitmap.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
-    public class MockupTests
+    public class MockupTests : IClassFixture<AppFixture>, IDisposable
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        static TrayApp app;
         static readonly Color Navy = Color.FromArgb(0x1E, 0x2A, 0x44), Mist = Color.FromArgb(0xF2, 0xF2, 0xF4);
+        readonly TrayApp app;
 
-        static TrayApp App()
-        {
-            if (app != null) return app;
-            foreach (var n in Application.OpenForms.OfType<NoticeForm>().ToList()) n.Close();
-            var s = AppSettings.Load();
-            s.LastVersion = "3.2";
-            s.Save();
-            return app = new TrayApp();
-        }
-
-        static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
-        static object Call(object o, string name) { return o.GetType().GetMethod(name, Any, null, Type.EmptyTypes, null).Invoke(o, null); }
-        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+        public MockupTests(AppFixture f) { app = f.App; }
+        public void Dispose() { Clean(); }
 
         /// <summary>
         /// Beautify on a 200 × 120 capture with padding 20, no shadow, square corners and the given
         /// background; change edits the window's style before Apply. Returns the editor's image.
         /// </summary>
-        static Bitmap Beautify(string background, Action<MockupForm, MockupStyle> change)
+        Bitmap Beautify(string background, Action<MockupForm, MockupStyle> change)
         {
-            var a = App();
-            var st = new MockupStyle { Background = background, Padding = 20, Radius = 0, Shadow = "none" };
-            st.SaveTo(a.Settings);
+            new MockupStyle { Background = background, Padding = 20, Radius = 0, Shadow = "none" }.SaveTo(app.Settings);
             // 96 dpi, as ScreenCapture gives its grabs (ScreenCapture.cs:76); Mono makes new bitmaps 0 dpi.
             var shot = new Bitmap(200, 120);
             shot.SetResolution(96, 96);
             using (var g = Graphics.FromImage(shot)) { g.Clear(Color.Red); g.FillRectangle(Brushes.Blue, 100, 0, 100, 120); }
-            a.OpenEditor(shot, null, null);
-            var ed = Application.OpenForms.OfType<EditorForm>().Last();
+            app.OpenEditor(shot, null, null);
+            var ed = Open<EditorForm>();
             Application.DoEvents();
-            var t = new Timer { Interval = 50 };
-            t.Tick += delegate
-            {
-                var f = Application.OpenForms.OfType<MockupForm>().FirstOrDefault(x => x.Visible);
-                if (f == null) return;
-                t.Dispose();
-                change(f, (MockupStyle)Get(f, "style"));
-                f.DialogResult = DialogResult.OK;
-            };
-            t.Start();
-            try { Call(ed, "Beautify"); return (Bitmap)Call(ed, "Flatten"); }
+            var answer = Answer<MockupForm>(f => { change(f, Get<MockupStyle>(f, "style")); f.DialogResult = DialogResult.OK; });
+            try { Call(ed, "Beautify"); answer(); return (Bitmap)Call(ed, "Flatten"); }
             finally { ed.Dispose(); }
         }
 
@@ -106,7 +82,7 @@ namespace Valroria.Tests
             {
                 s.TiltY = 30;
                 Call(f, "Rebuild");
-                var layout = (MockupLayout)Get(f, "layout");
+                var layout = Get<MockupLayout>(f, "layout");
                 Assert.True(layout.Tilted);
                 focus = layout.ToSource(layout.Focus);
             }))
@@ -140,11 +116,10 @@ namespace Valroria.Tests
         [Fact]
         public void SettingsPreviewPageShowsTheEffectInItsDemo()
         {
-            var a = App();
-            a.Settings.PreviewEffectEnabled = true;
-            a.Settings.PreviewEffect = "Spin";
-            a.Settings.PreviewEffectColors = "#FF0000";
-            using (var f = new SettingsForm(a))
+            app.Settings.PreviewEffectEnabled = true;
+            app.Settings.PreviewEffect = "Spin";
+            app.Settings.PreviewEffectColors = "#FF0000";
+            using (var f = new SettingsForm(app))
             {
                 f.ShowPage("Preview effect");
                 f.Show();
@@ -156,7 +131,7 @@ namespace Valroria.Tests
                     using (var bmp = new Bitmap(demo.Width, demo.Height))
                     using (var g = Graphics.FromImage(bmp))
                     {
-                        typeof(Control).GetMethod("OnPaint", Any).Invoke(demo, new object[] { new PaintEventArgs(g, demo.ClientRectangle) });
+                        Call(demo, "OnPaint", new PaintEventArgs(g, demo.ClientRectangle));
                         // The top edge of the demo frame, halfway along.
                         return bmp.GetPixel(demo.Width / 2, (demo.Height - Dpi.S(140)) / 2);
                     }
