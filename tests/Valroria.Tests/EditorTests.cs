@@ -74,6 +74,10 @@ namespace Valroria.Tests
                 var box = (Control)all.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle != ComboBoxStyle.DropDownList)
                           ?? all.OfType<TextBox>().First();
                 box.Text = texts[0];
+                // Mono's file dialog deadlocks when it closes while its thumbnail thread waits on the
+                // UI thread (under the lock the closing takes); so stop it first and let it finish.
+                var thumbs = all.Where(c => c.GetType().Name == "MWFFileView").Select(c => Get(c, "thumbCreator")).FirstOrDefault(t => t != null);
+                if (thumbs != null) { thumbs.GetType().GetField("stopped", Any).SetValue(thumbs, true); Pump(() => false, 300); }
                 (f.AcceptButton ?? all.OfType<Button>().First(b => b.Text == "Save" || b.Text == "Open")).PerformClick();
             });
         }

@@ -7,42 +7,21 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class MediaTests
     {
-        static void Pump(Func<bool> done, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        static string Probe(string path, string entries)
-        {
-            var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -show_entries " + entries + " -of csv=p=0 \"" + path + "\"")
-                { UseShellExecute = false, RedirectStandardOutput = true });
-            string o = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return o.Trim();
-        }
-
-        static string TempFile(string ext)
-        {
-            return Path.Combine(Path.GetTempPath(), "valroria-media-" + Guid.NewGuid().ToString("N") + ext);
-        }
-
         [Fact]
         public void RecordsOwnWindowAsMp4OfItsLength()
         {
-            string path = TempFile(".mp4");
+            string path = Path.Combine(TempDir(), "rec.mp4");
             Exception error = null;
             bool done = false;
             var clock = new Stopwatch();
@@ -79,17 +58,8 @@ namespace Valroria.Tests
         [Fact]
         public void ExportsGifClipToMp4()
         {
-            string src = TempFile(".gif"), dest = TempFile(".mp4");
-            using (var sink = new GifSink(src, 64, 48))
-            using (var b = new Bitmap(64, 48, PixelFormat.Format32bppArgb))
-            {
-                foreach (var (c, i) in new[] { Color.Red, Color.Blue }.Select((c, i) => (c, i)))
-                {
-                    using (var g = Graphics.FromImage(b)) g.Clear(c);
-                    sink.Add(b, TimeSpan.FromSeconds(i));
-                }
-                sink.Finish(TimeSpan.FromSeconds(2));
-            }
+            string dir = TempDir(), src = Path.Combine(dir, "clip.gif"), dest = Path.Combine(dir, "clip.mp4");
+            Gif(src, 64, 48, 1, null, Color.Red, Color.Blue);
             var edit = new ClipEdit { Format = "MP4", In = 0, Out = 2, SourceFps = 10 };
             int last = 0;
             using (var thumb = ClipExport.Write(src, dest, edit, () => false, p => last = p))

@@ -9,57 +9,31 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
-using Valroria;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class NativeTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-        readonly string folder = Path.Combine(Path.GetTempPath(), "vnat-" + Guid.NewGuid().ToString("N"));
+        readonly string folder = TempDir();
 
-        TrayApp NewApp()
+        TrayApp Start()
         {
-            new AppSettings { LastVersion = "3.2", AutoUpdate = false, TourDone = true, PlaySound = false, SaveFolder = folder,
-                              AfterCapture = "None", FileNamePattern = "{app}-{title}" }.Save();
-            return new TrayApp();
-        }
-
-        static void Exit(TrayApp app)
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
-            Application.DoEvents();
-        }
-
-        static bool Pump(Func<bool> done, int ms = 8000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); }
-            return done();
-        }
-
-        static HistoryEntry Captured(TrayApp app, int before)
-        {
-            Assert.True(Pump(() => app.History.Items.Count > before), "no capture");
-            return app.History.Items[0];
+            return NewApp(s => { s.PlaySound = false; s.SaveFolder = folder; s.AfterCapture = "None"; s.FileNamePattern = "{app}-{title}"; });
         }
 
         [Fact]
         public void ActiveWindow_SavesTheXtermsPixels_NamedFromItsTitle()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             Process xterm = Process.Start("xterm", "-T NativeTerm -bg red -geometry 40x10+300+200");
             try
             {
                 string title = null, name;
                 Assert.True(Pump(() => { ScreenCapture.WindowInfo(ScreenCapture.WindowAt(new Point(320, 220)), out name, out title); return title == "NativeTerm"; }));
-                var item = ((NotifyIcon)typeof(TrayApp).GetField("tray", Any).GetValue(app)).ContextMenuStrip.Items
-                    .Cast<ToolStripItem>().First(i => i.Text.StartsWith("Capture active window"));
+                var item = Menu(app, "Capture active window");
                 int before = app.History.Items.Count;
                 item.PerformClick();
                 HistoryEntry e = Captured(app, before);
@@ -92,7 +66,7 @@ namespace Valroria.Tests
         [Fact]
         public void GlobalHotkey_CapturesTheMonitor()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 int before = app.History.Items.Count;

@@ -8,111 +8,50 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Media;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class ProgramTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-        static TrayApp NewApp(Action<AppSettings> set = null)
+        static TrayApp Start(Action<AppSettings> set = null)
         {
-            var s = new AppSettings { LastVersion = "3.2", AutoUpdate = false, TourDone = true, PlaySound = false, AfterCapture = "None" };
-            if (set != null) set(s);
-            s.Save();
-            return new TrayApp();
-        }
-
-        static void Exit(TrayApp app)
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
-            Application.DoEvents();
-        }
-
-        static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
-        static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
-        static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().LastOrDefault(); }
-
-        static bool Pump(Func<bool> done, int ms = 8000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); }
-            return done();
-        }
-
-        static ToolStripItem Menu(TrayApp app, params string[] path)
-        {
-            var menu = ((NotifyIcon)Get(app, "tray")).ContextMenuStrip;
-            Call(menu, "OnOpening", new System.ComponentModel.CancelEventArgs());
-            ToolStripItemCollection items = menu.Items;
-            ToolStripItem it = null;
-            for (int k = 0; k < path.Length; k++)
-            {
-                it = items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(path[k]));
-                if (k == path.Length - 1) break;
-                Call(it, "OnDropDownShow", EventArgs.Empty);   // raises DropDownOpening, which fills some submenus
-                items = ((ToolStripMenuItem)it).DropDownItems;
-            }
-            return it;
-        }
-
-        /// <summary>Runs user on the next visible modal window of type T, from inside its loop.</summary>
-        static void Answer<T>(Action<T> user) where T : Form
-        {
-            var t = new System.Windows.Forms.Timer { Interval = 30 };
-            t.Tick += (s, e) =>
-            {
-                var f = Open<T>();
-                if (f == null || !f.Visible) return;
-                t.Dispose();
-                try { user(f); } finally { f.Close(); }
-            };
-            t.Start();
-        }
-
-        /// <summary>Puts a recording stand-in for a command first on PATH; returns the file it logs to.</summary>
-        static string Record(string command)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "vrec-" + Guid.NewGuid().ToString("N")), log = Path.Combine(dir, "log");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, command), "#!/bin/sh\necho \"$@\" >> '" + log + "'\n");
-            Process.Start("chmod", "+x " + Path.Combine(dir, command)).WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
-            return log;
+            return NewApp(s => { s.PlaySound = false; s.AfterCapture = "None"; if (set != null) set(s); });
         }
 
         [Fact]
         public void Start_AnnouncesItIsRunning_AndExitSavesAndEnds()
         {
-            TrayApp app = NewApp();
-            var tray = (NotifyIcon)Get(app, "tray");
-            Assert.True(tray.Visible);
-            Assert.StartsWith("Valroria", tray.Text);
-            Assert.True(Pump(() => Application.OpenForms.Cast<Form>().Any(f => f.Text.Contains("Region capture: Ctrl+Shift+1")), 3000), "no running balloon");
-            bool ended = false;
-            app.ThreadExit += (s, e) => ended = true;
-            app.Settings.LastRegion = "5,6,70,80";
-            Menu(app, "Exit").PerformClick();
-            Application.DoEvents();   // takes the loop's quit message, as Application.Run would
-            Assert.True(ended);
-            Assert.False(tray.Visible);
-            Assert.Equal("5,6,70,80", AppSettings.Load().LastRegion);
+            TrayApp app = Start();
+            try
+            {
+                var tray = (NotifyIcon)Get(app, "tray");
+                Assert.True(tray.Visible);
+                Assert.StartsWith("Valroria", tray.Text);
+                Assert.True(Pump(() => Application.OpenForms.Cast<Form>().Any(f => f.Text.Contains("Region capture: Ctrl+Shift+1")), 3000), "no running balloon");
+                bool ended = false;
+                app.ThreadExit += (s, e) => ended = true;
+                app.Settings.LastRegion = "5,6,70,80";
+                Menu(app, "Exit").PerformClick();
+                Application.DoEvents();   // takes the loop's quit message, as Application.Run would
+                Assert.True(ended);
+                Assert.False(tray.Visible);
+                Assert.Equal("5,6,70,80", AppSettings.Load().LastRegion);
+            }
+            finally { Exit(app); }
         }
 
         [Fact]
         public void ReportABug_CopiesTheReport_AndMailsItThroughXdgOpen()
         {
-            string path = Environment.GetEnvironmentVariable("PATH"), log = Record("xdg-open");
-            TrayApp app = NewApp();
+            string log = Record("xdg-open");
+            TrayApp app = Start();
             try
             {
                 Menu(app, "Help & feedback", "Report a bug").PerformClick();
@@ -127,13 +66,13 @@ namespace Valroria.Tests
                 Assert.StartsWith("mailto:support@helpdesk.example?subject=Bug%3A%20Copy%20fails&body=What%20happened%3F", File.ReadAllText(log));
                 Assert.True(form.IsDisposed);
             }
-            finally { Environment.SetEnvironmentVariable("PATH", path); Exit(app); }
+            finally { Exit(app); }
         }
 
         [Fact]
         public void GetPro_ShowsThePaywall_AndAKeyIsRefusedWithoutTheLicenceServer()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 string said = null;
@@ -156,10 +95,9 @@ namespace Valroria.Tests
         [Fact]
         public void QuickFoldersAndPins_FromTheTrayMenu()
         {
-            string path = Environment.GetEnvironmentVariable("PATH"), log = Record("explorer.exe");
-            string dir = Path.Combine(Path.GetTempPath(), "vquick-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            TrayApp app = NewApp(s => s.QuickFolders = "");
+            string log = Record("explorer.exe");
+            string dir = TempDir();
+            TrayApp app = Start(s => s.QuickFolders = "");
             try
             {
                 QuickFolders.Add(app.Settings, dir);
@@ -176,27 +114,15 @@ namespace Valroria.Tests
                 Assert.Empty(Application.OpenForms.OfType<PinForm>());
                 Assert.False(Menu(app, "Pinned images").Enabled);
             }
-            finally { Environment.SetEnvironmentVariable("PATH", path); Exit(app); }
+            finally { Exit(app); }
         }
 
         [Fact]
         public void FreeClipEditor_PaywallsProEdits_AndCountsExportsAgainstTheQuota()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "vquota-" + Guid.NewGuid().ToString("N")), clip = Path.Combine(dir, "clip.gif");
-            Directory.CreateDirectory(dir);
-            using (var sink = new GifSink(clip, 32, 24))
-            using (var b = new Bitmap(32, 24, PixelFormat.Format32bppArgb))
-            {
-                for (int i = 0; i < 2; i++)
-                {
-                    using (var g = Graphics.FromImage(b)) g.Clear(i == 0 ? Color.Red : Color.Blue);
-                    sink.Add(b, TimeSpan.FromSeconds(i * .5));
-                }
-                sink.Finish(TimeSpan.FromSeconds(1));
-            }
-            string usage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Valroria", "usage.dat");
-            File.Delete(usage);
-            TrayApp app = NewApp();
+            string clip = Path.Combine(TempDir(), "clip.gif");
+            Gif(clip, 32, 24, .5, null, Color.Red, Color.Blue);
+            TrayApp app = Start();
             try
             {
                 Func<ClipEditorForm> editor = () =>
@@ -224,32 +150,27 @@ namespace Valroria.Tests
                 Assert.Contains("free video exports", feature);
                 Assert.False(form.IsDisposed);
             }
-            finally { File.Delete(usage); Exit(app); }
+            finally { Exit(app); }
         }
 
         [Fact]
         public void ScrollingCapture_OfALongXterm_IsTallerThanTheWindow()
         {
             var xterm = Process.Start("xterm", "-geometry 80x30+300+100 -e sh -c 'seq 1 400; sleep 60'");
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 Thread.Sleep(1500);
                 Cursor.Position = new Point(500, 250);
                 for (int i = 0; i < 40; i++) Native.mouse_event(Native.MOUSEEVENTF_WHEEL, 0, 0, 120 * 5, IntPtr.Zero);
                 Thread.Sleep(300);
-                var t = new System.Windows.Forms.Timer { Interval = 30 };
-                t.Tick += (s, e) =>
+                Answer<RegionSelector>(sel =>
                 {
-                    var sel = Open<RegionSelector>();
-                    if (sel == null || !sel.Visible) return;
-                    t.Dispose();
                     // Just left of the xterm, so the sampled columns cross its line numbers.
-                    Call(sel, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 296, 104, 0));
-                    Call(sel, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 1, 420, 490, 0));
-                    Call(sel, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 420, 490, 0));
-                };
-                t.Start();
+                    Call(sel, "OnMouseDown", M(296, 104));
+                    Call(sel, "OnMouseMove", M(420, 490));
+                    Call(sel, "OnMouseUp", M(420, 490));
+                });
                 int before = app.History.Items.Count;
                 Menu(app, "Scrolling capture").PerformClick();
                 Assert.True(Pump(() => app.History.Items.Count > before, 60000), "no stitched capture");
@@ -267,7 +188,7 @@ namespace Valroria.Tests
         [Fact]
         public void StickersAndStampsFromThePickers()
         {
-            TrayApp app = NewApp();
+            TrayApp app = Start();
             try
             {
                 var img = new Bitmap(320, 200);
@@ -281,7 +202,7 @@ namespace Valroria.Tests
                 Action<int, int> click = (x, y) =>
                 {
                     foreach (var what in new[] { "OnMouseDown", "OnMouseUp" })
-                        Call(canvas, what, new MouseEventArgs(MouseButtons.Left, 1, (int)(x * z), (int)(y * z), 0));
+                        Call(canvas, what, M((int)(x * z), (int)(y * z)));
                 };
                 var shapes = (List<Shape>)Get(ed, "shapes");
 
@@ -294,16 +215,16 @@ namespace Valroria.Tests
                 var picker = Open<StickerPicker>();
                 var cells = (List<KeyValuePair<Rectangle, string>>)Get(picker, "cells");
                 var cell = cells[5];
-                Call(picker, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, cell.Key.X + 4, cell.Key.Y + 4, 0));
+                Call(picker, "OnMouseClick", M(cell.Key.X + 4, cell.Key.Y + 4));
                 click(200, 100);
                 Assert.Equal(cell.Value, ((StickerShape)shapes.Last()).Emoji);
 
                 ((ToolStripItem)Get(ed, "btnSticker")).PerformClick();
                 picker = Open<StickerPicker>();
                 var tab = (Rectangle)Get(picker, "tabText");
-                Call(picker, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, tab.X + 4, tab.Y + 4, 0));
+                Call(picker, "OnMouseClick", M(tab.X + 4, tab.Y + 4));
                 cell = ((List<KeyValuePair<Rectangle, string>>)Get(picker, "cells"))[0];
-                Call(picker, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, cell.Key.X + 4, cell.Key.Y + 4, 0));
+                Call(picker, "OnMouseClick", M(cell.Key.X + 4, cell.Key.Y + 4));
                 Assert.Equal(cell.Value, ((TextShape)shapes.Last()).Text);
                 Assert.Equal(3, shapes.Count);
             }
@@ -313,7 +234,7 @@ namespace Valroria.Tests
         [Fact]
         public void CaptureSound_PlaysThroughItsSoundPlayerFallback()
         {
-            TrayApp app = NewApp(s => { s.PlaySound = true; s.SoundFile = ""; s.PresentationAuto = false; });
+            TrayApp app = Start(s => { s.PlaySound = true; s.SoundFile = ""; s.PresentationAuto = false; });
             try
             {
                 var field = typeof(Sound).GetField("fallbackPlayer", Any);

@@ -11,25 +11,15 @@ using System.IO;
 using System.Linq;
 using System.Media;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class SettingsTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-        static TrayApp NewApp(Action<AppSettings> set = null)
-        {
-            var s = new AppSettings { LastVersion = "3.2", AutoUpdate = false, TourDone = true, UiVersion = 4 };
-            if (set != null) set(s);
-            s.Save();
-            return new TrayApp();
-        }
-
         static SettingsForm Open(TrayApp app, string page)
         {
             app.OpenSettings(page);
@@ -37,45 +27,14 @@ namespace Valroria.Tests
             return Application.OpenForms.OfType<SettingsForm>().Single();
         }
 
-        static void Exit(TrayApp app)
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-            typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
-            Application.DoEvents();
-        }
-
-        static IEnumerable<Control> All(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (var d in All(k)) yield return d; } }
         static SettingCard Card(Form f, string title) { return All(f).OfType<SettingCard>().First(c => c.Title == title); }
         static T In<T>(Form f, string title) where T : Control { return All(Card(f, title)).OfType<T>().First(); }
-        static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
 
         /// <summary>Moves the mouse over a point of a picker and clicks there.</summary>
         static void ClickAt(Control c, Rectangle r)
         {
-            typeof(Control).GetMethod("OnMouseMove", Any).Invoke(c, new object[] { new MouseEventArgs(MouseButtons.None, 0, r.X + r.Width / 2, r.Y + r.Height / 2, 0) });
-            typeof(Control).GetMethod("OnClick", Any).Invoke(c, new object[] { EventArgs.Empty });
-        }
-
-        /// <summary>Answers the next modal window (paywall, message box) and tells which it was.</summary>
-        static Func<Form> Answer(DialogResult r)
-        {
-            Form seen = null;
-            var t = new System.Windows.Forms.Timer { Interval = 50 };
-            t.Tick += delegate
-            {
-                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
-                if (f == null) return;
-                t.Dispose(); seen = f; f.DialogResult = r;
-            };
-            t.Start();
-            return () => seen;
-        }
-
-        static bool Pump(Func<bool> done, int ms = 5000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); }
-            return done();
+            Call(c, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, r.X + r.Width / 2, r.Y + r.Height / 2, 0));
+            Call(c, "OnClick", EventArgs.Empty);
         }
 
         [Fact]
@@ -98,18 +57,13 @@ namespace Valroria.Tests
 
                 // The region selector dims the frozen screen by the chosen 90 %.
                 float frozen = -1, dimmed = -1;
-                var t = new System.Windows.Forms.Timer { Interval = 20 };
-                t.Tick += delegate
+                Answer<RegionSelector>(sel =>
                 {
-                    var sel = Application.OpenForms.OfType<RegionSelector>().FirstOrDefault();
-                    if (sel == null || !sel.Visible) return;
-                    t.Dispose();
                     Point p = form.PointToScreen(new Point(form.ClientSize.Width / 2, form.ClientSize.Height / 2));
-                    frozen = ((Bitmap)typeof(RegionSelector).GetField("frozen", Any).GetValue(sel)).GetPixel(p.X, p.Y).GetBrightness();
-                    dimmed = ((Bitmap)typeof(RegionSelector).GetField("dimmed", Any).GetValue(sel)).GetPixel(p.X, p.Y).GetBrightness();
+                    frozen = Get<Bitmap>(sel, "frozen").GetPixel(p.X, p.Y).GetBrightness();
+                    dimmed = Get<Bitmap>(sel, "dimmed").GetPixel(p.X, p.Y).GetBrightness();
                     sel.DialogResult = DialogResult.Cancel;
-                };
-                t.Start();
+                });
                 app.RunAction("region");
                 Assert.True(Pump(() => dimmed >= 0), "no selector");
                 Assert.True(frozen > 0.5f && dimmed < frozen * 0.2f, frozen + " → " + dimmed);
@@ -221,7 +175,7 @@ namespace Valroria.Tests
             try
             {
                 var form = Open(app, "Appearance");
-                var content = (Panel)typeof(SettingsForm).GetField("content", Any).GetValue(form);
+                var content = Get<Panel>(form, "content");
                 In<FluentComboBox>(form, "App theme").SelectedIndex = 2;   // Dark
                 Assert.True(Theme.IsDark);
                 Assert.Equal(Theme.Bg, content.BackColor);
@@ -252,8 +206,9 @@ namespace Valroria.Tests
         [Fact]
         public void Fun_PetToggleNameAndReactionsReachTrayAndToasts()
         {
-            TrayApp app = NewApp(s => { s.TrayPet = false; s.PresentationAuto = false; });
-            var tray = (NotifyIcon)typeof(TrayApp).GetField("tray", Any).GetValue(app);
+            // No achievement or level toasts, which the pet's progress so far would decide.
+            TrayApp app = NewApp(s => { s.TrayPet = false; s.PresentationAuto = false; s.AchievementToasts = false; });
+            var tray = Get<NotifyIcon>(app, "tray");
             Func<int> toasts = () => Application.OpenForms.OfType<NoticeForm>().Count();
             try
             {
@@ -274,7 +229,7 @@ namespace Valroria.Tests
                 Assert.True(toasts() > before);
 
                 In<FluentButton>(form, "Skins").PerformClick();
-                Assert.Equal("Appearance", ((FluentLabel)typeof(SettingsForm).GetField("pageTitle", Any).GetValue(form)).Text);
+                Assert.Equal("Appearance", Get<FluentLabel>(form, "pageTitle").Text);
             }
             finally { Exit(app); }
         }
@@ -356,7 +311,6 @@ namespace Valroria.Tests
         public void PlanAndHelp_ButtonsReachPaywallPricingFeedbackShortcutsAndTour()
         {
             TrayApp app = NewApp();
-            string path = Environment.GetEnvironmentVariable("PATH");
             try
             {
                 var form = Open(app, "Plan");
@@ -364,10 +318,7 @@ namespace Valroria.Tests
                 In<FluentButton>(form, "Have a license key?").PerformClick();
                 Assert.IsType<PaywallForm>(paywall());
                 // The pricing page reaches the browser through xdg-open.
-                string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vxdg-" + Guid.NewGuid().ToString("N"))).FullName, log = dir + "/log";
-                File.WriteAllText(dir + "/xdg-open", "#!/bin/sh\necho \"$@\" > '" + log + "'\n");
-                System.Diagnostics.Process.Start("chmod", "+x " + dir + "/xdg-open").WaitForExit();
-                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+                string log = Record("xdg-open");
                 In<FluentButton>(form, "Compare plans").PerformClick();
                 Assert.True(Pump(() => File.Exists(log) && File.ReadAllText(log).Trim() == Plan.PricingUrl), "pricing never reached xdg-open");
 
@@ -376,7 +327,7 @@ namespace Valroria.Tests
                 Assert.Equal(Help.SystemInfo(), Clipboard.GetText());
                 In<FluentButton>(form, "Suggest a feature").PerformClick();
                 var feedback = Application.OpenForms.OfType<FeedbackForm>().Single();
-                Assert.Equal(1, ((SegmentedControl)typeof(FeedbackForm).GetField("switcher", Any).GetValue(feedback)).SelectedIndex);
+                Assert.Equal(1, Get<SegmentedControl>(feedback, "switcher").SelectedIndex);
                 In<FluentButton>(form, "Keyboard shortcuts").PerformClick();
                 Assert.Equal(10, All(form).OfType<HotkeyBox>().Count());
                 form.ShowPage("Help");
@@ -384,7 +335,7 @@ namespace Valroria.Tests
                 Assert.True(form.IsDisposed);
                 Assert.True(Pump(() => Application.OpenForms.OfType<TourCard>().Any(t => t.Visible)), "no tour");
             }
-            finally { Environment.SetEnvironmentVariable("PATH", path); Exit(app); }
+            finally { Exit(app); }
         }
     }
 }

@@ -33,28 +33,32 @@ namespace Valroria.Tests
         public static TrayApp NewApp(Action<AppSettings> set = null)
         {
             Clean();
+            File.Delete(Path.Combine(AppSettings.Dir, "usage.dat"));   // a fresh monthly video quota
             var s = new AppSettings { LastVersion = "3.2", AutoUpdate = false, TourDone = true, UiVersion = 4 };
             if (set != null) set(s);
             s.Save();
             return new TrayApp();
         }
 
-        /// <summary>Closes what a test left open: answer timers, forms, a PATH stand-in, an offered update.</summary>
+        /// <summary>Ends what a test left behind: answer timers, open forms, an offered update.</summary>
         public static void Clean()
         {
             foreach (var t in timers) t.Dispose();
             timers.Clear();
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-            Environment.SetEnvironmentVariable("PATH", path);
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) { f.Close(); f.Dispose(); }
             Updater.Available = null;
             Application.DoEvents();
         }
 
-        /// <summary>Exits the app as its menu does, and takes its handlers off the static events.</summary>
+        /// <summary>
+        /// Exits the app as its menu does, takes its handlers off the static events and puts back
+        /// PATH, which a test's stand-in may have changed.
+        /// </summary>
         public static void Exit(TrayApp app)
         {
             if (app == null) return;
             Clean();
+            Environment.SetEnvironmentVariable("PATH", path);
             Call(app, "ExitApp");
             Application.DoEvents();
             foreach (var t in new[] { typeof(HotkeyBox), typeof(Plan), typeof(Fun), typeof(Theme) })
@@ -64,6 +68,7 @@ namespace Valroria.Tests
                     if (d != null) f.SetValue(null, d.GetInvocationList().Where(h => h.Target != app).Aggregate((Delegate)null, Delegate.Combine));
                 }
             if (Fun.App == app) Fun.App = null;
+            if (Presentation.Settings == app.Settings) Presentation.Settings = null;
         }
 
         public static object Get(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
@@ -87,8 +92,9 @@ namespace Valroria.Tests
         public static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().LastOrDefault(); }
 
         /// <summary>
-        /// Runs user, from a UI timer, on the next visible modal T once its loop runs, and tells which
-        /// form it was. A failure in user ends the dialog with Abort and is thrown by the answer.
+        /// Runs user, from a UI timer, on the next visible modal T once its loop runs, then closes it
+        /// if user left it open; tells which form it was. A failure in user ends the dialog with
+        /// Abort and is thrown by the answer.
         /// </summary>
         public static Func<T> Answer<T>(Action<T> user) where T : Form
         {
@@ -101,7 +107,9 @@ namespace Valroria.Tests
                 var f = Application.OpenForms.OfType<T>().LastOrDefault(x => x.Modal && x.Visible && x.DialogResult == DialogResult.None);
                 if (f == null) return;
                 t.Dispose(); timers.Remove(t); seen = f;
-                try { user(f); } catch (Exception e) { error = e; f.DialogResult = DialogResult.Abort; }
+                try { user(f); }
+                catch (Exception e) { error = e; f.DialogResult = DialogResult.Abort; }
+                finally { if (!f.IsDisposed && f.DialogResult == DialogResult.None) f.Close(); }
             };
             t.Start();
             return () => { if (error != null) throw error; return seen; };
@@ -144,11 +152,14 @@ namespace Valroria.Tests
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vt-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
-        /// <summary>Puts a recording stand-in for a command first on PATH (Clean restores it); returns the file it logs to.</summary>
+        /// <summary>
+        /// Puts a recording stand-in for a command first on PATH (Exit restores it); returns the file
+        /// it writes its arguments to, which appears whole.
+        /// </summary>
         public static string Record(string command)
         {
             string dir = TempDir(), log = Path.Combine(dir, "log");
-            File.WriteAllText(Path.Combine(dir, command), "#!/bin/sh\necho \"$@\" >> '" + log + "'\n");
+            File.WriteAllText(Path.Combine(dir, command), "#!/bin/sh\necho \"$@\" > '" + log + ".new' && mv '" + log + ".new' '" + log + "'\n");
             Process.Start("chmod", "+x " + Path.Combine(dir, command)).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
             return log;

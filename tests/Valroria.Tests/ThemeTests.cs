@@ -10,8 +10,10 @@ using Xunit;
 
 namespace Valroria.Tests
 {
-    public class ThemeTests
+    public class ThemeTests : IDisposable
     {
+        public void Dispose() { Skins.ApplyTheme(new AppSettings()); }   // the default look for the next tests
+
         [Fact]
         public void DarkSkinRecoloursAndRaisesChanged()
         {

@@ -3,34 +3,17 @@
  * against the update-server stand-in, through TrayApp, Updater and UpdateForm as the program joins them.
  */
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Valroria.Tests.TestKit;
 
 namespace Valroria.Tests
 {
     public class TourUpdateTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-
-        static void Pump(Func<bool> done, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        // Exit takes the tray icon down; a tray icon left to the finalizer crashes Mono at exit.
-        static void Exit(TrayApp app)
-        {
-            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-            if (app != null) typeof(TrayApp).GetMethod("ExitApp", Any).Invoke(app, null);
-        }
-
         static FluentButton Button(Control parent, string text)
         {
             return parent.Controls.OfType<FluentButton>().First(b => b.Text == text);
@@ -39,6 +22,7 @@ namespace Valroria.Tests
         [Fact]
         public void FirstStartShowsTourThatHandsOverToCoachMarks()
         {
+            Clean();
             File.Delete(Path.Combine(AppSettings.Dir, "settings.ini"));
             var app = new TrayApp();
             try
@@ -69,7 +53,7 @@ namespace Valroria.Tests
         [Fact]
         public void WelcomeListsTheUsersShortcuts()
         {
-            var app = new TrayApp();
+            var app = NewApp();
             try
             {
                 app.Settings.HkRegion = "Ctrl+Alt+R";
@@ -98,7 +82,7 @@ namespace Valroria.Tests
             try
             {
                 string port = server.StandardOutput.ReadLine().Split(':').Last();
-                app = new TrayApp();
+                app = NewApp();
                 app.Settings.UpdateFeed = "http://127.0.0.1:" + port + "/update.json";
                 app.Settings.SkipVersion = "";
                 string status = null;
@@ -107,10 +91,7 @@ namespace Valroria.Tests
                 Assert.Equal("Valroria 3.3 is available.", status);
 
                 // The tray menu offers it.
-                var menu = (ContextMenuStrip)typeof(TrayApp).GetField("menu", Any).GetValue(app);
-                typeof(ToolStripDropDown).GetMethod("OnOpening", Any).Invoke(menu, new object[] { new CancelEventArgs() });
-                var item = (ToolStripMenuItem)typeof(TrayApp).GetField("miUpdate", Any).GetValue(app);
-                Assert.Equal("Update to Valroria 3.3…", item.Text);
+                Assert.Equal("Update to Valroria 3.3…", Menu(app, "Update to").Text);
 
                 // Skip this version stores it, and the background check then passes over it.
                 UpdateForm.ShowFor(app, Updater.Available);
