@@ -53,7 +53,7 @@ namespace Valroria
             {
                 UpdateInfo info = null; string error = null;
                 try { info = Fetch(feed); } catch (Exception ex) { error = ex.Message; }
-                app.Invoke(() =>
+                Action done = () =>
                 {
                     if (error == null)
                     {
@@ -66,7 +66,9 @@ namespace Valroria
                     if (error != null) report("Couldn't check for updates: " + error);
                     else if (Available != null) report("Valroria " + Available.Version + " is available.");
                     else report("You have the latest version (" + Current + ").");
-                });
+                };
+                // A check that ends after the app has exited is dropped, as TextGrab drops its callbacks.
+                try { app.Invoke(done); } catch { }
             });
             t.IsBackground = true;
             t.Name = "Valroria update check";

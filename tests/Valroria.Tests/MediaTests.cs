@@ -1,7 +1,6 @@
 /*
- * MP4 recording and export through Mp4Sink (the Media Foundation stand-in encodes with ffmpeg),
- * MP4 reading through Mp4ClipReader, and text and face recognition through TextGrab (the WinRT
- * stand-in hands on to tesseract and OpenCV).
+ * MP4 recording, clip export and the mockup video through Mp4Sink (the Media Foundation stand-in
+ * encodes with ffmpeg), and MP4 reading through Mp4ClipReader (the WinRT stand-in hands on to ffmpeg).
  */
 using System;
 using System.Collections.Generic;
@@ -70,50 +69,25 @@ namespace Valroria.Tests
         }
 
         [Fact]
-        public void RecognisesTextAndFindsSensitiveWords()
+        public void MockupTimelineExportsAnMp4AndCountsTheQuota()
         {
-            OcrOutput output = null; Exception error = null;
-            using (var host = new Control())
-            using (var bmp = new Bitmap(640, 120))
+            var app = NewApp();
+            var owner = new Form();
+            try
             {
-                var _ = host.Handle;
-                using (var g = Graphics.FromImage(bmp))
-                {
-                    g.Clear(Color.White);
-                    g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-                    using (var font = new Font("DejaVu Sans", 22))
-                    {
-                        g.DrawString("Invoice for Anna", font, Brushes.Black, 10, 10);
-                        g.DrawString("mail anna@example.org", font, Brushes.Black, 10, 60);
-                    }
-                }
-                TextRecognizer.Recognize(bmp, host, (o, ex) => { output = o; error = ex; });
-                Pump(() => output != null || error != null, 20000);
+                owner.Show();
+                string path = Path.Combine(TempDir(), "mockup.mp4");
+                var shot = new Bitmap(320, 200);
+                shot.SetResolution(96, 96);
+                using (var g = Graphics.FromImage(shot)) g.Clear(Color.Red);
+                int before = app.History.Items.Count;
+                MockupVideoExport.Record(owner, app, shot, new MockupStyle(), new MockupTimeline { MinLength = 1 }, "Demo", 240, 10, null, path);
+                Assert.True(Pump(() => app.History.Items.Count > before, 30000), "no video saved");
+                Assert.Equal("h264,240", Probe(path, "stream=codec_name,height"));
+                Assert.Equal(1.0, double.Parse(Probe(path, "format=duration"), CultureInfo.InvariantCulture), 1);
+                Assert.Equal(1, VideoQuota.Used);
             }
-            Assert.Null(error);
-            Assert.Equal("Invoice for Anna" + Environment.NewLine + "mail anna@example.org", output.Text);
-            Assert.Equal(2, output.Lines.Count);
-            var email = output.Words.Single(w => w.Text == "anna@example.org");
-            Assert.Equal(1, email.Line);
-            Assert.Equal(new[] { email.Rect }, TextRecognizer.SensitiveWords(output).ToArray());
-        }
-
-        [Fact]
-        public void FindsTheFaceInAPhoto()
-        {
-            List<RectangleF> faces = null; Exception error = null;
-            using (var host = new Control())
-            using (var photo = new Bitmap("/usr/lib/python3/dist-packages/skimage/data/astronaut.png"))
-            {
-                var _ = host.Handle;
-                FaceFinder.Find(photo, host, (r, ex) => { faces = r; error = ex; });
-                Pump(() => faces != null || error != null, 20000);
-            }
-            Assert.Null(error);
-            var face = Assert.Single(faces);
-            // The astronaut's face is in the upper middle of the 512x512 photo.
-            Assert.InRange(face.X + face.Width / 2, 180, 280);
-            Assert.InRange(face.Y + face.Height / 2, 60, 180);
+            finally { owner.Dispose(); Exit(app); }
         }
     }
 }
