@@ -178,9 +178,9 @@ namespace Valroria
             AppSettings s = new AppSettings();
             try
             {
-                // A missing file returns the defaults straight away, without reaching the
-                // migration block, so UiVersion stays 0 until a later Load of a saved file.
-                if (!File.Exists(FilePath)) return s;
+                // A missing file returns the defaults straight away at the current schema
+                // version, so the migration block runs only on files saved by older versions.
+                if (!File.Exists(FilePath)) { s.UiVersion = 4; return s; }
                 s.Existed = true;
                 foreach (string line in File.ReadAllLines(FilePath))
                 {

@@ -69,16 +69,21 @@ namespace Valroria
 
         /// <summary>
         /// Copies srcRect of src into dest pixel for pixel: no DPI scaling, no smoothing, no
-        /// blending. The Graphics state is restored afterwards.
+        /// blending. The modes it sets are put back afterwards one by one, since Mono's Restore
+        /// leaves the compositing mode as source copy.
         /// </summary>
         public static void CopyExact(Graphics g, Image src, Rectangle dest, Rectangle srcRect)
         {
-            var st = g.Save();
+            var mode = g.CompositingMode;
+            var interpolation = g.InterpolationMode;
+            var offset = g.PixelOffsetMode;
             g.CompositingMode = CompositingMode.SourceCopy;
             g.InterpolationMode = InterpolationMode.NearestNeighbor;
             g.PixelOffsetMode = PixelOffsetMode.Half;
             g.DrawImage(src, dest, srcRect, GraphicsUnit.Pixel);
-            g.Restore(st);
+            g.CompositingMode = mode;
+            g.InterpolationMode = interpolation;
+            g.PixelOffsetMode = offset;
         }
 
         /// <summary>

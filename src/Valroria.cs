@@ -326,22 +326,22 @@ namespace Valroria
             if (done[index] && st.Done != null) height += Dpi.S(34);
             height += Dpi.S(36) + Pad;                       // nav row
 
-            // The old bottom is read before resizing so that a visible or dragged card grows
-            // upward with its bottom edge fixed; before the first show, the constructor positions
-            // the card instead.
+            // The old bottom is read before resizing so that a card once shown or dragged grows
+            // upward with its bottom edge fixed, also while hidden; before the first show, the
+            // constructor positions the card instead.
             int bottom = Bottom;
             if (ClientSize.Height != height)
             {
                 ClientSize = new Size(ClientSize.Width, height);
-                if (Visible || moved) Top = bottom - Height;
+                if (IsHandleCreated || moved) Top = bottom - Height;
             }
             // Buttons are laid out right to left starting from Next, with gaps of 8 and 6; Back
-            // moves into the action button's slot when that button is hidden.
+            // moves into the action button's slot when the step has no action.
             int row = ClientSize.Height - Pad - Dpi.S(34);
             foreach (FluentButton b in new[] { back, action, next }) b.Height = Dpi.S(34);
             next.Location = new Point(ClientSize.Width - Pad - next.Width, row);
             action.Location = new Point(next.Left - Dpi.S(8) - action.Width, row);
-            back.Location = new Point((action.Visible ? action.Left : next.Left) - Dpi.S(6) - back.Width, row);
+            back.Location = new Point((st.Action != null ? action.Left : next.Left) - Dpi.S(6) - back.Width, row);
             closeRect = new Rectangle(ClientSize.Width - Dpi.S(46), Dpi.S(12), Dpi.S(32), Dpi.S(30));
         }
 

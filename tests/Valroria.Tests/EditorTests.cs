@@ -266,7 +266,10 @@ namespace Valroria.Tests
                 Assert.Equal(28 * 2.6f, ((StickerShape)s[3]).Box.Height, 1);
                 using (var before = Capture())
                 using (var flat = Flat(ed))
+                {
                     Assert.True(Changed(before, flat) > 1500);
+                    Assert.Equal(before.GetPixel(300, 10), flat.GetPixel(300, 10));   // away from them all
+                }
             }
             finally { ed.Dispose(); }
         }

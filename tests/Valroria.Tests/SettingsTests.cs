@@ -308,6 +308,25 @@ namespace Valroria.Tests
         }
 
         [Fact]
+        public void FirstSession_ChoicesSurviveTheSecondStart()
+        {
+            Clean();
+            File.Delete(Path.Combine(AppSettings.Dir, "settings.ini"));
+            var app = new TrayApp();
+            try
+            {
+                var form = Open(app, "General");
+                In<FluentComboBox>(form, "Left-click the tray icon").SelectedIndex = 1;
+                form.ShowPage("Fun");
+                In<ToggleSwitch>(form, "Pet in the tray").Checked = true;
+                Menu(app, "Exit").PerformClick();
+                var next = AppSettings.Load();
+                Assert.Equal(new object[] { 4, "Panel", true }, new object[] { next.UiVersion, next.TrayClick, next.TrayPet });
+            }
+            finally { Exit(app); }
+        }
+
+        [Fact]
         public void PlanAndHelp_ButtonsReachPaywallPricingFeedbackShortcutsAndTour()
         {
             TrayApp app = NewApp();

@@ -96,6 +96,7 @@ namespace Valroria.Tests
                 // The astronaut's face is in the upper middle of the 512 × 512 photo.
                 Assert.InRange(cover.Box.X + cover.Box.Width / 2, 180, 280);
                 Assert.InRange(cover.Box.Y + cover.Box.Height / 2, 60, 180);
+                using (var flat = (Bitmap)Call(ed, "Flatten")) Assert.Equal(photo.GetPixel(500, 500), flat.GetPixel(500, 500));
             }
             finally { Exit(app); }
         }

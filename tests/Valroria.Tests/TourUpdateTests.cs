@@ -34,18 +34,26 @@ namespace Valroria.Tests
                 // Starting again reveals the same card instead of a second one.
                 Tour.Start(app);
                 Assert.Single(Application.OpenForms.OfType<TourCard>());
+                Pump(() => false, 600);   // the card's rise into place
+                int bottom = card.Bottom;
 
-                bool? finished = null;
-                var ed = app.OpenEditorForTour();
-                var coach = new CoachTour(ed, ok => finished = ok);
-                for (int tip = 0; tip < CoachTour.Tips.Length && finished == null; tip++)
+                // Each "try it" step hides the card, is ticked while it is hidden, and brings it back.
+                Button(card, "Start the tour").PerformClick();
+                Answer<RegionSelector>(sel => { Call(sel, "OnMouseDown", M(10, 10)); Call(sel, "OnMouseMove", M(110, 70)); Call(sel, "OnMouseUp", M(110, 70)); });
+                Button(card, "Try it now").PerformClick();
+                Assert.True(Pump(() => card.IsDone(1) && card.Visible), "no capture ticked the step");
+                Button(card, "Next").PerformClick();
+                Button(card, "Open the editor").PerformClick();
+                var coach = Get<CoachTour>(card, "coach");
+                for (int tip = 0; tip < CoachTour.Tips.Length; tip++)
                 {
-                    Pump(() => coach.Mark != null && coach.Mark.Visible || finished != null, 3000);
-                    if (finished != null) break;
-                    Assert.Equal(tip == CoachTour.Tips.Length - 1 ? "Done" : "Next", Button(coach.Mark, tip == CoachTour.Tips.Length - 1 ? "Done" : "Next").Text);
-                    Button(coach.Mark, tip == CoachTour.Tips.Length - 1 ? "Done" : "Next").PerformClick();
+                    string label = tip == CoachTour.Tips.Length - 1 ? "Done" : "Next";
+                    Assert.True(Pump(() => coach.Mark != null && coach.Mark.Visible, 3000), "no tip " + tip);
+                    Button(coach.Mark, label).PerformClick();
                 }
-                Assert.True(finished);
+                Assert.True(Pump(() => card.IsDone(2) && card.Visible, 3000), "the editor walk did not end the step");
+                Assert.Equal(bottom, card.Bottom);
+                Assert.True(Button(card, "Back").Right < Button(card, "Open the editor").Left, "Back over the action");
             }
             finally { Exit(app); }
         }
