@@ -1,6 +1,7 @@
 /*
- * Reads the frames of an animated GIF with System.Drawing: the frames of the time dimension and
- * their delays (property 0x5100), which give each frame's start time and the clip's duration.
+ * Reads the frames of a GIF, animated or of one frame, with System.Drawing: the frames of its frame
+ * dimension and their delays (property 0x5100), which give each frame's start time and the clip's
+ * duration.
  */
 using System;
 using System.Drawing;
@@ -14,6 +15,8 @@ namespace Valroria
     internal class GifClipReader : ClipReader
     {
         private readonly Image img;
+        /// <summary>The dimension of the frames: time, but page for a one-frame GIF in libgdiplus.</summary>
+        private readonly FrameDimension frames;
         /// <summary>Frame delays in seconds.</summary>
         private readonly double[] delays;
         /// <summary>The frame returned by Read, reused for every frame.</summary>
@@ -26,7 +29,8 @@ namespace Valroria
             img = Image.FromFile(path);
             Size = img.Size;
             frame = new Bitmap(Size.Width, Size.Height, PixelFormat.Format32bppArgb);
-            delays = new double[img.GetFrameCount(FrameDimension.Time)];
+            frames = new FrameDimension(img.FrameDimensionsList[0]);
+            delays = new double[img.GetFrameCount(frames)];
             // Windows GDI+ gives every frame's delay at once; libgdiplus only the active frame's.
             byte[] all = Delays();
             for (int i = 0; i < delays.Length; i++)
@@ -35,7 +39,7 @@ namespace Valroria
                 if (all.Length >= 4 * delays.Length) cs = BitConverter.ToInt32(all, 4 * i);
                 else
                 {
-                    img.SelectActiveFrame(FrameDimension.Time, i);
+                    img.SelectActiveFrame(frames, i);
                     cs = BitConverter.ToInt32(Delays(), 0);
                 }
                 // Like browsers, a delay under 2/100 s plays as 1/10 s.
@@ -54,7 +58,7 @@ namespace Valroria
         {
             time = at;
             if (index >= delays.Length) return null;
-            img.SelectActiveFrame(FrameDimension.Time, index);
+            img.SelectActiveFrame(frames, index);
             using (var g = Graphics.FromImage(frame))
             {
                 g.CompositingMode = CompositingMode.SourceCopy;

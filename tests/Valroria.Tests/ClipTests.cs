@@ -100,9 +100,15 @@ namespace Valroria.Tests
                     sink.Add(b, TimeSpan.Zero);
                     sink.Finish(TimeSpan.FromSeconds(1));
                 }
-                using (var back = new Bitmap(path))
+                // One frame, as a still screen records, read back as the clip editor does.
+                using (var clip = ClipReader.Open(path))
+                {
+                    double t;
+                    var back = clip.Read(out t);
                     for (int y = 0; y < b.Height; y++)
                         for (int x = 0; x < b.Width; x++) Assert.Equal(b.GetPixel(x, y).ToArgb(), back.GetPixel(x, y).ToArgb());
+                    Assert.Null(clip.Read(out t));
+                }
             }
         }
     }

@@ -28,11 +28,13 @@ namespace Valroria.Tests
             {
                 f.Show();
                 Pump(() => false, 400);
-                var rec = new Recorder(f.RectangleToScreen(f.ClientRectangle), path, "MP4", 15, false);
+                // At 21 fps a clip of 11-20 frames lasts a hair over frame count × period, so the
+                // reader's last time falls after the last frame.
+                var rec = new Recorder(f.RectangleToScreen(f.ClientRectangle), path, "MP4", 21, false);
                 rec.Completed += (r, ex) => { error = ex; done = true; };
                 rec.Start();
                 clock.Start();
-                Pump(() => false, 2000);
+                Pump(() => false, 700);
                 rec.Stop();
                 clock.Stop();
                 Pump(() => done, 10000);
@@ -42,7 +44,7 @@ namespace Valroria.Tests
             double seconds = double.Parse(Probe(path, "format=duration"), CultureInfo.InvariantCulture);
             Assert.InRange(seconds, clock.Elapsed.TotalSeconds - 0.6, clock.Elapsed.TotalSeconds + 0.6);
 
-            // Read back through the clip reader the clip editor uses.
+            // Read back through the clip reader the clip editor uses, to the last frame.
             using (var reader = ClipReader.Open(path))
             {
                 Assert.Equal(new Size(160, 120), reader.Size);
@@ -51,6 +53,9 @@ namespace Valroria.Tests
                 Assert.Equal(0, t);
                 var c = frame.GetPixel(80, 60);
                 Assert.True(c.G > 100 && c.R < 60 && c.B < 60, c.ToString());
+                int frames = 1, probed = int.Parse(Probe(path, "stream=nb_read_frames"));
+                while (reader.Read(out t) != null) frames++;
+                Assert.InRange(frames, probed - 1, probed + 1);
             }
         }
 
