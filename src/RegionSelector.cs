@@ -133,6 +133,16 @@ namespace Valroria
             Activate();
         }
 
+        /// <summary>
+        /// Off the screen before ShowDialog returns (Mono's Hide waits for the unmap), so the foreground
+        /// and the window under the selection are what the selector covered.
+        /// </summary>
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            base.OnFormClosed(e);
+            Hide();
+        }
+
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);

@@ -2,8 +2,9 @@
  * Stand-in for user32.dll (Mono loads it as libuser32.so): the window, input, hotkey and
  * layered-window calls Valroria makes, answered through the X server. A top-level window is a
  * child of the root; a Mono control's Handle is its X window id, so the program's own windows
- * are seen too. Hotkeys are key grabs on the root, watched on a connection of their own and
- * posted to the registering window as WM_HOTKEY. Calls with nothing to do on X answer as
+ * are seen too; a window's process is its _NET_WM_PID, else the X-Resource extension's pid of
+ * the client that made it. Hotkeys are key grabs on the root, watched on a connection of their
+ * own and posted to the registering window as WM_HOTKEY. Calls with nothing to do on X answer as
  * Windows would.
  */
 #include <X11/Xlib.h>
@@ -11,6 +12,7 @@
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/shape.h>
+#include <X11/extensions/XRes.h>
 #include <pthread.h>
 #include <poll.h>
 #include <stdlib.h>
@@ -222,13 +224,25 @@ int GetWindowTextW(HWND hwnd, uint16_t *buf, int max)
     return n;
 }
 
-/** The owner's _NET_WM_PID; a Linux process's main thread id equals its pid. */
+/**
+ * The owner's _NET_WM_PID, else (Mono sets none) the pid of the client that made the window, as
+ * X-Resource tells it; a Linux process's main thread id equals its pid.
+ */
 uint32_t GetWindowThreadProcessId(HWND hwnd, uint32_t *pid)
 {
     unsigned long n;
+    long k = 0;
+    XResClientIdSpec spec = { hwnd, XRES_CLIENT_ID_PID_MASK };
+    XResClientIdValue *ids = NULL;
     long *v = top_prop(hwnd, "_NET_WM_PID", &n);
     uint32_t id = v ? (uint32_t)v[0] : 0;
     if (v) XFree(v);
+    if (!id && dpy && hwnd && XResQueryClientIds(dpy, 1, &spec, &k, &ids) == Success)
+    {
+        for (long i = 0; i < k; i++)
+            if (!id && XResGetClientPid(&ids[i]) > 0) id = XResGetClientPid(&ids[i]);
+        XResClientIdsDestroy(k, ids);
+    }
     if (pid) *pid = id;
     return id;
 }

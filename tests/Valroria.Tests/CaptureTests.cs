@@ -1,8 +1,8 @@
 /*
- * Capture jobs through TrayApp as the program joins them: region (dragged in the selector),
- * fixed-size region, active window, current monitor, all screens, delayed capture of each mode,
- * repeat last region, cancelling, what happens after a capture (preview, editor) and the
- * preview's actions, and ImageUtil.Save's formats and export scale.
+ * Capture jobs through TrayApp as the program joins them: region (dragged in the selector over an
+ * xterm, which names it), fixed-size region, active window, current monitor, all screens, delayed
+ * capture of each mode, repeat last region, cancelling, what happens after a capture (preview,
+ * editor) and the preview's actions, and ImageUtil.Save's formats and export scale.
  */
 using System;
 using System.Drawing;
@@ -34,8 +34,11 @@ namespace Valroria.Tests
         public void Region_DragCopiesSavesAddsHistoryAndPreviews()
         {
             TrayApp app = Start();
+            var xterm = System.Diagnostics.Process.Start("xterm", "-T RegionTerm -geometry 40x10+0+0");
             try
             {
+                string name, title = null;
+                Assert.True(Pump(() => { ScreenCapture.WindowInfo(ScreenCapture.WindowAt(new Point(60, 40)), out name, out title); return title == "RegionTerm"; }));
                 int before = app.History.Items.Count;
                 Answer<RegionSelector>(Drag(110, 70, 10, 10));   // dragged up-left
                 Clipboard.Clear();
@@ -47,9 +50,10 @@ namespace Valroria.Tests
                 using (var saved = Image.FromFile(e.Path)) Assert.Equal(new Size(100, 60), saved.Size);
                 Assert.True(Clipboard.ContainsImage());
                 Assert.Equal("10,10,100,60", app.Settings.LastRegion);
+                Assert.Equal("xterm RegionTerm", e.App + " " + e.Title);   // the window at the selection's centre
                 Assert.True(Pump(() => Open<PreviewForm>() != null, 2000), "no preview");
             }
-            finally { Exit(app); }
+            finally { xterm.Kill(); Exit(app); }
         }
 
         [Fact]
