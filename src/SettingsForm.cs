@@ -1151,9 +1151,10 @@ namespace Valroria
                 if (MessageBox.Show(this, "Reset all Valroria settings to their defaults?", "Valroria",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 // Copies fresh defaults into the existing settings object instead of replacing it,
-                // so everything that reads app.Settings sees the reset. The theme is reapplied and
+                // so everything that reads app.Settings sees the reset. The schema version stays, so
+                // the next start runs no migration on the reset file. The theme is reapplied and
                 // the page rebuilt.
-                S.CopyFrom(new AppSettings());
+                S.CopyFrom(new AppSettings { UiVersion = S.UiVersion });
                 app.ApplyTheme();
                 ShowPage(page);
             }));

@@ -301,8 +301,9 @@ namespace Valroria.Tests
                 In<FluentButton>(form, "Reset settings").PerformClick();
                 Assert.Equal(new object[] { "PNG", "Fan", "System" }, new object[] { app.Settings.ImageFormat, app.Settings.TrayClick, app.Settings.ThemeMode });
                 Assert.False(Theme.IsDark);
+                In<FluentComboBox>(form, "Left-click the tray icon").SelectedIndex = 1;
                 form.Close();
-                Assert.Equal("PNG", AppSettings.Load().ImageFormat);
+                Assert.Equal(new object[] { "PNG", "Panel" }, new object[] { AppSettings.Load().ImageFormat, AppSettings.Load().TrayClick });
             }
             finally { Exit(app); }
         }
