@@ -303,7 +303,8 @@ namespace Valroria.Tests
                 Assert.False(Theme.IsDark);
                 In<FluentComboBox>(form, "Left-click the tray icon").SelectedIndex = 1;
                 form.Close();
-                Assert.Equal(new object[] { "PNG", "Panel" }, new object[] { AppSettings.Load().ImageFormat, AppSettings.Load().TrayClick });
+                var saved = AppSettings.Load();
+                Assert.Equal(new object[] { "PNG", "Panel" }, new object[] { saved.ImageFormat, saved.TrayClick });
             }
             finally { Exit(app); }
         }
