@@ -181,7 +181,8 @@ namespace Valroria
                     return;
                 }
                 // Maps the chosen segment to its factor, for example index 3 to 2.0. Playback and
-                // the summary both read edit.Speed.
+                // the summary both read edit.Speed; playback goes on from where it is now.
+                playFrom = time; playStart = DateTime.Now;
                 edit.Speed = Speeds[speedSeg.SelectedIndex];
                 Changed();
             };
@@ -607,7 +608,8 @@ namespace Valroria
         /// </summary>
         private static string Clock(double s)
         {
-            s = Math.Max(0, s);
+            // Rounded to tenths first, so 59.96 carries to 1:00.0.
+            s = Math.Round(Math.Max(0, s), 1);
             int m = (int)(s / 60);
             return m + ":" + (s - m * 60).ToString("00.0");
         }
@@ -1183,7 +1185,7 @@ namespace Valroria
                 {
                     var old = g.Clip;
                     g.SetClip(clip, CombineMode.Intersect);
-                    g.FillRectangle(new SolidBrush(Theme.Layer), s);
+                    using (var layer = new SolidBrush(Theme.Layer)) g.FillRectangle(layer, s);
 
                     var first = f.strip[0];
                     // Each cell has the frame's aspect ratio at the strip's height, at least 24
@@ -1257,7 +1259,7 @@ namespace Valroria
                 float ph = XOf(f.time);
                 using (var line = new Pen(Theme.Text, S(2)))
                     g.DrawLine(line, ph, s.Y - S(8), ph, s.Bottom + S(8));
-                g.FillEllipse(new SolidBrush(Theme.Text), ph - S(6), s.Y - S(12), S(12), S(12));
+                using (var knob = new SolidBrush(Theme.Text)) g.FillEllipse(knob, ph - S(6), s.Y - S(12), S(12), S(12));
                 var ts = Clock(f.time) + " / " + Clock(f.duration);
                 TextRenderer.DrawText(g, ts, Theme.Semibold(10f),
                     new Point(play.Right + S(14), play.Top + S(9)), Theme.Text, TextFormatFlags.NoPrefix);

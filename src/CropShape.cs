@@ -21,7 +21,8 @@ namespace Valroria
             }
             // Dividing by the current horizontal scale keeps the border near 1.5 device pixels at
             // any zoom; the 0.01 floor avoids dividing by zero.
-            float zoom = System.Math.Max(.01f, g.Transform.Elements[0]);
+            float zoom;
+            using (Matrix m = g.Transform) zoom = System.Math.Max(.01f, m.Elements[0]);
             using (Pen border = new Pen(Color.White, 1.5f / zoom))
             {
                 border.DashStyle = DashStyle.Dash;

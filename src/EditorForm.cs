@@ -83,7 +83,7 @@ namespace Valroria {
     bool compositeDirty = true;
     string savedPath;
     /// <summary>
-    /// dirtySave is cleared only by a successful save and dirtyCopy only by a copy; OnFormClosing
+    /// dirtySave and dirtyCopy are cleared only by a successful save or copy; OnFormClosing
     /// acts on each separately. empty stays true until a real image is loaded, and until then
     /// baseImg is a blank placeholder.
     /// </summary>
@@ -657,7 +657,7 @@ namespace Valroria {
       // Copying reads the flattened image, so text typed as annotations is included as well.
       Menus.Item(m.Items, "Copy all text", "\uE8C8", () => RunOcr(false, o => {
         if (o.Text.Trim().Length == 0) { Flash("No text found in this image"); return; }
-        try { Clipboard.SetText(o.Text); } catch { }
+        try { Clipboard.SetText(o.Text); } catch { Flash("The clipboard is busy — try again"); return; }
         Flash("Copied " + o.Lines.Count + (o.Lines.Count == 1 ? " line" : " lines") + " of text");
       }));
       // Blurring reads only the base image, so existing annotations don't produce blur boxes of
@@ -1469,12 +1469,15 @@ namespace Valroria {
           return true;
         }
       }
-      // Escape works in stages: cancel the shape being drawn, else clear the selection, else close
-      // the window.
+      // Escape works in stages: cancel the shape being drawn, else clear the selection (ending a
+      // move or resize of it as the mouse-up would), else close the window.
       if (keyData == Keys.Escape) {
         if (drag == Drag.Draw) {
           drag = Drag.None; current = null; canvas.Capture = false; canvas.Invalidate();
-        } else if (selected != null) Select(null);
+        } else if (selected != null) {
+          if (drag == Drag.Move || drag == Drag.Handle) CanvasUp(canvas, null);
+          Select(null);
+        }
         else Close();
         return true;
       }
@@ -1662,9 +1665,11 @@ namespace Valroria {
 
     void CopyOut() {
       if (!Ready()) return;
-      using (var flat = Flatten()) Flash(ImageUtil.CopyToClipboard(flat) ? "Copied to clipboard" : "The clipboard is busy — try again");
-      // Clearing dirtyCopy stops the close handler from copying the image again.
-      dirtyCopy = false;
+      bool copied;
+      using (var flat = Flatten()) Flash((copied = ImageUtil.CopyToClipboard(flat)) ? "Copied to clipboard" : "The clipboard is busy — try again");
+      // Clearing dirtyCopy after a copy that worked stops the close handler from copying the image
+      // again.
+      if (copied) dirtyCopy = false;
     }
 
     void QuickSave() {

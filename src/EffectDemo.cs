@@ -20,6 +20,8 @@ namespace Valroria
         private EffectFrame frame;
         private readonly Timer timer = new Timer { Interval = 30 };
         private readonly DateTime start = DateTime.Now;
+        // Whether the last paint drew the effect, so the tick after turning it off clears it.
+        private bool drawn;
 
         /// <summary>
         /// These fields are read on every paint, so a change shows on the next timer tick with no
@@ -35,8 +37,8 @@ namespace Valroria
             this.image = image;
             Height = S(180);
             // The tick only asks for a repaint, and skips it while the effect is off or the
-            // control is disabled.
-            timer.Tick += (s, e) => { if (On && Enabled) Invalidate(); };
+            // control is disabled and the last paint has no effect left to clear.
+            timer.Tick += (s, e) => { if (On && Enabled || drawn) Invalidate(); };
         }
 
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); timer.Start(); }
@@ -118,7 +120,8 @@ namespace Valroria
             Theme.DrawRound(g, r, S(6), Theme.ControlStroke, 1);
             // The time is the seconds since construction times Speed, so it keeps running while
             // the effect is off.
-            if (On && Enabled)
+            drawn = On && Enabled;
+            if (drawn)
                 PreviewEffects.Draw(g, frame, Effect, PreviewEffects.ColorsFor(ColorKey),
                     (DateTime.Now - start).TotalSeconds * Speed);
         }

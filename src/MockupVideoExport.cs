@@ -106,7 +106,8 @@ namespace Valroria
                             int pct = (i + 1) * 100 / frames;
                             // Progress is posted with BeginInvoke so the worker never waits on the
                             // UI thread.
-                            progress.BeginInvoke(new Action(() => progress.SetProgress(pct)));
+                            // A window closed meanwhile has set Cancelled and takes no more.
+                            if (!progress.Cancelled) progress.BeginInvoke(new Action(() => progress.SetProgress(pct)));
                         }
                         // Finish receives the total duration, frames / fps, and is skipped on
                         // cancel so the incomplete file can be deleted.
@@ -122,7 +123,8 @@ namespace Valroria
                     progress.Close();
                     // A cancelled or failed export leaves no partial MP4 behind; a failing delete
                     // is ignored.
-                    if (cancelled || err != null) { try { File.Delete(path); } catch { } }
+                    // The first frame's copy goes to history only on success.
+                    if (cancelled || err != null) { try { File.Delete(path); } catch { } if (thumb != null) thumb.Dispose(); }
                     if (err != null)
                         MessageBox.Show(owner, "The video couldn't be saved:\n" + err.Message, "Valroria", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     else if (!cancelled)
@@ -188,6 +190,8 @@ namespace Valroria
             // The button disables itself so a second click does nothing while the worker finishes
             // its current frame.
             cancel.Click += delegate { Cancelled = true; cancel.Enabled = false; cancel.Text = "Stopping…"; };
+            // Closing the window by its close box stops the job the same way.
+            FormClosing += delegate { Cancelled = true; };
             Controls.Add(cancel);
             HandleCreated += delegate { Theme.StyleWindow(this); };
         }

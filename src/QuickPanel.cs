@@ -258,7 +258,9 @@ namespace Valroria {
         }
 
         protected override void OnMouseLeave(EventArgs e) {
-            // Dropping the code stops the button and pet hover backgrounds from drawing.
+            // Dropping the code stops the button and pet hover backgrounds from drawing; a hovered
+            // tile's spring goes back to rest.
+            if (hover >= 0 && hover < tileHover.Count) tileHover[hover].To(0);
             hover = -1;
             Invalidate();
         }

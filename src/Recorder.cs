@@ -91,7 +91,7 @@ namespace Valroria {
                         long due = n * 1000 / fps, now = sw.ElapsedMilliseconds;
                         if (now < due) { Thread.Sleep((int)Math.Min(due - now, 10)); continue; }
                         try { g.CopyFromScreen(Rect.X, Rect.Y, 0, 0, new Size(w, h), CopyPixelOperation.SourceCopy); }
-                        catch { Thread.Sleep(50); continue; }            // screen locked / mode change: try again shortly
+                        catch { Thread.Sleep(50); if (sw.Elapsed.TotalMinutes >= 60) break; continue; }   // screen locked / mode change: try again shortly
                         if (cursor) ScreenCapture.DrawCursor(g, Rect.Location);
                         Bitmap img = frame;
                         if (gs != null) { gs.DrawImage(frame, 0, 0, OutSize.Width, OutSize.Height); img = small; }

@@ -38,13 +38,18 @@ namespace Valroria
             if (r.Width <= 0 || r.Height <= 0) return null;
 
             Bitmap bmp = new Bitmap(r.Width, r.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using (Graphics g = Graphics.FromImage(bmp))
+            try
             {
-                g.CopyFromScreen(r.Left, r.Top, 0, 0, r.Size, CopyPixelOperation.SourceCopy);
-                // The pointer is positioned relative to r.Location, so it lands where it appeared
-                // inside the captured area.
-                if (includeCursor) DrawCursor(g, r.Location);
+                using (Graphics g = Graphics.FromImage(bmp))
+                {
+                    g.CopyFromScreen(r.Left, r.Top, 0, 0, r.Size, CopyPixelOperation.SourceCopy);
+                    // The pointer is positioned relative to r.Location, so it lands where it
+                    // appeared inside the captured area.
+                    if (includeCursor) DrawCursor(g, r.Location);
+                }
             }
+            // A failed copy leaves no bitmap behind.
+            catch { bmp.Dispose(); throw; }
             TagDpi(bmp, r);
             return bmp;
         }

@@ -197,8 +197,9 @@ namespace Valroria
         {
             Theme.Changed -= ApplyTheme;
             // Changes were written into the settings object as they happened; this persists them.
-            // A failed save is swallowed so closing the window never throws.
-            try { S.Save(); } catch { }
+            // A failed save is reported, and closing the window never throws.
+            try { S.Save(); }
+            catch (Exception ex) { MessageBox.Show(this, "Your settings couldn't be saved:\n" + ex.Message, "Valroria", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             base.OnFormClosed(e);
         }
 
@@ -352,13 +353,15 @@ namespace Valroria
 
         /// <summary>
         /// A text-less subtle button that shows its tip on hover; each one gets its own ToolTip
-        /// component.
+        /// component, disposed with the button.
         /// </summary>
         private static FluentButton IconButton(string glyph, string tip, Action click)
         {
             FluentButton b = new FluentButton("", glyph, ButtonKind.Subtle);
             b.Click += delegate { click(); };
-            new ToolTip().SetToolTip(b, tip);
+            ToolTip t = new ToolTip();
+            t.SetToolTip(b, tip);
+            b.Disposed += delegate { t.Dispose(); };
             return b;
         }
 

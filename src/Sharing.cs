@@ -167,7 +167,10 @@ namespace Valroria {
 	            int g = t.Upload ? 2 : IsCloud(t) ? 1 : 0;
 	            // Copied so each click delegate keeps its own target.
 	            var target = t;
-	            var mi = new ToolStripMenuItem(t.Name, Icon(t, Dpi.S(16))) { Padding = new Padding(Dpi.S(4), Dpi.S(5), Dpi.S(4), Dpi.S(5)) };
+	            // The menu owns the icon and disposes it with the item.
+	            var icon = Icon(t, Dpi.S(16));
+	            var mi = new ToolStripMenuItem(t.Name, icon) { Padding = new Padding(Dpi.S(4), Dpi.S(5), Dpi.S(4), Dpi.S(5)) };
+	            mi.Disposed += delegate { icon.Dispose(); };
 	            mi.Click += delegate {
 	                // The image is fetched at click time, not at build time. A null image makes
 	                // the click do nothing.
@@ -184,9 +187,11 @@ namespace Valroria {
 	            // items just once.
 	            if (any && group != 3) items.Add(new ToolStripSeparator());
 	            group = 3;
-	            var mi = new ToolStripMenuItem("Save to " + QuickFolders.Name(key), QuickFolders.Icon(key, Dpi.S(16))) {
+	            var icon = QuickFolders.Icon(key, Dpi.S(16));
+	            var mi = new ToolStripMenuItem("Save to " + QuickFolders.Name(key), icon) {
 	                Padding = new Padding(Dpi.S(4), Dpi.S(5), Dpi.S(4), Dpi.S(5))
 	            };
+	            mi.Disposed += delegate { icon.Dispose(); };
 	            // Save errors are shown as a notice for that folder instead of escaping the menu
 	            // click handler.
 	            mi.Click += delegate { var img = image(); if (img != null) { try { QuickFolders.Saved(key, QuickFolders.SaveImage(app, key, img)); } catch (Exception ex) { NoticeForm.Notify(QuickFolders.Target(key), "Couldn't save to " + QuickFolders.Name(key), ex.Message); } } };
@@ -311,13 +316,13 @@ namespace Valroria {
 	            try {
 	                var desc = new MapiFileDesc { path = file, name = Path.GetFileName(file) };
 	                // MapiMessage.files is a raw pointer, so the descriptor is copied into
-	                // unmanaged memory. The finally frees it whatever the outcome.
+	                // unmanaged memory. The finally frees it and its strings whatever the outcome.
 	                pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MapiFileDesc)));
 	                Marshal.StructureToPtr(desc, pFile, false);
 	                var msg = new MapiMessage { subject = "Screenshot", noteText = "", fileCount = 1, files = pFile };
 	                r = MAPISendMail(IntPtr.Zero, IntPtr.Zero, msg, 0x09, 0); // MAPI_DIALOG | MAPI_LOGON_UI
 	            } catch { /* MAPI missing or refused — fall through to the clipboard path. */ }
-	            finally { if (pFile != IntPtr.Zero) Marshal.FreeHGlobal(pFile); }
+	            finally { if (pFile != IntPtr.Zero) { Marshal.DestroyStructure(pFile, typeof(MapiFileDesc)); Marshal.FreeHGlobal(pFile); } }
 	            // r stays -1 if the call threw. Results 0 and 1 end quietly; any other code copies
 	            // the image, opens a blank mailto and explains the paste, all on the UI thread.
 	            if (r != 0 && r != 1) app.Invoke((Action)delegate {
@@ -522,7 +527,8 @@ namespace Valroria {
 	        string found = null;
 	        try {
 	            object o = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(reply);
-	            foreach (string key in (s.CustomUploadResponseKey ?? "url").Split('.')) {
+	            // A blank key reads the default "url", as a blank field name sends "file".
+	            foreach (string key in (string.IsNullOrWhiteSpace(s.CustomUploadResponseKey) ? "url" : s.CustomUploadResponseKey.Trim()).Split('.')) {
 	                var d = o as Dictionary<string, object>;
 	                o = d != null && d.ContainsKey(key) ? d[key] : null;
 	            }

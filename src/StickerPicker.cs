@@ -145,11 +145,12 @@ namespace Valroria
         protected override void OnMouseMove(MouseEventArgs e)
         {
             int i = cells.FindIndex(c => c.Key.Contains(e.Location));
-            // Repaints only when the hovered cell changes, not on every mouse move.
+            // The cursor follows every move, since the tabs are not cells; repaints happen only
+            // when the hovered cell changes.
+            Cursor = (i >= 0 || tabEmoji.Contains(e.Location) || tabText.Contains(e.Location)) ? Cursors.Hand : Cursors.Default;
             if (i != hover)
             {
                 hover = i;
-                Cursor = (i >= 0 || tabEmoji.Contains(e.Location) || tabText.Contains(e.Location)) ? Cursors.Hand : Cursors.Default;
                 Invalidate();
             }
         }

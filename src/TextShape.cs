@@ -131,8 +131,9 @@ namespace Valroria
                     // Empty text still gets a Size-by-Size box at P.
                     if (b.Width <= 0) b = new RectangleF(P, new SizeF(Size, Size));
                     // The padding covers the drawn extras: the bubble's 0.32·Size inset, half of
-                    // the 0.45·Size neon glow, or half of the Size/7 outline.
-                    float pad = Style == "Bubble" ? Size * 0.40f : Style == "Neon" ? Size * 0.45f : Size / 6f;
+                    // the 0.45·Size neon glow, the typewriter paper's 0.25·Size margin, or half of
+                    // the Size/7 outline.
+                    float pad = Style == "Bubble" ? Size * 0.40f : Style == "Neon" ? Size * 0.45f : Style == "Typewriter" ? Size * 0.25f : Size / 6f;
                     b.Inflate(pad, pad);
                     return b;
                 }

@@ -532,6 +532,7 @@ namespace Valroria
             {
                 // Rebuilt on every open, so the share targets always act on the current lastImage.
                 // The lambda reads the field when a target is used, not when the menu is built.
+                foreach (var old in miShare.DropDownItems.OfType<ToolStripItem>().ToArray()) old.Dispose();
                 miShare.DropDownItems.Clear();
                 Sharing.BuildMenu(miShare.DropDownItems, this, () => lastImage, null);
                 Menus.RefreshGlyphs(miShare.DropDownItems);
@@ -688,8 +689,8 @@ namespace Valroria
             // Ignored while another capture is being set up or a recording runs; the request is
             // dropped, not queued.
             if (busy || recorder != null) return;
-            // Set here and cleared by Execute's finally, by a cancelled countdown, or by the Text,
-            // Scroll and Repeat early returns.
+            // Set here and cleared by Execute's finally, by a cancelled countdown, or by the Text
+            // and Scroll early returns.
             busy = true;
             // close previews first so they aren't captured into the shot
             foreach (var p in previews.ToArray()) p.Close();
@@ -815,13 +816,9 @@ namespace Valroria
                         area = ParseRegion(Settings.LastRegion);
                         if (area.IsEmpty)
                         {
-                            // busy must be cleared before falling back, because StartCapture
-                            // returns at once while busy is set.
-                            busy = false;
                             // With no usable region, the user is sent to a normal region selection
-                            // with a 10 ms pause instead.
-                            StartCapture(CaptureMode.Region, false, 10, Size.Empty);
-                            return;
+                            // instead, which keeps busy set until this Execute ends.
+                            goto case CaptureMode.Region;
                         }
                         // A live grab: unlike Region, the screen is read now, and the cursor is
                         // included if enabled.
@@ -907,8 +904,8 @@ namespace Valroria
             }
             finally
             {
-                // Runs for every mode, including the early returns from Repeat, Text and Scroll,
-                // so busy can never stay set.
+                // Runs for every mode, including the early returns from Text and Scroll, so busy
+                // can never stay set.
                 busy = false;
             }
 

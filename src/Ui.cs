@@ -160,7 +160,7 @@ namespace Valroria
             // Cards with a description get a taller minimum row than title-only cards.
             int baseH = string.IsNullOrEmpty(Description) ? S(56) : S(68);
             int controlH = 0;
-            foreach (var r in right) controlH = Math.Max(controlH, r.Height);
+            foreach (var r in right) if (r.Visible) controlH = Math.Max(controlH, r.Height);
             // Content is the taller of the text block and the tallest control, plus 26 units of
             // vertical padding. For example, text 40 and a 32-tall control give max(68, 40 + 26) =
             // 68 with a description, while a 60-tall text block gives 86.

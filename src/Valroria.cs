@@ -205,8 +205,9 @@ namespace Valroria
             app.Activity -= OnActivity;
             Theme.Changed -= OnTheme;
             // Ends an editor walk that is still running, so its callout and its editor event
-            // handlers go away together with the card.
-            if (coach != null) coach.Close();
+            // handlers go away together with the card. The walk is let go first, so its callback
+            // does not reveal the closing card.
+            if (coach != null) { var c = coach; coach = null; c.Close(); }
             base.OnFormClosed(e);
         }
 
@@ -260,6 +261,7 @@ namespace Valroria
             // and the pop play only once.
             if (done[i]) return;
             done[i] = true;
+            Invalidate();
             if (i == index)                 // ding + a little pop on the card you actioned
             {
                 Sound.PlayPreset("coin", app.Settings);
@@ -534,6 +536,7 @@ namespace Valroria
             // ok=true, for a walk that was finished or skipped, ticks the editor step.
             coach = new CoachTour(ed, ok =>
             {
+                if (coach == null) return;                     // the card let go of the walk
                 coach = null;
                 if (ok) Complete(2);
                 Reveal();                                      // back to the card either way

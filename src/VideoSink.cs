@@ -233,39 +233,52 @@ class Mp4Sink : IFrameSink
         // so Dispose pairs it with exactly one MFShutdown.
         Check(MFStartup(0x00020070, 0), "startup");
         started = true;
-        Check(MFCreateSinkWriterFromURL(path, IntPtr.Zero, IntPtr.Zero, out writer), "create writer");
+        // A failed setup call releases the writer and the media types and shuts Media Foundation
+        // down again.
+        IMFMediaType outType = null, inType = null;
+        try
+        {
+            Check(MFCreateSinkWriterFromURL(path, IntPtr.Zero, IntPtr.Zero, out writer), "create writer");
 
-        // Output: H.264 at a quality-tuned bitrate.
-        Check(MFCreateMediaType(out var outType), "output type");
-        Check(outType.SetGUID(ref MT_MAJOR_TYPE, ref MediaType_Video), "major type");
-        Check(outType.SetGUID(ref MT_SUBTYPE, ref Format_H264), "subtype");
-        // Aims for about 0.12 bits per pixel per frame, clamped to 2–24 Mbit/s. 1920x1080 at 30
-        // fps gives 7,464,960, while 640x480 at 30 fps (1,105,920) is raised to 2,000,000.
-        long bitrate = Math.Max(2_000_000, Math.Min(24_000_000, (long)((long)w * h * fps * 0.12)));
-        Check(outType.SetUINT32(ref MT_AVG_BITRATE, (int)bitrate), "bitrate");
-        Check(outType.SetUINT32(ref MT_INTERLACE_MODE, 2), "interlace");
-        // Width goes in the high 32 bits and height in the low 32. The frame rate is packed the
-        // same way, as fps over 1.
-        Check(outType.SetUINT64(ref MT_FRAME_SIZE, ((long)w << 32) | (uint)h), "frame size");
-        Check(outType.SetUINT64(ref MT_FRAME_RATE, ((long)fps << 32) | 1), "frame rate");
-        Check(outType.SetUINT64(ref MT_PIXEL_ASPECT_RATIO, ((long)1 << 32) | 1), "aspect");
-        // The stream index returned here identifies this output in every later writer call.
-        Check(writer.AddStream(outType, out stream), "add stream");
-        Marshal.ReleaseComObject(outType);
+            // Output: H.264 at a quality-tuned bitrate.
+            Check(MFCreateMediaType(out outType), "output type");
+            Check(outType.SetGUID(ref MT_MAJOR_TYPE, ref MediaType_Video), "major type");
+            Check(outType.SetGUID(ref MT_SUBTYPE, ref Format_H264), "subtype");
+            // Aims for about 0.12 bits per pixel per frame, clamped to 2–24 Mbit/s. 1920x1080 at 30
+            // fps gives 7,464,960, while 640x480 at 30 fps (1,105,920) is raised to 2,000,000.
+            long bitrate = Math.Max(2_000_000, Math.Min(24_000_000, (long)((long)w * h * fps * 0.12)));
+            Check(outType.SetUINT32(ref MT_AVG_BITRATE, (int)bitrate), "bitrate");
+            Check(outType.SetUINT32(ref MT_INTERLACE_MODE, 2), "interlace");
+            // Width goes in the high 32 bits and height in the low 32. The frame rate is packed the
+            // same way, as fps over 1.
+            Check(outType.SetUINT64(ref MT_FRAME_SIZE, ((long)w << 32) | (uint)h), "frame size");
+            Check(outType.SetUINT64(ref MT_FRAME_RATE, ((long)fps << 32) | 1), "frame rate");
+            Check(outType.SetUINT64(ref MT_PIXEL_ASPECT_RATIO, ((long)1 << 32) | 1), "aspect");
+            // The stream index returned here identifies this output in every later writer call.
+            Check(writer.AddStream(outType, out stream), "add stream");
+            Marshal.ReleaseComObject(outType); outType = null;
 
-        // Input: the BGRA rows we feed (top-down, positive stride).
-        Check(MFCreateMediaType(out var inType), "input type");
-        Check(inType.SetGUID(ref MT_MAJOR_TYPE, ref MediaType_Video), "major type");
-        Check(inType.SetGUID(ref MT_SUBTYPE, ref Format_RGB32), "subtype");
-        Check(inType.SetUINT32(ref MT_INTERLACE_MODE, 2), "interlace");
-        Check(inType.SetUINT32(ref MT_DEFAULT_STRIDE, w * 4), "stride");
-        Check(inType.SetUINT64(ref MT_FRAME_SIZE, ((long)w << 32) | (uint)h), "frame size");
-        Check(inType.SetUINT64(ref MT_FRAME_RATE, ((long)fps << 32) | 1), "frame rate");
-        Check(inType.SetUINT64(ref MT_PIXEL_ASPECT_RATIO, ((long)1 << 32) | 1), "aspect");
-        Check(writer.SetInputMediaType(stream, inType, IntPtr.Zero), "input format");
-        Marshal.ReleaseComObject(inType);
+            // Input: the BGRA rows we feed (top-down, positive stride).
+            Check(MFCreateMediaType(out inType), "input type");
+            Check(inType.SetGUID(ref MT_MAJOR_TYPE, ref MediaType_Video), "major type");
+            Check(inType.SetGUID(ref MT_SUBTYPE, ref Format_RGB32), "subtype");
+            Check(inType.SetUINT32(ref MT_INTERLACE_MODE, 2), "interlace");
+            Check(inType.SetUINT32(ref MT_DEFAULT_STRIDE, w * 4), "stride");
+            Check(inType.SetUINT64(ref MT_FRAME_SIZE, ((long)w << 32) | (uint)h), "frame size");
+            Check(inType.SetUINT64(ref MT_FRAME_RATE, ((long)fps << 32) | 1), "frame rate");
+            Check(inType.SetUINT64(ref MT_PIXEL_ASPECT_RATIO, ((long)1 << 32) | 1), "aspect");
+            Check(writer.SetInputMediaType(stream, inType, IntPtr.Zero), "input format");
+            Marshal.ReleaseComObject(inType); inType = null;
 
-        Check(writer.BeginWriting(), "begin");
+            Check(writer.BeginWriting(), "begin");
+        }
+        catch
+        {
+            if (outType != null) Marshal.ReleaseComObject(outType);
+            if (inType != null) Marshal.ReleaseComObject(inType);
+            Dispose();
+            throw;
+        }
     }
 
     public void Add(Bitmap frame, TimeSpan time)

@@ -138,6 +138,12 @@ namespace Valroria.Tests
                 Drag(ed, 140, 120, 200, 150);             // the bottom-right handle
                 Assert.Equal(new RectangleF(80, 60, 120, 90), r.Box);
                 using (var flat = Flat(ed)) Assert.True(Reddish(flat.GetPixel(200, 100)) && !Reddish(flat.GetPixel(40, 70)));
+                // Escape in mid-move ends the move where it is and drops the selection.
+                Mouse(ed, "Down", 80, 80); Mouse(ed, "Move", 90, 80);
+                Call(ed, "ProcessCmdKey", new Message(), Keys.Escape);
+                Mouse(ed, "Move", 110, 80); Mouse(ed, "Up", 110, 80);
+                Assert.Null(Get(ed, "selected"));
+                Assert.Equal(new RectangleF(90, 60, 120, 90), r.Box);
             }
             finally { ed.Dispose(); }
         }

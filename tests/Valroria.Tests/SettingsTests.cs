@@ -117,6 +117,14 @@ namespace Valroria.Tests
                 Assert.Equal(new object[] { "Pulse", PreviewEffects.SpeedFactor(3), picker.Value }, new object[] { demo.Effect, demo.Speed, demo.ColorKey });
                 In<ToggleSwitch>(form, "Animated preview effect").Checked = false;
                 Assert.False(app.Settings.PreviewEffectEnabled || demo.On || Card(form, "Effect").Enabled);
+                // Turned off with no other call, the next tick still repaints to clear the effect.
+                ((ScrollableControl)Get(form, "stack")).ScrollControlIntoView(demo);
+                demo.On = true;
+                Pump(() => false, 500);
+                int repaints = 0;
+                demo.Invalidated += delegate { repaints++; };
+                demo.On = false;
+                Assert.True(Pump(() => repaints > 0, 1000));
             }
             finally { Exit(app); }
         }

@@ -155,6 +155,10 @@ namespace Valroria.Tests
             }, "--key", "data.link");
             string link = Clipboard.GetText();
             Assert.Equal(url + "/files/custom/" + Path.GetFileName(Directory.GetFiles(Path.Combine(dir, "custom")).Single()), link);
+            // A blank key reads the link at the default "url".
+            foreach (var n in Application.OpenForms.OfType<NoticeForm>().ToList()) n.Close();
+            (dir, url) = Upload(2, "Uploaded", (s, u) => { s.CustomUploadUrl = u + "/upload"; s.CustomUploadResponseKey = ""; });
+            Assert.Equal(url + "/files/custom/" + Path.GetFileName(Directory.GetFiles(Path.Combine(dir, "custom")).Single()), Clipboard.GetText());
         }
     }
 }
