@@ -122,6 +122,7 @@ namespace Valroria.Tests
                 demo.On = true;
                 Pump(() => false, 500);
                 int repaints = 0;
+                demo.Update();   // no paint left pending to clear it instead
                 demo.Invalidated += delegate { repaints++; };
                 demo.On = false;
                 Assert.True(Pump(() => repaints > 0, 1000));
