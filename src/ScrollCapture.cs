@@ -48,9 +48,9 @@ namespace Valroria
             BackColor = Theme.Flyout; Font = Theme.UI(10);
             DoubleBuffered = true;
             ClientSize = new Size(Dpi.S(330), Dpi.S(48));
-            var done1 = new FluentButton("Done", "\uE73E", ButtonKind.Accent) { Bounds = new Rectangle(Dpi.S(226), Dpi.S(8), Dpi.S(94), Dpi.S(32)) };
-            done1.Click += (s, e) => Finish();
-            Controls.Add(done1);
+            var doneButton = new FluentButton("Done", "\uE73E", ButtonKind.Accent) { Bounds = new Rectangle(Dpi.S(226), Dpi.S(8), Dpi.S(94), Dpi.S(32)) };
+            doneButton.Click += (s, e) => Finish();
+            Controls.Add(doneButton);
             var wa = Screen.FromRectangle(rect).WorkingArea;
             // Centres the toolbar on the region horizontally, clamped to the work area; e.g. work
             // area 0..1920, width 330, region centre 1900 gives 1735, clamped to 1590.
