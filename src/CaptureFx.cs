@@ -423,8 +423,8 @@ namespace Valroria
                 // shrinking happen around it.
                 g.TranslateTransform(p[0] + p[3] * e * 3 + block / 2f, p[1] + p[4] * e * 1.5f + block / 2f);
                 g.RotateTransform(p[6] * e);
-                using (SolidBrush b2 = new SolidBrush(Color.FromArgb(a, c)))
-                    g.FillRectangle(b2, -size / 2, -size / 2, size, size);
+                using (SolidBrush brush = new SolidBrush(Color.FromArgb(a, c)))
+                    g.FillRectangle(brush, -size / 2, -size / 2, size, size);
                 g.Restore(gs);
             }
         }
