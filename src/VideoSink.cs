@@ -98,10 +98,10 @@ class GifSink : IFrameSink
     {
         if (pendingIdx != null)
         {
-            var last = end - pendingTime;
+            var lastDelay = end - pendingTime;
             // The final frame gets end minus its start, but at least 100 ms, so stopping right
             // after a change does not give a near-zero last delay.
-            WriteFrame(pendingIdx, pendingPal!, TimeSpan.FromMilliseconds(Math.Max(100, last.TotalMilliseconds)));
+            WriteFrame(pendingIdx, pendingPal!, TimeSpan.FromMilliseconds(Math.Max(100, lastDelay.TotalMilliseconds)));
         }
         fs.WriteByte(0x3B); // trailer
     }
@@ -138,7 +138,7 @@ class GifSink : IFrameSink
 
         // map each cell in the image: per-cell memo over the distinct colors present
         for (int k = 0; k < lut.Length; k++) lut[k] = -1;
-        int n2 = occupied.Count;
+        int paletteSize = occupied.Count;
         for (int i = 0; i < px.Length; i++)
         {
             int c = px[i];
@@ -152,7 +152,7 @@ class GifSink : IFrameSink
                 // cell share one index, and the palette search runs once per distinct cell.
                 int r = (int)(sr[key] / count[key]), g = (int)(sg[key] / count[key]), b = (int)(sb[key] / count[key]);
                 int best = 0, bestD = int.MaxValue;
-                for (int p = 0; p < n2; p++)   // weighted per channel, green counts most
+                for (int p = 0; p < paletteSize; p++)   // weighted per channel, green counts most
                 {
                     int dr = pal[p].R - r, dg = pal[p].G - g, db = pal[p].B - b;
                     int d = dr * dr * 3 + dg * dg * 4 + db * db * 2;
