@@ -375,8 +375,7 @@ namespace Valroria {
 	                toast.Close();
 	                // A busy clipboard is ignored, and the result notice is still shown.
 	                if (copy != null) try { Clipboard.SetText(copy); } catch { }
-	                string l = link;
-	                NoticeForm.Notify(t, title, msg, l != null ? "Open" : null, l != null ? (Action)delegate { SettingsForm.OpenUrl(l); } : null);
+	                NoticeForm.Notify(t, title, msg, link != null ? "Open" : null, link != null ? (Action)delegate { SettingsForm.OpenUrl(link); } : null);
 	            });
 	        });
 	    }
