@@ -164,7 +164,7 @@ namespace Valroria {
 	        int group = -1;
 	        foreach (var t in All) {
 	            if (!on.Contains(t.Id) || !Ready(s, t)) continue;
-	            int g = t.Upload ? 2 : IsCloud(t) ? 1 : 0;
+	            int kind = t.Upload ? 2 : IsCloud(t) ? 1 : 0;
 	            // Copied so each click delegate keeps its own target.
 	            var target = t;
 	            // The menu owns the icon and disposes it with the item.
@@ -178,8 +178,8 @@ namespace Valroria {
 	            };
 	            // Separators go only between kinds and never before the first item. Figma, Slack,
 	            // up:github gives Figma, Slack, separator, up:github.
-	            if (any && g != group) items.Add(new ToolStripSeparator());
-	            group = g; items.Add(mi); any = true;
+	            if (any && kind != group) items.Add(new ToolStripSeparator());
+	            group = kind; items.Add(mi); any = true;
 	        }
 	        foreach (string folder in QuickFolders.List(s)) {
 	            string key = folder;
