@@ -2,7 +2,7 @@
  * Holds the sticker content (emoji, short phrases, face-cover emoji, pill colours) and a
  * borderless topmost popup showing either an emoji grid or wrapping text pills. Open builds the
  * popup, places it below the anchor point or above it when it would run off the working area, and
- * shows it. Layout2 rebuilds the hit rectangles for the active tab, and mouse move, click and
+ * shows it. LayoutCells rebuilds the hit rectangles for the active tab, and mouse move, click and
  * paint all index into that one list, so hover is only meaningful for the current layout. Picking
  * a cell closes the popup and then calls the matching callback; losing focus or pressing Escape
  * closes it with no pick.
@@ -88,7 +88,7 @@ namespace Valroria
             ClientSize = new Size(Dpi.S(392), Dpi.S(300));
             tabEmoji = new Rectangle(Dpi.S(12), Dpi.S(10), Dpi.S(80), Dpi.S(30));
             tabText = new Rectangle(Dpi.S(96), Dpi.S(10), Dpi.S(80), Dpi.S(30));
-            Layout2();
+            LayoutCells();
         }
 
         protected override CreateParams CreateParams
@@ -110,7 +110,7 @@ namespace Valroria
             if (e.KeyCode == Keys.Escape) Close();
         }
 
-        void Layout2()
+        void LayoutCells()
         {
             cells.Clear();
             int top = Dpi.S(52), pad = Dpi.S(12);
@@ -158,8 +158,8 @@ namespace Valroria
         protected override void OnMouseClick(MouseEventArgs e)
         {
             // Tab clicks only switch the layout and never pick a sticker.
-            if (tabEmoji.Contains(e.Location)) { textTab = false; Layout2(); return; }
-            if (tabText.Contains(e.Location)) { textTab = true; Layout2(); return; }
+            if (tabEmoji.Contains(e.Location)) { textTab = false; LayoutCells(); return; }
+            if (tabText.Contains(e.Location)) { textTab = true; LayoutCells(); return; }
             int i = cells.FindIndex(c => c.Key.Contains(e.Location));
             if (i < 0) return;
             string s = cells[i].Value;
