@@ -256,9 +256,9 @@ namespace Valroria {
                 () => style.OffsetX, v => style.OffsetX = v, "%"));
             panel.Controls.Add(SliderCard("Up / down", null, -100, 100,
                 () => style.OffsetY, v => style.OffsetY = v, "%"));
-            var center2 = new FluentButton("Center", kind: ButtonKind.Standard) { Width = Dpi.S(110) };
-            center2.Click += (s, e) => { style.OffsetX = style.OffsetY = 0; foreach (var a in sync) a(); Changed(); };
-            panel.Controls.Add(new SettingCard(null, "Position", "Back to the middle of the canvas").Add(center2));
+            var recenter = new FluentButton("Center", kind: ButtonKind.Standard) { Width = Dpi.S(110) };
+            recenter.Click += (s, e) => { style.OffsetX = style.OffsetY = 0; foreach (var a in sync) a(); Changed(); };
+            panel.Controls.Add(new SettingCard(null, "Position", "Back to the middle of the canvas").Add(recenter));
             var aspect = new SegmentedControl(Mockup.Aspects.Select(a => a == "auto" ? "Auto" : a).ToArray());
             // IndexOf returns -1 for a value the list does not have, and Math.Max turns that into
             // the first option. The same pattern is used for frame, border colour and shadow.
@@ -563,8 +563,8 @@ namespace Valroria {
             double local;
             // BlockAt returns the index of the key whose block holds t, or a negative number when
             // there is none. Only a real index moves the selection.
-            int still = timeline.BlockAt(t, out local);
-            if (still >= 0) seq.Selected = still;
+            int block = timeline.BlockAt(t, out local);
+            if (block >= 0) seq.Selected = block;
             ShowTime(t, fast: !done);
             if (done) StopPlay();
         }
