@@ -371,7 +371,6 @@ namespace Valroria
         {
             if (dragEdge >= 0)
             {
-                var before = line.Keys[dragEdge];
                 // len here is seconds per pixel. With 5 s over 500 px that is 0.01, so a cursor
                 // 130 px right of the position's start gives 1.3 s after rounding to 0.1 s.
                 double t0 = line.StartOf(dragEdge), len = line.Length / Math.Max(1, Strip.Width - S(20));
