@@ -199,7 +199,7 @@ namespace Valroria
                 var item = Menus.Item(m.Items, n, null, () => { line.Keys[Selected].Ease = n; Fire(); });
                 item.Checked = line.Keys[Selected].Ease == n;
             }
-            m.Closed += (s, e2) => BeginInvoke(new Action(m.Dispose));
+            m.Closed += (s, e) => BeginInvoke(new Action(m.Dispose));
             m.Show(ease, new Point(0, ease.Height + S(4)));
         }
 
@@ -272,9 +272,9 @@ namespace Valroria
 
             var r = Strip;
             // The badge left of the strip shows the selected position numbered from 1.
-            var loop = new RectangleF(Pad, r.Y + r.Height / 2f - S(14), S(36), S(28));
-            Theme.FillRound(g, loop, S(8), Theme.Text);
-            TextRenderer.DrawText(g, (Selected + 1).ToString(), Theme.Semibold(10f), Rectangle.Round(loop), Theme.Canvas,
+            var badge = new RectangleF(Pad, r.Y + r.Height / 2f - S(14), S(36), S(28));
+            Theme.FillRound(g, badge, S(8), Theme.Text);
+            TextRenderer.DrawText(g, (Selected + 1).ToString(), Theme.Semibold(10f), Rectangle.Round(badge), Theme.Canvas,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
             Theme.FillRound(g, r, S(14), Theme.Layer);
