@@ -1324,9 +1324,9 @@ namespace Valroria {
             } else {
               // Box shapes get the equal-sides constraint and lines the 45° snap. The magnifier is
               // always constrained, so it stays circular even without Shift.
-              bool directional = tool != Tool.Arrow && tool != Tool.Line;
-              bool free2 = tool == Tool.Loupe;
-              current = MakeDragShape(dragStart, (shift || free2) ? Constrain(dragStart, p, directional) : p);
+              bool square = tool != Tool.Arrow && tool != Tool.Line;
+              bool alwaysConstrained = tool == Tool.Loupe;
+              current = MakeDragShape(dragStart, (shift || alwaysConstrained) ? Constrain(dragStart, p, square) : p);
             }
           }
           canvas.Invalidate();
