@@ -356,7 +356,7 @@ namespace Valroria {
       props.Items.Add(Gap());
       btnColor = new SwatchToolButton(color, "Colour");
       btnColor.Click += (s, e) => ShowColorMenu();
-      props.Items.Add((ToolStripItem)btnColor);
+      props.Items.Add(btnColor);
       btnStroke = Btn(props, "4 px", null, "stroke", true,
         () => ShowSizeMenu(btnStroke, new[] { 1, 2, 3, 4, 6, 8, 12, 16, 24 }, (int)stroke, SetStroke));
       btnStroke.Chevron = true;
