@@ -342,10 +342,10 @@ namespace Valroria
                     g.PixelOffsetMode = PixelOffsetMode.Half;
 
                     // Two pixel buffers that are swapped: lastPixels holds the last stored frame,
-                    // and last receives each new frame. A frame is compared with the last one
+                    // and pixels receives each new frame. A frame is compared with the last one
                     // stored, not just the one before it.
                     int[] lastPixels = null;
-                    var last = new int[sw * sh];
+                    var pixels = new int[sw * sh];
 
                     Bitmap frame;
                     double t;
@@ -354,11 +354,11 @@ namespace Valroria
                         g.DrawImage(frame, 0, 0, sw, sh);
                         var data = scaled.LockBits(new Rectangle(0, 0, sw, sh), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
                         for (int y = 0; y < sh; y++)
-                            Marshal.Copy(data.Scan0 + y * data.Stride, last, y * sw, sw);
+                            Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * sw, sw);
                         scaled.UnlockBits(data);
 
                         // A still screen stores one frame, not thirty.
-                        if (lastPixels == null || !Same(lastPixels, last))
+                        if (lastPixels == null || !Same(lastPixels, pixels))
                         {
                             using (var ms = new MemoryStream())
                             {
@@ -367,9 +367,9 @@ namespace Valroria
                             }
                             // Swapping avoids allocating a new buffer per frame. The second buffer
                             // is allocated only the first time a frame is stored.
-                            var swap = lastPixels ?? new int[last.Length];
-                            lastPixels = last;
-                            last = swap;
+                            var swap = lastPixels ?? new int[pixels.Length];
+                            lastPixels = pixels;
+                            pixels = swap;
                         }
                         // Points at the newest stored JPEG whether or not this frame added one, so
                         // a repeated frame reuses the earlier copy.
@@ -772,9 +772,9 @@ namespace Valroria
             // A null frame ends the hand-over with no message.
             if (zoomed == null) return;
 
-            var displayed = new ClipSource(path, edit.Clone(), times, slots, jpegs, pscale, full);
-            try { MockupForm.RunClip(this, app, displayed, zoomed, Path.GetFileNameWithoutExtension(path)); }
-            finally { displayed.Dispose(); zoomed.Dispose(); }
+            var clip = new ClipSource(path, edit.Clone(), times, slots, jpegs, pscale, full);
+            try { MockupForm.RunClip(this, app, clip, zoomed, Path.GetFileNameWithoutExtension(path)); }
+            finally { clip.Dispose(); zoomed.Dispose(); }
         }
 
         private void GrabFrame()
@@ -952,9 +952,9 @@ namespace Valroria
                 float s = Dpi.S(10);
                 foreach (var h in Handles(r))
                 {
-                    var h2 = new RectangleF(h.X - s / 2, h.Y - s / 2, s, s);
-                    Theme.FillRound(g, h2, Dpi.S(3), Color.White);
-                    Theme.DrawRound(g, h2, Dpi.S(3), Theme.Accent, 1.5f);
+                    var box = new RectangleF(h.X - s / 2, h.Y - s / 2, s, s);
+                    Theme.FillRound(g, box, Dpi.S(3), Color.White);
+                    Theme.DrawRound(g, box, Dpi.S(3), Theme.Accent, 1.5f);
                 }
 
                 // The size label shows the crop in source pixels. The chip sits above the crop but
@@ -1209,11 +1209,11 @@ namespace Valroria
                 }
 
                 // The kept range, with a short bar to grab each end by.
-                float a = XOf(f.edit.In), bX = XOf(f.edit.Out);
+                float a = XOf(f.edit.In), b = XOf(f.edit.Out);
                 float bw = S(14);
                 // At least two bars wide, so the start and end bars never overlap when the kept
                 // range is very short.
-                var keep = new RectangleF(a, s.Y - S(2), Math.Max(bw * 2, bX - a), s.Height + S(4));
+                var keep = new RectangleF(a, s.Y - S(2), Math.Max(bw * 2, b - a), s.Height + S(4));
                 Theme.DrawRound(g, RectangleF.Inflate(keep, -1.5f, -1.5f), radius, Theme.Accent, S(3));
                 for (int end = 0; end < 2; end++)
                 {
@@ -1267,8 +1267,8 @@ namespace Valroria
                 int tsw = TextRenderer.MeasureText(ts, Theme.Semibold(10f)).Width;
                 // The first length is in source time. When the speed isn't 1×, edit.Length is
                 // added as the playing time.
-                string dest = "Keeping " + Clock(f.edit.Out - f.edit.In) + (f.edit.Speed != 1 ? "  ·  plays in " + Clock(f.edit.Length) : "");
-                TextRenderer.DrawText(g, dest, Theme.UI(9.5f),
+                string keptText = "Keeping " + Clock(f.edit.Out - f.edit.In) + (f.edit.Speed != 1 ? "  ·  plays in " + Clock(f.edit.Length) : "");
+                TextRenderer.DrawText(g, keptText, Theme.UI(9.5f),
                     new Point(play.Right + S(14) + tsw + S(28), play.Top + S(10)), Theme.TextSecondary, TextFormatFlags.NoPrefix);
             }
 
