@@ -47,8 +47,8 @@ namespace Valroria
             RectangleF sq = new RectangleF(r.X + (r.Width - s) / 2f, r.Y + (r.Height - s) / 2f, s, s);
             // The symbol stroke is 11% of the square's side, but never thinner than 2 px; for
             // example s = 50 gives 5.5.
-            float pen = Math.Max(2f, s * 0.11f);
-            using (Pen symbol = new Pen(Color.White, pen) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
+            float penWidth = Math.Max(2f, s * 0.11f);
+            using (Pen symbol = new Pen(Color.White, penWidth) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
             {
                 switch (kind)
                 {
@@ -71,7 +71,7 @@ namespace Valroria
                             using (Pen rim = new Pen(Color.FromArgb(245, 158, 11), s * 0.08f) { LineJoin = LineJoin.Round })
                                 g.DrawPath(rim, path);
                         }
-                        using (Pen dark = new Pen(Color.FromArgb(40, 30, 0), pen) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                        using (Pen dark = new Pen(Color.FromArgb(40, 30, 0), penWidth) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                         {
                             g.DrawLine(dark, P(sq, .5f, .38f), P(sq, .5f, .6f));
                             // A line of near-zero length with round caps draws a dot; the info and
