@@ -174,7 +174,7 @@ namespace Valroria
             var g = e.Graphics;
             g.Clear(BackColor);
             // The outline is drawn only when Theme.IsWin11 is false.
-            if (!Theme.IsWin11) using (var qp = new Pen(Theme.ControlStroke)) g.DrawRectangle(qp, 0, 0, Width - 1, Height - 1);
+            if (!Theme.IsWin11) using (var outline = new Pen(Theme.ControlStroke)) g.DrawRectangle(outline, 0, 0, Width - 1, Height - 1);
 
             // category tabs
             foreach (var tc in new[] { new KeyValuePair<Rectangle, bool>(tabEmoji, !textTab), new KeyValuePair<Rectangle, bool>(tabText, textTab) })
