@@ -133,8 +133,8 @@ namespace Valroria
                         VideoQuota.Count();
                         if (thumb != null) app.History.Add(thumb, path, "Valroria", "Mockup video", "mp4");
                         string saved = path;
-                        ShareTarget rec = QuickFolders.Target(Path.GetDirectoryName(path));
-                        NoticeForm.Notify(rec, "Video saved", Path.GetFileName(path) + " · " + W + "×" + H, "Show", () =>
+                        ShareTarget target = QuickFolders.Target(Path.GetDirectoryName(path));
+                        NoticeForm.Notify(target, "Video saved", Path.GetFileName(path) + " · " + W + "×" + H, "Show", () =>
                         {
                             try { Process.Start("explorer.exe", "/select,\"" + saved + "\""); } catch { }
                         });
