@@ -92,47 +92,47 @@ namespace Valroria
 			Graphics graphics = e.Graphics;
 			graphics.Clear(BackColor);
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			int num = S(36);
-			int num2 = S(20);
-			// The track is a num×num2 pill aligned to the right edge with an S(2) margin and
+			int trackW = S(36);
+			int trackH = S(20);
+			// The track is a trackW×trackH pill aligned to the right edge with an S(2) margin and
 			// centred vertically.
-			RectangleF rectangleF = new RectangleF((float)(Width - num - S(2)), (Height - num2) / 2f, (float)num, (float)num2);
-			Color color = Theme.IsDark ? Color.FromArgb(82, 82, 82) : Color.FromArgb(212, 212, 216);
+			RectangleF track = new RectangleF((float)(Width - trackW - S(2)), (Height - trackH) / 2f, (float)trackW, (float)trackH);
+			Color offColor = Theme.IsDark ? Color.FromArgb(82, 82, 82) : Color.FromArgb(212, 212, 216);
 			// The knob position may overshoot to between -0.08 and 1.08 of its travel. The colour
 			// uses Clamp01 of it, so at 1.05 the knob sits 5% past the right end while the fill
 			// stays fully accented.
-			float num3 = Math.Max(-0.08f, Math.Min(1.08f, knob.Value));
+			float pos = Math.Max(-0.08f, Math.Min(1.08f, knob.Value));
 			float h = H;
-			Color color2 = Down ? Theme.AccentPressed : Theme.Blend(Theme.Accent, Theme.AccentHover, h);
-			Color color3 = Theme.Blend(color, Theme.Blend(color, Theme.Text, 0.12f), h);
+			Color onFill = Down ? Theme.AccentPressed : Theme.Blend(Theme.Accent, Theme.AccentHover, h);
+			Color offFill = Theme.Blend(offColor, Theme.Blend(offColor, Theme.Text, 0.12f), h);
 			// The fill fades from the off grey to the accent as the knob travels. Pressing takes
 			// priority over hover for the accent.
-			Color color4 = Theme.Blend(color3, color2, Anim.Clamp01(num3));
+			Color fill = Theme.Blend(offFill, onFill, Anim.Clamp01(pos));
 			if (!Enabled)
 			{
-				color4 = Theme.Blend(color4, BackColor, 0.5f);
+				fill = Theme.Blend(fill, BackColor, 0.5f);
 			}
-			Theme.FillRound(graphics, rectangleF, (float)num2 / 2f, color4);
-			float num4 = (float)num2 - (float)S(4);
+			Theme.FillRound(graphics, track, (float)trackH / 2f, fill);
+			float knobH = (float)trackH - (float)S(4);
 			// The knob is S(4) shorter than the track and widens by up to S(5) while pressed. With
-			// num2 = 20 it is 16×16 at rest and 21×16 when fully pressed.
-			float num5 = num4 + (float)S(5) * Anim.Clamp01(PressT.Value);
-			float num6 = rectangleF.X + (float)num2 / 2f;
-			float num7 = rectangleF.Right - (float)num2 / 2f;
+			// trackH = 20 it is 16×16 at rest and 21×16 when fully pressed.
+			float knobW = knobH + (float)S(5) * Anim.Clamp01(PressT.Value);
+			float leftX = track.X + (float)trackH / 2f;
+			float rightX = track.Right - (float)trackH / 2f;
 			// The knob centre moves between the centres of the track's two rounded ends: at 0 it
 			// sits in the left cap, at 1 in the right.
-			float num8 = num6 + (num7 - num6) * num3;
-			float num9 = rectangleF.Y + (float)num2 / 2f;
-			RectangleF rectangleF2 = new RectangleF(num8 - num5 / 2f, num9 - num4 / 2f, num5, num4);
+			float knobX = leftX + (rightX - leftX) * pos;
+			float knobY = track.Y + (float)trackH / 2f;
+			RectangleF knobRect = new RectangleF(knobX - knobW / 2f, knobY - knobH / 2f, knobW, knobH);
 			// A slightly larger translucent black shape is drawn under the white knob to act as
 			// its outline.
-			Theme.FillRound(graphics, RectangleF.Inflate(rectangleF2, 0.5f, 0.5f), num4 / 2f, Color.FromArgb(40, 0, 0, 0));
-			Theme.FillRound(graphics, rectangleF2, num4 / 2f, Color.White);
+			Theme.FillRound(graphics, RectangleF.Inflate(knobRect, 0.5f, 0.5f), knobH / 2f, Color.FromArgb(40, 0, 0, 0));
+			Theme.FillRound(graphics, knobRect, knobH / 2f, Color.White);
 			if (Focused && ShowFocusCues)
 			{
 				// The focus ring is inflated by S(3) and its radius grows by the same amount, so
 				// it stays concentric with the pill.
-				Theme.DrawRound(graphics, RectangleF.Inflate(rectangleF, (float)S(3), (float)S(3)), (float)num2 / 2f + (float)S(3), Theme.Text, 1.5f);
+				Theme.DrawRound(graphics, RectangleF.Inflate(track, (float)S(3), (float)S(3)), (float)trackH / 2f + (float)S(3), Theme.Text, 1.5f);
 			}
 		}
 
