@@ -505,13 +505,13 @@ namespace Valroria
 			{
 				// Out-of-range values are clamped first. Decrementing at min therefore leaves the
 				// value unchanged and raises no event.
-				int num = Math.Max(min, Math.Min(max, value));
-				if (num == this.value)
+				int clamped = Math.Max(min, Math.Min(max, value));
+				if (clamped == this.value)
 				{
 					return;
 				}
-				this.value = num;
-				glide.To((float)num);
+				this.value = clamped;
+				glide.To((float)clamped);
 				Invalidate();
 				EventHandler eventHandler = ValueChanged;
 				if (eventHandler == null)
@@ -581,8 +581,8 @@ namespace Valroria
 		{
 			// This is the inverse of XOf: the fraction is clamped to 0..1, scaled to the range,
 			// and rounded. A fraction of 0.46 on 0–10 gives 4.6, which rounds to 5.
-			float num = Math.Max(0f, Math.Min(1f, ((float)x - this.X0) / Math.Max(1f, this.X1 - this.X0)));
-			this.Value = this.min + (int)Math.Round((double)(num * (float)(this.max - this.min)));
+			float frac = Math.Max(0f, Math.Min(1f, ((float)x - this.X0) / Math.Max(1f, this.X1 - this.X0)));
+			this.Value = this.min + (int)Math.Round((double)(frac * (float)(this.max - this.min)));
 		}
 
 		protected override bool IsInputKey(Keys k)
@@ -648,30 +648,30 @@ namespace Valroria
 			graphics.Clear(BackColor);
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
 			RectangleF track = Track;
-			float num = track.Height / 2f;
+			float radius = track.Height / 2f;
 			float h = H;
-			float num2 = Anim.Clamp01(PressT.Value);
+			float press = Anim.Clamp01(PressT.Value);
 			// The thumb follows the glide spring but is clamped to X0..X1, so spring overshoot
 			// never leaves the track.
-			float num3 = Math.Max(X0, Math.Min(X1, XOf(glide.Value)));
+			float thumbX = Math.Max(X0, Math.Min(X1, XOf(glide.Value)));
 			float centerY = CenterY;
 			// The empty track is the background shifted 8% toward white in the dark theme or 7%
 			// toward black in the light theme, plus 3% more at full H.
-			Color color = Theme.IsDark ? Theme.Blend(BackColor, Color.White, 0.08f + 0.03f * h) : Theme.Blend(BackColor, Color.Black, 0.07f + 0.03f * h);
-			Color color2 = Enabled ? Theme.Accent : Theme.Blend(color, Theme.Text, 0.25f);
-			Theme.FillRound(graphics, track, num, color);
+			Color trackColor = Theme.IsDark ? Theme.Blend(BackColor, Color.White, 0.08f + 0.03f * h) : Theme.Blend(BackColor, Color.Black, 0.07f + 0.03f * h);
+			Color fillColor = Enabled ? Theme.Accent : Theme.Blend(trackColor, Theme.Text, 0.25f);
+			Theme.FillRound(graphics, track, radius, trackColor);
 			// When the range spans zero, the accent fill is anchored at zero; otherwise it starts
 			// at the track's left edge. For -5..5 at -2, it runs from the thumb to XOf(0). Both
 			// ends are extended by the radius so the round caps cover them.
-			float num4 = (min < 0 && max > 0) ? (XOf(0f) - num) : track.X;
-			float num5 = num3 + num;
-			if (min < 0 && max > 0 && num3 < XOf(0f))
+			float fillLeft = (min < 0 && max > 0) ? (XOf(0f) - radius) : track.X;
+			float fillRight = thumbX + radius;
+			if (min < 0 && max > 0 && thumbX < XOf(0f))
 			{
-				num4 = num3 - num;
-				num5 = XOf(0f) + num;
+				fillLeft = thumbX - radius;
+				fillRight = XOf(0f) + radius;
 			}
-			Theme.FillRound(graphics, new RectangleF(num4, track.Y, num5 - num4, track.Height), num, color2);
-			float num6 = (float)S(5);
+			Theme.FillRound(graphics, new RectangleF(fillLeft, track.Y, fillRight - fillLeft, track.Height), radius, fillColor);
+			float dot = (float)S(5);
 			// Dots are drawn when labels exist or there are at most 11 positions. Dots within half
 			// the track height of the thumb are skipped. Dots left of the thumb take a lightened
 			// accent, and dots to its right a darker grey.
@@ -679,44 +679,44 @@ namespace Valroria
 			{
 				for (int i = min; i <= max; i++)
 				{
-					float num7 = XOf((float)i);
-					if ((double)Math.Abs(num7 - num3) >= (double)TrackH / 2.0)
+					float dotX = XOf((float)i);
+					if ((double)Math.Abs(dotX - thumbX) >= (double)TrackH / 2.0)
 					{
-						Color c = (num7 < num3) ? Theme.Blend(color2, Color.White, 0.45f) : Theme.Blend(color, Theme.Text, 0.28f);
-						Theme.FillRound(graphics, new RectangleF(num7 - num6 / 2f, centerY - num6 / 2f, num6, num6), num6 / 2f, c);
+						Color c = (dotX < thumbX) ? Theme.Blend(fillColor, Color.White, 0.45f) : Theme.Blend(trackColor, Theme.Text, 0.28f);
+						Theme.FillRound(graphics, new RectangleF(dotX - dot / 2f, centerY - dot / 2f, dot, dot), dot / 2f, c);
 					}
 				}
 			}
-			float num8 = TrackH - (float)S(4);
+			float thumbH = TrackH - (float)S(4);
 			// The thumb is S(4) shorter than the track and widens by up to S(4) while pressed.
-			float num9 = num8 + (float)S(4) * num2;
-			RectangleF rect = new RectangleF(num3 - num9 / 2f, centerY - num8 / 2f, num9, num8);
+			float thumbW = thumbH + (float)S(4) * press;
+			RectangleF rect = new RectangleF(thumbX - thumbW / 2f, centerY - thumbH / 2f, thumbW, thumbH);
 			// The shadow's alpha rises from 45 to 80 with H. It is drawn half a pixel lower and a
 			// pixel larger than the thumb.
 			using (SolidBrush solidBrush = new SolidBrush(Color.FromArgb((int)(45f + 35f * h), 0, 0, 0)))
 			{
-				using (GraphicsPath graphicsPath = Theme.RoundRect(new RectangleF(rect.X - 0.5f, rect.Y + 0.5f, rect.Width + 1f, rect.Height + 1f), num8 / 2f + 0.5f))
+				using (GraphicsPath graphicsPath = Theme.RoundRect(new RectangleF(rect.X - 0.5f, rect.Y + 0.5f, rect.Width + 1f, rect.Height + 1f), thumbH / 2f + 0.5f))
 				{
 					graphics.FillPath(solidBrush, graphicsPath);
 				}
 			}
-			Theme.FillRound(graphics, rect, num8 / 2f, Enabled ? Color.White : Theme.Blend(Color.White, BackColor, 0.4f));
+			Theme.FillRound(graphics, rect, thumbH / 2f, Enabled ? Color.White : Theme.Blend(Color.White, BackColor, 0.4f));
 			if (Focused && ShowFocusCues)
 			{
-				Theme.DrawRound(graphics, RectangleF.Inflate(track, (float)S(2), (float)S(2)), num + (float)S(2), Theme.Accent, 1.5f);
+				Theme.DrawRound(graphics, RectangleF.Inflate(track, (float)S(2), (float)S(2)), radius + (float)S(2), Theme.Accent, 1.5f);
 			}
 			if (ticks != null)
 			{
 				for (int j = min; j <= max; j++)
 				{
-					int num10 = j - min;
+					int tickIndex = j - min;
 					// Label j uses ticks[j - min]. Extra entries are ignored, and missing ones
 					// leave their positions unlabelled. The current value's label is semibold and
 					// centred in a box S(60) wide.
-					if (num10 < ticks.Length)
+					if (tickIndex < ticks.Length)
 					{
-						bool flag = j == value;
-						TextRenderer.DrawText(graphics, ticks[num10], flag ? Theme.Semibold(9f) : Theme.UI(9f), new Rectangle((int)XOf((float)j) - S(30), (int)track.Bottom + S(5), S(60), S(18)), flag ? Theme.Text : Theme.TextSecondary, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+						bool isCurrent = j == value;
+						TextRenderer.DrawText(graphics, ticks[tickIndex], isCurrent ? Theme.Semibold(9f) : Theme.UI(9f), new Rectangle((int)XOf((float)j) - S(30), (int)track.Bottom + S(5), S(60), S(18)), isCurrent ? Theme.Text : Theme.TextSecondary, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 					}
 				}
 			}
