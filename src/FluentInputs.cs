@@ -193,12 +193,12 @@ namespace Valroria
 		{
 			get
 			{
-				bool flag = Box != null && Box.Focused;
+				bool focused = Box != null && Box.Focused;
 				if (!Theme.IsDark)
 				{
-					return flag ? Theme.InputFocused : (Hovered ? Theme.ControlHover : Theme.Control);
+					return focused ? Theme.InputFocused : (Hovered ? Theme.ControlHover : Theme.Control);
 				}
-				if (!flag)
+				if (!focused)
 				{
 					return Hovered ? Theme.Blend(Theme.InputFocused, Theme.Text, 0.04f) : Theme.InputFocused;
 				}
@@ -289,14 +289,14 @@ namespace Valroria
 			// The child is inset S(10) on each side. A multiline box fills the height minus S(7)
 			// at top and bottom. A single-line box keeps its preferred height and is centred:
 			// Height 32 with PreferredHeight 20 gives a top of 6.
-			int num = S(10);
+			int inset = S(10);
 			if (Box.Multiline)
 			{
-				Box.SetBounds(num, S(7), Width - num * 2, Height - S(14));
+				Box.SetBounds(inset, S(7), Width - inset * 2, Height - S(14));
 				return;
 			}
 			int preferredHeight = Box.PreferredHeight;
-			Box.SetBounds(num, (Height - preferredHeight) / 2, Width - num * 2, preferredHeight);
+			Box.SetBounds(inset, (Height - preferredHeight) / 2, Width - inset * 2, preferredHeight);
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
@@ -307,9 +307,9 @@ namespace Valroria
 			// The half-pixel inset keeps the 1-pixel stroke on pixel centres. The border is an
 			// accent 1.5 pixels wide when focused, TextTertiary when hovered, and ControlStroke
 			// otherwise.
-			RectangleF rectangleF = new RectangleF(0.5f, 0.5f, (float)Width - 1.5f, (float)Height - 1.5f);
+			RectangleF frame = new RectangleF(0.5f, 0.5f, (float)Width - 1.5f, (float)Height - 1.5f);
 			bool focused = Box.Focused;
-			using (GraphicsPath graphicsPath = Theme.RoundRect(rectangleF, (float)S(6)))
+			using (GraphicsPath graphicsPath = Theme.RoundRect(frame, (float)S(6)))
 			{
 				using (SolidBrush solidBrush = new SolidBrush(Fill))
 				{
@@ -414,16 +414,16 @@ namespace Valroria
 			for (i = 0; i < Items.Count; i++)
 			{
 				int idx = i;
-				ToolStripMenuItem toolStripMenuItem = new ToolStripMenuItem(Items[i])
+				ToolStripMenuItem item = new ToolStripMenuItem(Items[i])
 				{
 					Checked = (i == selected),
 					Padding = new Padding(S(10), S(6), S(10), S(6))
 				};
-				toolStripMenuItem.Click += delegate(object s, EventArgs e)
+				item.Click += delegate(object s, EventArgs e)
 				{
 					SelectedIndex = idx;
 				};
-				m.Items.Add(toolStripMenuItem);
+				m.Items.Add(item);
 			}
 			Menus.Stretch(m, Width);
 			m.Closed += delegate(object s, ToolStripDropDownClosedEventArgs e)
