@@ -747,12 +747,11 @@ namespace Valroria
 				{
 					return Tint;
 				}
-				TextRole role = Role;
-				if (role == TextRole.Secondary)
+				if (Role == TextRole.Secondary)
 				{
 					return Theme.TextSecondary;
 				}
-				if (role != TextRole.Tertiary)
+				if (Role != TextRole.Tertiary)
 				{
 					return Theme.Text;
 				}
