@@ -309,8 +309,8 @@ namespace Valroria
                 // both ×1.6 for Border above 1.5, the same threshold Traits uses. The half-pixel
                 // inset centres the stroke on whole pixels.
                 using (Pen bp = new Pen(sel ? Theme.Accent : Theme.Stroke, (sel ? S(2) : 1f) * (k.Border > 1.5f ? 1.6f : 1f)))
-                using (GraphicsPath tp2 = Theme.RoundRect(new RectangleF(t.X + .5f, t.Y + .5f, t.Width - 1, t.Height - 1), S(8) * Math.Max(0.15f, scale)))
-                    g.DrawPath(bp, tp2);
+                using (GraphicsPath outline = Theme.RoundRect(new RectangleF(t.X + .5f, t.Y + .5f, t.Width - 1, t.Height - 1), S(8) * Math.Max(0.15f, scale)))
+                    g.DrawPath(bp, outline);
             }
         }
     }
