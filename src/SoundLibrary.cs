@@ -365,7 +365,7 @@ namespace Valroria
             var o = new float[Len(dur)];
             var nz = new Random(3);
             // filtered noise with a rising band-pass plus a shaped amplitude envelope
-            double bp = 0, lp = 0;
+            double lp = 0, bp = 0;
             for (int i = 0; i < o.Length; i++)
             {
                 double t = (double)i / SR;
@@ -377,12 +377,12 @@ namespace Valroria
                 // the next lines, and it rises as freq rises.
                 double f = 2.0 * Math.Sin(Math.PI * freq / SR);
                 double n = nz.NextDouble() * 2 - 1;
-                bp += f * lp;
-                double n2 = n - bp - .6 * lp;
-                lp += f * n2;
+                lp += f * bp;
+                double hp = n - lp - .6 * bp;
+                bp += f * hp;
                 // The sin² envelope is zero at both ends and peaks halfway, at 170 ms.
                 double env = Math.Pow(Math.Sin(Math.PI * p), 2);
-                o[i] = (float)(lp * env);
+                o[i] = (float)(bp * env);
             }
             return o;
         }
