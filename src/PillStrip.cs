@@ -45,11 +45,11 @@ namespace Valroria
             base.OnLayout(e);
             if (!CenterItems || centering) return;
 
-            int items = 0;
-            foreach (ToolStripItem i in Items) if (i.Available) items += i.Width + i.Margin.Horizontal;
+            int itemsWidth = 0;
+            foreach (ToolStripItem i in Items) if (i.Available) itemsWidth += i.Width + i.Margin.Horizontal;
             // Splits spare width evenly: Width 800 with items totalling 300 gives 250. It is never
             // less than Dpi.S(16), so overflowing items fall back to that minimum.
-            var pad = Math.Max(Dpi.S(16), (Width - items) / 2);
+            var pad = Math.Max(Dpi.S(16), (Width - itemsWidth) / 2);
             // Changes under two pixels are ignored, so rounding cannot keep successive layouts
             // nudging the padding.
             if (Math.Abs(Padding.Left - pad) < 2) return;
