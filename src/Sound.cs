@@ -6,7 +6,6 @@
  */
 using System;
 using System.Media;
-using Valroria;
 
 namespace Valroria
 {
