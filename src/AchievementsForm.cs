@@ -112,9 +112,9 @@ namespace Valroria
             };
 
             // These are static events, and Dispose removes both handlers again.
-            Fun.Changed += Refresh2;
+            Fun.Changed += OnFunChanged;
             Theme.Changed += OnTheme;
-            Layout2();
+            SetScrollSize();
         }
 
         private void OnTheme()
@@ -125,7 +125,7 @@ namespace Valroria
             view.Invalidate();
         }
 
-        private void Refresh2()
+        private void OnFunChanged()
         {
             // Skips the repaint if the form has already been disposed.
             if (IsDisposed) return;
@@ -143,7 +143,7 @@ namespace Valroria
         /// Sets only the scroll height; width 0 means the panel never scrolls sideways. Rows round
         /// up, so 10 achievements give (10 + 2) / 3 = 4 rows. It runs once, in the constructor.
         /// </summary>
-        private void Layout2()
+        private void SetScrollSize()
         {
             int rows = (Fun.All.Length + Cols - 1) / Cols;
             view.AutoScrollMinSize = new Size(0, HeaderH + StatsH + Dpi.S(44) + rows * (CardH + Dpi.S(10)) + Dpi.S(20));
@@ -324,7 +324,7 @@ namespace Valroria
             {
                 // Removes the handlers from the static events, so they no longer reference or
                 // repaint this form once it is gone.
-                Fun.Changed -= Refresh2;
+                Fun.Changed -= OnFunChanged;
                 Theme.Changed -= OnTheme;
                 anim.Dispose();
             }
