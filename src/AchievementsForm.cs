@@ -202,10 +202,10 @@ namespace Valroria
             // Produces a bounce height that decays over time: |sin(2π·t/700)|·(1 − t/700). This
             // gives two hops that fade out. At t = 175 ms it is 1 × 0.75 = 0.75, lifting the pet
             // 0.75 × S(26). At t = 350 ms it is 0.
-            float diz = since < 700 ? (float)(Math.Abs(Math.Sin(since / 700.0 * Math.PI * 2)) * (1 - since / 700.0)) : 0f;
+            float bounce = since < 700 ? (float)(Math.Abs(Math.Sin(since / 700.0 * Math.PI * 2)) * (1 - since / 700.0)) : 0f;
             using (SolidBrush shadow = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                g.FillEllipse(shadow, petRect.X + ps * 0.18f, petRect.Bottom - ps * 0.08f, ps * 0.64f * (1 - diz * 0.3f), ps * 0.1f);
-            EmojiRenderer.Draw(g, Fun.PetEmoji, new RectangleF(petRect.X, petRect.Y - diz * Dpi.S(26), ps, ps));
+                g.FillEllipse(shadow, petRect.X + ps * 0.18f, petRect.Bottom - ps * 0.08f, ps * 0.64f * (1 - bounce * 0.3f), ps * 0.1f);
+            EmojiRenderer.Draw(g, Fun.PetEmoji, new RectangleF(petRect.X, petRect.Y - bounce * Dpi.S(26), ps, ps));
 
             int tx = petRect.Right + Dpi.S(22);
             int tw = hdr.Right - tx - Dpi.S(20);
@@ -294,13 +294,13 @@ namespace Valroria
                     if (got) EmojiRenderer.Draw(g, ach.Emoji, ir);
                     else g.DrawImage(EmojiRenderer.Get(ach.Emoji, icon), ir, 0, 0, icon, icon, GraphicsUnit.Pixel, gray);
 
-                    int tx2 = ir.Right + Dpi.S(10);
-                    int tw2 = card.Right - tx2 - Dpi.S(10);
+                    int textX = ir.Right + Dpi.S(10);
+                    int textW = card.Right - textX - Dpi.S(10);
                     TextRenderer.DrawText(g, ach.Name, Theme.Semibold(10f),
-                        new Rectangle(tx2, card.Y + Dpi.S(10), tw2, Dpi.S(20)), got ? Theme.Text : Theme.TextSecondary,
+                        new Rectangle(textX, card.Y + Dpi.S(10), textW, Dpi.S(20)), got ? Theme.Text : Theme.TextSecondary,
                         TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                     TextRenderer.DrawText(g, ach.Desc, Theme.UI(8.5f),
-                        new Rectangle(tx2, card.Y + Dpi.S(30), tw2, Dpi.S(34)), Theme.TextSecondary,
+                        new Rectangle(textX, card.Y + Dpi.S(30), textW, Dpi.S(34)), Theme.TextSecondary,
                         TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
 
                     // Progress is clamped to the goal, so the bar and label never go past it. For
