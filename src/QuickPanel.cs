@@ -233,7 +233,7 @@ namespace Valroria {
 
         /// <summary>
         /// Tiles are tested first and return their index; header buttons return fixed codes that
-        /// OnMouseClick and the ids2 array in OnPaint match on.
+        /// OnMouseClick and the codes array in OnPaint match on.
         /// </summary>
         private int HitTest(Point p) {
             for (int i = 0; i < tiles.Count; i++) if (tiles[i].Contains(p)) return i;
@@ -304,10 +304,10 @@ namespace Valroria {
                 if (hover == 12) Theme.FillRound(g, petRect, Dpi.S(8), Glass(0.08f));   // a feather in the cap, not a button
                 EmojiRenderer.Draw(g, Fun.PetEmoji, new RectangleF(Dpi.S(13), Dpi.S(10), Dpi.S(24), Dpi.S(24)));   // their face, not a generic one
                 TextRenderer.DrawText(g, Fun.PetName, Theme.Semibold(10f), new Point(Dpi.S(42), Dpi.S(8)), Theme.Text, TextFormatFlags.NoPrefix);   // their name
-                int at = Fun.LevelNow;
+                int level = Fun.LevelNow;
                 // With a streak of 3 the line reads "Lv 5  ·  3-day streak" for level 5; a streak
                 // of 0 or 1 shows the stage name instead.
-                string sub = "Lv " + at + (Fun.Streak > 1 ? "  ·  " + Fun.Streak + "-day streak" : "  ·  " + Fun.StageName);
+                string sub = "Lv " + level + (Fun.Streak > 1 ? "  ·  " + Fun.Streak + "-day streak" : "  ·  " + Fun.StageName);
                 TextRenderer.DrawText(g, sub, Theme.UI(8f), new Point(Dpi.S(42), Dpi.S(25)), Theme.TextSecondary, TextFormatFlags.NoPrefix);
             }
             {
@@ -315,9 +315,9 @@ namespace Valroria {
                 // gear.
                 Rectangle[] hoverBg = { editRect, moreRect, gearRect };
                 string[] glyphs = { "\uE70F", "\uE712", "\uE713" };
-                int[] ids2 = { 13, 11, 10 };
+                int[] codes = { 13, 11, 10 };
                 for (int i = 0; i < hoverBg.Length; i++) {
-                    if (hover == ids2[i]) Theme.FillRound(g, hoverBg[i], Dpi.S(8), Glass(0.10f));
+                    if (hover == codes[i]) Theme.FillRound(g, hoverBg[i], Dpi.S(8), Glass(0.10f));
                     Theme.DrawGlyph(g, glyphs[i], hoverBg[i], Theme.Text, Dpi.S(14));
                 }
             }
