@@ -54,10 +54,10 @@ namespace Valroria
             int w = Dpi.S(360);
             // This is the height of the message wrapped to w minus 110 scaled px. At 100% that
             // width is 250 px, the same width OnPaint gives the message (360 − 64 − 46).
-            int textW = TextRenderer.MeasureText(message, Theme.UI(9.5f), new Size(w - Dpi.S(110), 0), TextFormatFlags.WordBreak).Height;
+            int textH = TextRenderer.MeasureText(message, Theme.UI(9.5f), new Size(w - Dpi.S(110), 0), TextFormatFlags.WordBreak).Height;
             // The card is at least 76 scaled px tall, otherwise 44 for the title band plus the
             // text plus 14 of padding. For example, 34 px of text gives 92.
-            int h = Math.Max(Dpi.S(76), Dpi.S(44) + textW + Dpi.S(14));
+            int h = Math.Max(Dpi.S(76), Dpi.S(44) + textH + Dpi.S(14));
             if (actionText != null)
             {
                 var a = new FluentButton(actionText, null, ButtonKind.Accent) { Width = Dpi.S(90) };
