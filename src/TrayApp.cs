@@ -570,9 +570,9 @@ namespace Valroria
             Menus.StyleSubmenu(miPins);
             // Iterates over a snapshot (ToList), because closing or changing a pin can remove it
             // from the list through its FormClosed handler.
-            Menus.Item(miPins.DropDownItems, "Make all clickable again", "\uE8A7", () => { foreach (var ex in pins.ToList()) if (ex.ClickThrough) ex.SetClickThrough(false); });
+            Menus.Item(miPins.DropDownItems, "Make all clickable again", "\uE8A7", () => { foreach (var pin in pins.ToList()) if (pin.ClickThrough) pin.SetClickThrough(false); });
             // Same snapshot reason: each Close removes the pin from pins while the loop runs.
-            Menus.Item(miPins.DropDownItems, "Close all", "\uE711", () => { foreach (var ex in pins.ToList()) ex.Close(); });
+            Menus.Item(miPins.DropDownItems, "Close all", "\uE711", () => { foreach (var pin in pins.ToList()) pin.Close(); });
 
             menu.Items.Add(new ToolStripSeparator());
             Menus.Item(menu.Items, "Achievements & pet", "\uE76E", AchievementsForm.Open);
