@@ -601,7 +601,7 @@ namespace Valroria
         /// Starts at -1, so the first Advance moves to tip 0; it reaches Tips.Length when the walk
         /// finishes.
         /// </summary>
-        private int i = -1;
+        private int index = -1;
         /// <summary>
         /// Latches once End runs, which turns later Advance, Place and End calls into no-ops, so
         /// finished fires exactly once.
@@ -621,25 +621,25 @@ namespace Valroria
         }
 
         public CoachMark Mark { get { return mark; } }   // null between callouts
-        public int TipIndex { get { return i; } }
+        public int TipIndex { get { return index; } }
 
         private void OnEditorClosed(object s, FormClosedEventArgs e) { End(false); }
 
         public void Advance()
         {
             if (over) return;
-            i++;
+            index++;
             // The previous callout is closed before the next one is created, so at most one exists
             // at a time.
             if (mark != null) { mark.Close(); mark = null; }
-            if (i >= Tips.Length) { End(true); return; }
-            string[] tip = Tips[i];
+            if (index >= Tips.Length) { End(true); return; }
+            string[] tip = Tips[index];
             Rectangle target = ed.TourTarget(tip[0]);
             // Skipping recurses, so several missing targets in a row are passed over, and if the
             // last ones are missing the walk ends with ok=true.
             if (target.IsEmpty) { Advance(); return; }   // a tool is missing in this build — skip it
-            mark = new CoachMark(ed, target, "TIP " + (i + 1) + " OF " + Tips.Length, tip[1], tip[2],
-                i == Tips.Length - 1);
+            mark = new CoachMark(ed, target, "TIP " + (index + 1) + " OF " + Tips.Length, tip[1], tip[2],
+                index == Tips.Length - 1);
             mark.NextClicked += Advance;
             mark.SkipClicked += () => End(true);         // skipping still counts as completed
             mark.Show();
@@ -657,7 +657,7 @@ namespace Valroria
                 if (over || mark == null || mark.IsDisposed) return;
                 // The target is looked up again rather than reused, because the control's position
                 // changes with the editor's layout.
-                mark.SetTarget(ed.TourTarget(Tips[i][0]));
+                mark.SetTarget(ed.TourTarget(Tips[index][0]));
                 if (!mark.Visible) mark.Show();
             });
         }
