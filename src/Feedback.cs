@@ -329,7 +329,7 @@ namespace Valroria
             {
                 // Uses the same check as Send, so an empty summary or description shows the error
                 // and focuses the empty box.
-                if (!Validate2()) return;
+                if (!ValidateFields()) return;
                 // Clipboard failures are swallowed. On success the button reads Copied until the
                 // next Relayout resets it.
                 try { Clipboard.SetText(Subject() + "\r\n\r\n" + Body()); error.Text = ""; copy.Text = "Copied"; }
@@ -441,7 +441,7 @@ namespace Valroria
             ClientSize = new Size(Dpi.S(560), y + send.Height + p);
         }
 
-        bool Validate2()
+        bool ValidateFields()
         {
             // Only the first two boxes are required on every tab, and whitespace alone counts as
             // empty.
@@ -487,7 +487,7 @@ namespace Valroria
 
         void Send()
         {
-            if (!Validate2()) return;
+            if (!ValidateFields()) return;
             string path = null;
             // attach.Visible rules out the contact tab, and the LastImage check covers an image
             // that is gone since the form opened.
