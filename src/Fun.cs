@@ -1,5 +1,5 @@
 /*
- * The logic of the playful layer over FunLab.cs's data: XP, levels and the pet's life stages,
+ * The logic of the playful layer over FunData.cs's data: XP, levels and the pet's life stages,
  * daily streaks, achievements and the pet's lines. Stats is the FunStats record, kept in fun.json in
  * the settings folder and loaded at first use. Capture and Record count what the user does, add XP,
  * unlock achievements, save and raise Changed; unlocks and level-ups pop a notice when the
