@@ -74,7 +74,7 @@ namespace Valroria
             // The scale is Dpi.Factor rounded to a whole percent, so a factor of 1.25 prints 125%.
             // The result is one dot-separated line that the form shows and that bug reports
             // append.
-            return "Valroria 3.2"
+            return "Valroria " + Updater.Current
                 + " · " + os
                 + " · screens " + screens + " at " + (int)Math.Round(Dpi.Factor * 100) + "% · "
                 + CultureInfo.CurrentUICulture.Name + " · .NET " + Environment.Version;
@@ -481,7 +481,7 @@ namespace Valroria
             // Bug reports carry the full info line only when the toggle is on; the other tabs
             // always get just the app name and version.
             if (tab == 0 && sysInfo.Checked) b.Append("— ").Append(info).Append("\r\n");
-            else if (tab != 0) b.Append("— Valroria ").Append("3.2").Append("\r\n");
+            else if (tab != 0) b.Append("— Valroria ").Append(Updater.Current).Append("\r\n");
             return b.ToString();
         }
 

@@ -201,7 +201,7 @@ namespace Valroria
 
             // True whenever the stored version string differs from the one written below, so both
             // a fresh install and an upgrade get a welcome.
-            bool shouldWelcome = Settings.LastVersion != "3.2";
+            bool shouldWelcome = Settings.LastVersion != Updater.Current;
             // The "is running" balloon is announced only when no welcome screen follows, so the
             // two don't appear together.
             RegisterHotkeys(!shouldWelcome);
@@ -217,7 +217,7 @@ namespace Valroria
                 // An existing settings file means an upgrade, which gets "what's new". A fresh
                 // install gets the guided tour instead.
                 bool whatsNew = Settings.Existed;
-                Settings.LastVersion = "3.2";
+                Settings.LastVersion = Updater.Current;
                 try { Settings.Save(); } catch { }
                 // Deferred by 600 ms through a UI-thread timer, so the constructor returns and the
                 // message loop starts before a window opens.
