@@ -152,7 +152,7 @@ namespace Valroria
                 IntPtr recipBlock = IntPtr.Zero, fileBlock = IntPtr.Zero;
                 try
                 {
-                    var recip = new MapiRecipDesc { recipClass = 1 /* MAPI_TO */, name = "Valroria", address = "SMTP:support@helpdesk.example" };
+                    var recip = new MapiRecipDesc { recipClass = 1 /* MAPI_TO */, name = "Valroria", address = "SMTP:" + SupportEmail };
                     // The recipient is copied into unmanaged memory because MapiMessage holds only
                     // a pointer to it.
                     recipBlock = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MapiRecipDesc)));
@@ -193,7 +193,7 @@ namespace Valroria
                     string b = body.Length > 1500 ? body.Substring(0, 1500) + "…" : body;
                     // EscapeDataString encodes spaces, ampersands and line breaks, so subject and
                     // body each stay one query value.
-                    SettingsForm.OpenUrl("mailto:support@helpdesk.example?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(b));
+                    SettingsForm.OpenUrl("mailto:" + SupportEmail + "?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(b));
                     // A mailto URL cannot carry files, so the user is told where the saved
                     // screenshot is only when there was one.
                     if (attachment != null)
