@@ -96,7 +96,7 @@ namespace Valroria
 			int trackH = S(20);
 			// The track is a trackW×trackH pill aligned to the right edge with an S(2) margin and
 			// centred vertically.
-			RectangleF track = new RectangleF((float)(Width - trackW - S(2)), (Height - trackH) / 2f, (float)trackW, (float)trackH);
+			RectangleF track = new RectangleF(Width - trackW - S(2), (Height - trackH) / 2f, trackW, trackH);
 			Color offColor = Theme.IsDark ? Color.FromArgb(82, 82, 82) : Color.FromArgb(212, 212, 216);
 			// The knob position may overshoot to between -0.08 and 1.08 of its travel. The colour
 			// uses Clamp01 of it, so at 1.05 the knob sits 5% past the right end while the fill
@@ -112,17 +112,17 @@ namespace Valroria
 			{
 				fill = Theme.Blend(fill, BackColor, 0.5f);
 			}
-			Theme.FillRound(graphics, track, (float)trackH / 2f, fill);
-			float knobH = (float)trackH - (float)S(4);
+			Theme.FillRound(graphics, track, trackH / 2f, fill);
+			float knobH = trackH - S(4);
 			// The knob is S(4) shorter than the track and widens by up to S(5) while pressed. With
 			// trackH = 20 it is 16×16 at rest and 21×16 when fully pressed.
-			float knobW = knobH + (float)S(5) * Anim.Clamp01(PressT.Value);
-			float leftX = track.X + (float)trackH / 2f;
-			float rightX = track.Right - (float)trackH / 2f;
+			float knobW = knobH + S(5) * Anim.Clamp01(PressT.Value);
+			float leftX = track.X + trackH / 2f;
+			float rightX = track.Right - trackH / 2f;
 			// The knob centre moves between the centres of the track's two rounded ends: at 0 it
 			// sits in the left cap, at 1 in the right.
 			float knobX = leftX + (rightX - leftX) * pos;
-			float knobY = track.Y + (float)trackH / 2f;
+			float knobY = track.Y + trackH / 2f;
 			RectangleF knobRect = new RectangleF(knobX - knobW / 2f, knobY - knobH / 2f, knobW, knobH);
 			// A slightly larger translucent black shape is drawn under the white knob to act as
 			// its outline.
@@ -132,7 +132,7 @@ namespace Valroria
 			{
 				// The focus ring is inflated by S(3) and its radius grows by the same amount, so
 				// it stays concentric with the pill.
-				Theme.DrawRound(graphics, RectangleF.Inflate(track, (float)S(3), (float)S(3)), (float)trackH / 2f + (float)S(3), Theme.Text, 1.5f);
+				Theme.DrawRound(graphics, RectangleF.Inflate(track, S(3), S(3)), trackH / 2f + S(3), Theme.Text, 1.5f);
 			}
 		}
 
@@ -307,9 +307,9 @@ namespace Valroria
 			// The half-pixel inset keeps the 1-pixel stroke on pixel centres. The border is an
 			// accent 1.5 pixels wide when focused, TextTertiary when hovered, and ControlStroke
 			// otherwise.
-			RectangleF frame = new RectangleF(0.5f, 0.5f, (float)Width - 1.5f, (float)Height - 1.5f);
+			RectangleF frame = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
 			bool focused = Box.Focused;
-			using (GraphicsPath graphicsPath = Theme.RoundRect(frame, (float)S(6)))
+			using (GraphicsPath graphicsPath = Theme.RoundRect(frame, S(6)))
 			{
 				using (SolidBrush solidBrush = new SolidBrush(Fill))
 				{
@@ -441,15 +441,15 @@ namespace Valroria
 			graphics.Clear(BackColor);
 			// The frame is scaled through ScaleAbout with PressScale(0.02f). Its fill blends
 			// Control toward ControlHover by H, then toward ControlPressed by press progress.
-			RectangleF rect = ScaleAbout(new RectangleF(1.5f, 1.5f, (float)Width - 3.5f, (float)Height - 3.5f), PressScale(0.02f));
-			Theme.FillRound(graphics, rect, (float)S(6), Theme.Blend(Theme.Blend(Theme.Control, Theme.ControlHover, H), Theme.ControlPressed, Anim.Clamp01(PressT.Value)));
-			Theme.DrawRound(graphics, rect, (float)S(6), Theme.ControlStroke, 1f);
+			RectangleF rect = ScaleAbout(new RectangleF(1.5f, 1.5f, Width - 3.5f, Height - 3.5f), PressScale(0.02f));
+			Theme.FillRound(graphics, rect, S(6), Theme.Blend(Theme.Blend(Theme.Control, Theme.ControlHover, H), Theme.ControlPressed, Anim.Clamp01(PressT.Value)));
+			Theme.DrawRound(graphics, rect, S(6), Theme.ControlStroke, 1f);
 			DrawFocus(graphics);
 			string text = (selected >= 0 && selected < Items.Count) ? Items[selected] : "";
 			// The text box runs from S(11) to Width - S(33), leaving room for the chevron glyph
 			// drawn in the S(32) strip at the right.
 			TextRenderer.DrawText(graphics, text, Font, new Rectangle(S(11), 0, Width - S(44), Height), Enabled ? Theme.Text : Theme.TextDisabled, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-			Theme.DrawGlyph(graphics, "\uE70D", new RectangleF((float)(Width - S(32)), 0f, (float)S(20), (float)Height), Theme.TextSecondary, (float)S(12));
+			Theme.DrawGlyph(graphics, "\uE70D", new RectangleF(Width - S(32), 0f, S(20), Height), Theme.TextSecondary, S(12));
 		}
 
 		public readonly List<string> Items = new List<string>();
@@ -469,7 +469,7 @@ namespace Valroria
 			this.value = Math.Max(min, Math.Min(max, value));
 			SetStyle(ControlStyles.Selectable, true);
 			TabStop = true;
-			glide = new Spring((float)this.value, delegate
+			glide = new Spring(this.value, delegate
 			{
 				if (!IsDisposed)
 				{
@@ -511,7 +511,7 @@ namespace Valroria
 					return;
 				}
 				this.value = clamped;
-				glide.To((float)clamped);
+				glide.To(clamped);
 				Invalidate();
 				EventHandler eventHandler = ValueChanged;
 				if (eventHandler == null)
@@ -526,7 +526,7 @@ namespace Valroria
 		{
 			get
 			{
-				return (float)S(22);
+				return S(22);
 			}
 		}
 
@@ -538,9 +538,9 @@ namespace Valroria
 				// it. Without labels it is centred.
 				if (ticks != null)
 				{
-					return (float)S(2) + TrackH / 2f;
+					return S(2) + TrackH / 2f;
 				}
-				return (float)Height / 2f;
+				return Height / 2f;
 			}
 		}
 
@@ -548,7 +548,7 @@ namespace Valroria
 		{
 			get
 			{
-				return new RectangleF((float)S(2), this.CenterY - this.TrackH / 2f, (float)(this.Width - S(4)), this.TrackH);
+				return new RectangleF(S(2), this.CenterY - this.TrackH / 2f, this.Width - S(4), this.TrackH);
 			}
 		}
 
@@ -574,15 +574,15 @@ namespace Valroria
 		{
 			// This maps a value linearly onto X0..X1. Math.Max(1, …) avoids division by zero when
 			// min equals max, which puts everything at X0.
-			return this.X0 + (v - (float)this.min) / (float)Math.Max(1, this.max - this.min) * (this.X1 - this.X0);
+			return this.X0 + (v - this.min) / Math.Max(1, this.max - this.min) * (this.X1 - this.X0);
 		}
 
 		private void SetFromX(int x)
 		{
 			// This is the inverse of XOf: the fraction is clamped to 0..1, scaled to the range,
 			// and rounded. A fraction of 0.46 on 0–10 gives 4.6, which rounds to 5.
-			float frac = Math.Max(0f, Math.Min(1f, ((float)x - this.X0) / Math.Max(1f, this.X1 - this.X0)));
-			this.Value = this.min + (int)Math.Round((double)(frac * (float)(this.max - this.min)));
+			float frac = Math.Max(0f, Math.Min(1f, (x - this.X0) / Math.Max(1f, this.X1 - this.X0)));
+			this.Value = this.min + (int)Math.Round(frac * (this.max - this.min));
 		}
 
 		protected override bool IsInputKey(Keys k)
@@ -671,7 +671,7 @@ namespace Valroria
 				fillRight = XOf(0f) + radius;
 			}
 			Theme.FillRound(graphics, new RectangleF(fillLeft, track.Y, fillRight - fillLeft, track.Height), radius, fillColor);
-			float dot = (float)S(5);
+			float dot = S(5);
 			// Dots are drawn when labels exist or there are at most 11 positions. Dots within half
 			// the track height of the thumb are skipped. Dots left of the thumb take a lightened
 			// accent, and dots to its right a darker grey.
@@ -679,17 +679,17 @@ namespace Valroria
 			{
 				for (int i = min; i <= max; i++)
 				{
-					float dotX = XOf((float)i);
-					if ((double)Math.Abs(dotX - thumbX) >= (double)TrackH / 2.0)
+					float dotX = XOf(i);
+					if (Math.Abs(dotX - thumbX) >= TrackH / 2.0)
 					{
 						Color c = (dotX < thumbX) ? Theme.Blend(fillColor, Color.White, 0.45f) : Theme.Blend(trackColor, Theme.Text, 0.28f);
 						Theme.FillRound(graphics, new RectangleF(dotX - dot / 2f, centerY - dot / 2f, dot, dot), dot / 2f, c);
 					}
 				}
 			}
-			float thumbH = TrackH - (float)S(4);
+			float thumbH = TrackH - S(4);
 			// The thumb is S(4) shorter than the track and widens by up to S(4) while pressed.
-			float thumbW = thumbH + (float)S(4) * press;
+			float thumbW = thumbH + S(4) * press;
 			RectangleF rect = new RectangleF(thumbX - thumbW / 2f, centerY - thumbH / 2f, thumbW, thumbH);
 			// The shadow's alpha rises from 45 to 80 with H. It is drawn half a pixel lower and a
 			// pixel larger than the thumb.
@@ -703,7 +703,7 @@ namespace Valroria
 			Theme.FillRound(graphics, rect, thumbH / 2f, Enabled ? Color.White : Theme.Blend(Color.White, BackColor, 0.4f));
 			if (Focused && ShowFocusCues)
 			{
-				Theme.DrawRound(graphics, RectangleF.Inflate(track, (float)S(2), (float)S(2)), radius + (float)S(2), Theme.Accent, 1.5f);
+				Theme.DrawRound(graphics, RectangleF.Inflate(track, S(2), S(2)), radius + S(2), Theme.Accent, 1.5f);
 			}
 			if (ticks != null)
 			{
@@ -716,7 +716,7 @@ namespace Valroria
 					if (tickIndex < ticks.Length)
 					{
 						bool isCurrent = j == value;
-						TextRenderer.DrawText(graphics, ticks[tickIndex], isCurrent ? Theme.Semibold(9f) : Theme.UI(9f), new Rectangle((int)XOf((float)j) - S(30), (int)track.Bottom + S(5), S(60), S(18)), isCurrent ? Theme.Text : Theme.TextSecondary, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+						TextRenderer.DrawText(graphics, ticks[tickIndex], isCurrent ? Theme.Semibold(9f) : Theme.UI(9f), new Rectangle((int)XOf(j) - S(30), (int)track.Bottom + S(5), S(60), S(18)), isCurrent ? Theme.Text : Theme.TextSecondary, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 					}
 				}
 			}
