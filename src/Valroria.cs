@@ -291,7 +291,7 @@ namespace Valroria
             back.Text = first ? "Skip tour" : "Back";
             back.Width = Dpi.S(first ? 96 : 80);
             next.Text = first ? "Start the tour" : (last ? "Finish" : "Next");
-            next.Width = Dpi.S(first ? 140 : (last ? 96 : 96));
+            next.Width = Dpi.S(first ? 140 : 96);
 
             action.Visible = st.Action != null;
             if (st.Action != null) action.Text = st.Action;
